@@ -6,17 +6,11 @@ using System.Threading;
 using PopcV3;
 using PopcV3.MODULEPOPC;
 using Unigone.Asn1RT.Type;
-using Unigone.Asn1RT.CoderRT;
 using PopcV3.Remote_Operations_Generic_ROS_PDUs;
-using PopcV3.Remote_Operations_Information_Objects;
 
-using Telvirex.TWS.Context;
-using Telvirex.TWS.Database;
 using TWS_Constants;
 using Telvirex.TWS.GenericClass;
-using Telvirex.TWS.GenericServicesClass;
 
-using Telvirex.TWS.Server.VTI.Resources;
 
 /* CTI Service Desk
  * ATTENTION

@@ -7,11 +7,9 @@ using TWS_Constants;
 using TWS_Logger;
 using TWS_Interfaces;
 using System.Collections.Generic;
-using Telvirex.TWS.Utils;
 using System.Linq;
 using TWS_Context;
 using TWS_Database;
-using TWS_GenericServicesClass;
 
 namespace Telvirex.TWS.Server.VTI
 {

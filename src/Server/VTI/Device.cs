@@ -1,11 +1,7 @@
 using System;
 using Telvirex.TWS.GenericClass;
 using TWS_Database;
-using PopcV3.Remote_Operations_Information_Objects;
-using PopcV3.Remote_Operations_Notation;
-using Unigone.Asn1RT.Tool;
 using Unigone.Asn1RT.Type;
-using Unigone.Asn1RT.Encoding;
 using PopcV3.MODULEPOPC;
 using PopcV3.Remote_Operations_Generic_ROS_PDUs;
 using TWS_Logger;

@@ -4,9 +4,7 @@ using System.ServiceModel;
 using System.Threading;
 
 using Telvirex.TWS.GenericClass;
-using Telvirex.TWS.Database;
 
-using PopcV3.Remote_Operations_Information_Objects;
 using PopcV3.Remote_Operations_Generic_ROS_PDUs;
 using PopcV3.MODULEPOPC;
 

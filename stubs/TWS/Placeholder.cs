@@ -1,0 +1,1 @@
+namespace TWS_Constants { }
