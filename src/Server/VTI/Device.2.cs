@@ -165,7 +165,7 @@ namespace Telvirex.TWS.Server.VTI
 	}
 
 	[System.Serializable]
-	public class CDeviceList : CGenericDeviceList
+	public class CDeviceList : CGenericDeviceList, IGenericDeviceList
 	{
 		#region IGenericDeviceList Members
 		public void Add(Device newDev)

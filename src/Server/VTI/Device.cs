@@ -40,7 +40,7 @@ namespace Telvirex.TWS.Server.VTI
         public TWS_Constants.EError InterceptCallCTI(string szTo)
         {
             Device cDevice = this;
-            ROS ros;
+            ROS ros = null;
             long ret;
             TWS_Constants.EError result = TWS_Constants.EError.CTI_OK;
             const String m = "CDevice->InterceptCall({0}->{1})";
@@ -143,7 +143,7 @@ namespace Telvirex.TWS.Server.VTI
         override public TWS_Constants.EError MakeCall(string szTo)
         {
             Device cDevice = this;
-            ROS ros;
+            ROS ros = null;
             long ret;
             TWS_Constants.EError result = TWS_Constants.EError.CTI_OK;
             const String m = "CDevice->MakeCall({0}->{1})";
