@@ -5,6 +5,7 @@ using PopcV3.MODULEPOPC;
 using Unigone.Asn1RT.Type;
 using TWS_Logger;
 using TWS_Constants;
+using Telvirex.TWS.GenericClass;
 using System.Threading;
 
 namespace Telvirex.TWS.Server.VTI
