@@ -251,7 +251,7 @@ namespace PbxStandIn
         {
             if (argument is ServiceAuditArgument audit)
             {
-                Keep("ServiceAudit", "", "");
+                Log(Keep("ServiceAudit", "", "").Text);
                 if (AnswerAudits) Send(s, audit, serviceAuditValue_object.operationCode);
             }
             else if (argument is ServiceCxArgument cx) OnServiceCx(s, cx);
@@ -358,8 +358,10 @@ namespace PbxStandIn
                 else if (n.HasAction_BlindTransfer() && Number(n.action_BlindTransfer()).Length > 0) { p.Action = "BlindTransfer"; p.Number = Number(n.action_BlindTransfer()); }
                 else if (n.HasAction_Forward() && n.action_Forward().forwardNumber().IsInternalNumber())
                 {
+                    ForwardInfo f = n.action_Forward();
                     p.Action = "Forward";
-                    p.Number = Text(n.action_Forward().forwardNumber().internalNumber());
+                    p.Number = Text(f.forwardNumber().internalNumber());
+                    p.Text += string.Format(" mode {0} delay {1}", f.forwardMode().IntValue, f.forwardParams().delayedForward().IntValue);
                 }
             }
             p.Text += string.Format(" cco {0} factel [{1}] keys [{2}]{3}{4}", p.Cco, string.Join(",", p.FacTel), string.Join(",", p.SpecialKeys),
