@@ -240,25 +240,30 @@ namespace PbxStandIn
 
         // ---- reception ----
 
-        PbxPdu Keep(string operation, string device, string text)
+        static PbxPdu Keep(string operation, string device, string text)
         {
-            PbxPdu p = new PbxPdu { Operation = operation, Device = device, Text = "PBX <- " + operation + " " + device + text };
+            return new PbxPdu { Operation = operation, Device = device, Text = "PBX <- " + operation + " " + device + text };
+        }
+
+        // Keeps and prints a PDU once read whole.
+        void Print(PbxPdu p)
+        {
             lock (Received) Received.Add(p);
-            return p;
+            Log(p.Text);
         }
 
         void Handle(Socket s, Asn1Type argument)
         {
             if (argument is ServiceAuditArgument audit)
             {
-                Log(Keep("ServiceAudit", "", "").Text);
+                Print(Keep("ServiceAudit", "", ""));
                 if (AnswerAudits) Send(s, audit, serviceAuditValue_object.operationCode);
             }
             else if (argument is ServiceCxArgument cx) OnServiceCx(s, cx);
             else if (argument is ServiceLibArgument lib)
             {
                 string device = Text(lib.directoryNumber().internalNumber());
-                Log(Keep("ServiceLib", device, "").Text);
+                Print(Keep("ServiceLib", device, ""));
                 ServiceLibArgument answer = new ServiceLibArgument();
                 answer.mainDirectoryNumber().internalNumber().SetValue(Bytes(device));
                 answer.directoryNumber().internalNumber().SetValue(Bytes(device));
@@ -279,7 +284,7 @@ namespace PbxStandIn
                 : "";
             PbxPdu p = Keep("ServiceCx", device, media);
             p.Number = media;
-            Log(p.Text);
+            Print(p);
             lock (m_devices) m_devices[device] = s;
 
             ServiceCxArgument answer = new ServiceCxArgument();
@@ -310,7 +315,7 @@ namespace PbxStandIn
             {
                 p.Action = "MakeCall";
                 p.Text += " MakeCall " + p.Number;
-                Log(p.Text);
+                Print(p);
                 Cco c = NewCco(device, p.Number, Delivered, 21);
                 SendTelCom(c, Alerting, ActiveStatus);
                 if (AnswerDelayMs >= 0) new Timer(_ => { lock (this) RemoteAnswers(c); }, null, AnswerDelayMs, Timeout.Infinite);
@@ -319,7 +324,7 @@ namespace PbxStandIn
             {
                 p.Action = "Intercept";
                 p.Text += " Intercept " + p.Number;
-                Log(p.Text);
+                Print(p);
                 Cco c = NewCco(device, p.Number, Delivered, 19);
                 c.Remote2 = p.Number;
                 c.Status2 = Delivered;
@@ -330,7 +335,7 @@ namespace PbxStandIn
                 SendTelCom(c, Active, ActiveStatus);
                 c.Status2 = -1;
             }
-            else Log(p.Text);
+            else Print(p);
         }
 
         void RemoteAnswers(Cco c)
@@ -366,7 +371,7 @@ namespace PbxStandIn
             }
             p.Text += string.Format(" cco {0} factel [{1}] keys [{2}]{3}{4}", p.Cco, string.Join(",", p.FacTel), string.Join(",", p.SpecialKeys),
                 p.Action == null ? "" : " " + p.Action + " " + p.Number, p.Dtmf == null ? "" : " dtmf " + BitConverter.ToString(p.Dtmf));
-            Log(p.Text);
+            Print(p);
 
             if (p.Dtmf != null || !m_ccos.TryGetValue((int)p.Cco, out Cco c)) return;
             long action = p.SpecialKeys.Concat(p.FacTel).FirstOrDefault(a => a != NumAction);
