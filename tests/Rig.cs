@@ -24,8 +24,9 @@ public sealed class Rig : IDisposable
     public readonly CMonitor Monitor;
     public IGenericMonitor M { get { return Monitor; } }
 
-    // parameters: host parameters for this monitor; more: other PBX stand-ins, one link each
-    public Rig(bool start = true, bool restore = false, string domain = null, PbxServer pbx = null, params (string, object)[] parameters)
+    // parameters: host parameters for this monitor; second: a started PBX stand-in for a second link
+    public Rig(bool start = true, bool restore = false, string domain = null, PbxServer pbx = null, PbxServer second = null, string sites = null,
+        params (string, object)[] parameters)
     {
         CContext.Controllers.Parameters.Clear();
         foreach (var p in parameters) CContext.Controllers.Parameters.Set(p.Item1, p.Item2);
@@ -34,7 +35,9 @@ public sealed class Rig : IDisposable
         Pbx.Start(0);
         int n = Interlocked.Increment(ref s_count);
         Domain = new CDomain { Guid = domain ?? "domain" + n, Name = domain ?? "test" + n };
-        Links = new[] { new CPbxLink { Guid = "link1", Ip = "127.0.0.1", Port = Pbx.Port, SiteGrappe = Pbx.Site + "." + Pbx.Cluster } };
+        Links = new[] { new CPbxLink { Guid = "link1", Ip = "127.0.0.1", Port = Pbx.Port, SiteGrappe = sites ?? Pbx.Site + "." + Pbx.Cluster } };
+        if (second != null)
+            Links = Links.Append(new CPbxLink { Guid = "link2", Ip = "127.0.0.1", Port = second.Port, SiteGrappe = second.Site + "." + second.Cluster, MaxDevices = 10 }).ToArray();
         Monitor = new CMonitor(EMonitorType.STANDARD_MONITOR_TYPE);
         Monitor.Init(Events, Domain, Links);
         if (start) Monitor.Start(restore);
