@@ -90,11 +90,6 @@ namespace TWS_Context
       lock (m_items) m_items.Add(item);
     }
 
-    public bool Remove(object item)
-    {
-      lock (m_items) return m_items.Remove(item);
-    }
-
     public void Clear()
     {
       lock (m_items) m_items.Clear();

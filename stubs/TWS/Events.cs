@@ -46,7 +46,7 @@ namespace Telvirex.TWS.GenericClass
   }
 
   /// <summary>
-  /// Receives the events of a domain. Every event is kept in Events (lock Events to read it, or use Snapshot/Find/WaitFor)
+  /// Receives the events of a domain. Every event is kept in Events (lock Events to read it, or use Find/WaitFor)
   /// and printed as one line to Console.Out while Print is true.
   /// </summary>
   public class CGenericEventProvider : IGenericEventProvider
@@ -74,16 +74,6 @@ namespace Telvirex.TWS.GenericClass
       ClTrace.WriteLine("{0}", e);
     }
 
-    public int Count
-    {
-      get { lock (Events) return Events.Count; }
-    }
-
-    public CGenericEvent[] Snapshot()
-    {
-      lock (Events) return Events.ToArray();
-    }
-
     /// <summary>The kept events of that type (and device, when given).</summary>
     public CGenericEvent[] Find(EEventType type, string device = null)
     {
@@ -106,11 +96,6 @@ namespace Telvirex.TWS.GenericClass
           Monitor.Wait(Events, left);
         }
       }
-    }
-
-    public void Clear()
-    {
-      lock (Events) Events.Clear();
     }
 
     /// <summary>The event providers still alive (the notification service delivers to them).</summary>
