@@ -242,7 +242,7 @@ namespace PbxStandIn
 
         static PbxPdu Keep(string operation, string device, string text)
         {
-            return new PbxPdu { Operation = operation, Device = device, Text = "PBX <- " + operation + " " + device + text };
+            return new PbxPdu { Operation = operation, Device = device, Text = ("PBX <- " + operation + " " + device + text).TrimEnd() };
         }
 
         // Keeps and prints a PDU once read whole.
