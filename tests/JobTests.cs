@@ -147,10 +147,8 @@ public class JobTests
         r.Outgoing("1002", "2002");
         Assert.Equal(EError.NOERROR, r.M.ClearConnectionActive("1002"));
         Assert.True(Released(r, "1002"));
-        c = r.Outgoing("1003", "2003");
-        r.M.ConsultationCall("1003", c.m_connectionId, "3003");
-        CGenericConnection consult = r.Connection("1003", Consulted, "3003");
-        Assert.Equal(EError.NOERROR, r.M.TransferCall("1003", consult.m_connectionId, "", c.m_connectionId));
+        var (held, consult) = r.Consulting("1003", "2003", "3003");
+        Assert.Equal(EError.NOERROR, r.M.TransferCall("1003", consult.m_connectionId, "", held.m_connectionId));
         r.Outgoing("1004", "2004");
         r.M.ConsultationCallActive("1004", "3004");
         Assert.NotNull(r.Connection("1004", Consulted, "3004"));
@@ -188,9 +186,7 @@ public class JobTests
         Assert.NotNull(r.Connection("1004", Connected));
         foreach (string d in new[] { "1005", "1006" })
         {
-            c = r.Outgoing(d, "2005");
-            r.M.ConsultationCall(d, c.m_connectionId, "3005");
-            CGenericConnection consult = r.Connection(d, Consulted);
+            (c, CGenericConnection consult) = r.Consulting(d, "2005", "3005");
             Assert.Equal(EError.NOERROR, d == "1005" ? r.M.AlternateCall(d, c.m_connectionId, "", consult.m_connectionId) : r.M.AlternateCallActive(d));
             Assert.Equal(new long[] { 2 }, r.Pdu("TelCom", p => p.Device == d, nth: 2).FacTel);
             Assert.NotNull(r.Connection(d, Held, "3005"));
@@ -241,9 +237,7 @@ public class JobTests
         foreach (string d in new[] { "1001", "1002", "1003" }) r.Cti(d);
         foreach (string d in new[] { "1001", "1002" })
         {
-            CGenericConnection c = r.Outgoing(d, "2001");
-            r.M.ConsultationCall(d, c.m_connectionId, "3001");
-            CGenericConnection consult = r.Connection(d, Consulted);
+            var (c, consult) = r.Consulting(d, "2001", "3001");
             Assert.Equal(EError.NOERROR, d == "1001" ? r.M.ConferenceCall(d, c.m_connectionId, "", consult.m_connectionId) : r.M.ConferenceCallActive(d));
             Assert.Equal(new long[] { 3 }, r.Pdu("TelCom", p => p.Device == d, nth: 2).FacTel);
             Assert.NotNull(r.Connection(d, Connected, "3001"));

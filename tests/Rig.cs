@@ -109,6 +109,16 @@ public sealed class Rig : IDisposable
         return c;
     }
 
+    // An outgoing call, then a consultation call to that number: (the held call, the consultation).
+    public (CGenericConnection, CGenericConnection) Consulting(string device, string to, string consulted)
+    {
+        CGenericConnection c = Outgoing(device, to);
+        M.ConsultationCall(device, c.m_connectionId, consulted);
+        CGenericConnection consult = Connection(device, EConnectionState.QueryConference, consulted);
+        Assert.NotNull(consult);
+        return (c, consult);
+    }
+
     public void Dispose()
     {
         M.Shutdown();

@@ -176,8 +176,15 @@ namespace PbxStandIn
             user.identity().directoryNumber().internalNumber().SetValue(Bytes(number));
         }
 
-        static void List(ActionChoiceSeqOf32 list, params int[] codes) { foreach (int c in codes) { var e = list.NewElement(); e.SetValue(c); list.Add(e); } }
-        static void List(ActionChoiceSeqOf3 list, params int[] codes) { foreach (int c in codes) { var e = list.NewElement(); e.SetValue(c); list.Add(e); } }
+        static void List<E>(Asn1SequenceOfType<ActionChoice, E> list, params int[] codes) where E : ActionChoice, new()
+        {
+            foreach (int c in codes) { E e = list.NewElement(); e.SetValue(c); list.Add(e); }
+        }
+
+        static long[] Codes<E>(Asn1SequenceOfType<ActionChoice, E> list) where E : ActionChoice, new()
+        {
+            return Enumerable.Range(0, list.Count).Select(i => list.Get(i).IntValue).ToArray();
+        }
 
         // The actions the PBX offers on a call, as the Device checks them.
         static void Offer(ActionCallList list, Cco c)
@@ -352,8 +359,8 @@ namespace PbxStandIn
             PbxPdu p = Keep("TelCom", device, "");
             p.Cco = t.refCCO().IntValue;
             ActionCallList calls = t.com1().comCall().actionCallList();
-            if (calls.HasAction_FacTel()) p.FacTel = Enumerable.Range(0, calls.action_FacTel().Count).Select(i => calls.action_FacTel().Get(i).IntValue).ToArray();
-            if (calls.HasAction_SpecialKeys()) p.SpecialKeys = Enumerable.Range(0, calls.action_SpecialKeys().Count).Select(i => calls.action_SpecialKeys().Get(i).IntValue).ToArray();
+            if (calls.HasAction_FacTel()) p.FacTel = Codes(calls.action_FacTel());
+            if (calls.HasAction_SpecialKeys()) p.SpecialKeys = Codes(calls.action_SpecialKeys());
             if (calls.action_SendDTMF().ByteArrayValue.Length > 0) p.Dtmf = calls.action_SendDTMF().ByteArrayValue;
             if (t.HasCom2() && t.com2().IsComNum())
             {

@@ -183,10 +183,7 @@ namespace Telvirex.TWS.GenericClass
 
     private void InitRuntime()
     {
-      p_genericConnections = new Hashtable();
-      p_genericCCos = new Hashtable();
-      m_Delivered = new ArrayList();
-      m_Held = new ArrayList();
+      ResetConnections();
       m_Intercoms = new Hashtable();
       if (m_forwardInfo == null) m_forwardInfo = new CForwardInfo();
     }
