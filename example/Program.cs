@@ -1,7 +1,8 @@
 // Example host: does the TWS server's part for one domain and no more. It builds the domain and its PBX
 // links from the command line, creates CMonitor, calls Init and Start, then reads lines "Method arg..."
 // and calls the CMonitor / IGenericMonitor member of that name, printing what it returns.
-// Usage: Example HOST:PORT[:SITES] ... [NAME=VALUE ...]   (NAME=VALUE sets a host parameter)
+// Usage: Example HOST:PORT[:SITES] ... [+NUMBER ...] [NAME=VALUE ...]
+//   (+NUMBER adds a user of the domain whose CTI station NUMBER is monitored by AutoStartAllDevices, NAME=VALUE sets a host parameter)
 using System;
 using System.Collections;
 using System.Linq;
@@ -18,18 +19,17 @@ public static class Program
     {
         foreach (string p in args.Where(a => a.Contains('=')))
             CContext.Controllers.Parameters.Set(p.Substring(0, p.IndexOf('=')), p.Substring(p.IndexOf('=') + 1));
-        CPbxLink[] links = args.Where(a => !a.Contains('=')).Select((a, i) =>
-        {
-            string[] part = a.Split(':');
-            return new CPbxLink { Guid = "link" + (i + 1), Ip = part[0], Port = int.Parse(part[1]), SiteGrappe = part.Length > 2 ? part[2] : null };
-        }).ToArray();
+        CPbxLink[] links = args.Where(a => !a.Contains('=') && !a.StartsWith('+')).Select((a, i) => Link("link" + (i + 1), a)).ToArray();
         if (links.Length == 0)
         {
-            Console.Error.WriteLine("usage: Example HOST:PORT[:SITES] ... [NAME=VALUE ...]");
+            Console.Error.WriteLine("usage: Example HOST:PORT[:SITES] ... [+NUMBER ...] [NAME=VALUE ...]");
             return 2;
         }
 
         CDomain domain = new CDomain { Guid = "domain1", Name = "example" };
+        foreach (string n in args.Where(a => a.StartsWith('+')).Select(a => a.Substring(1)))
+            CContext.Database.Add(new CContact { Guid = "user" + n, IsUser = true, DomainGuid = domain.Guid,
+                Devices = { new CDevice { Number = n, Protocole = EProtocol.PROTOCOL_VTIXML, MediaProtocole = EMediaProtocol.PROTOCOL_APP } } });
         CGenericEventProvider events = new CGenericEventProvider();
         CMonitor monitor = new CMonitor(EMonitorType.STANDARD_MONITOR_TYPE);
         monitor.Init(events, domain, links);
@@ -52,6 +52,13 @@ public static class Program
         }
         ((IGenericMonitor)monitor).Shutdown();
         return 0;
+    }
+
+    // A PBX link "HOST:PORT[:SITES]" (sites "1.1;2.*").
+    static CPbxLink Link(string guid, string address)
+    {
+        string[] part = address.Split(':');
+        return new CPbxLink { Guid = guid, Ip = part[0], Port = int.Parse(part[1]), SiteGrappe = part.Length > 2 ? part[2] : null };
     }
 
     // The CMonitor or IGenericMonitor member of that name whose parameters the words fill.
@@ -83,6 +90,7 @@ public static class Program
         if (word == "null") return null;
         if (t == typeof(IGenericDevice)) return monitor.getDeviceByNumber(word) ?? throw new ArgumentException("unknown device " + word);
         if (t.IsEnum) return Enum.Parse(t, word);
+        if (t == typeof(CPbxLink)) return Link(word.Substring(0, word.IndexOf('@')), word.Substring(word.IndexOf('@') + 1));
         if (t == typeof(CForwardInfo)) return new CForwardInfo { Imm = word };
         return System.Convert.ChangeType(word, t);
     }
