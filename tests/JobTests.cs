@@ -102,7 +102,11 @@ public class JobTests
         Assert.NotNull(r.Event(EEventType.EVENT_CONNECTION, e => e.Data == null));
         Assert.True(Released(r, "1001"));
         r.Pbx.Command("supervise 1001 1003 start");
-        Assert.Equal("1003", ((CGenericConnectionSupervision)r.Event(EEventType.EVENT_SUPERVISION).Data).m_connection.m_deviceNumber);
+        CGenericConnection supervised = ((CGenericConnectionSupervision)r.Event(EEventType.EVENT_SUPERVISION).Data).m_connection;
+        Assert.Equal("1003", supervised.m_deviceNumber);
+        r.Pbx.Command("supervise 1001 1003 stop");
+        Assert.NotNull(r.Event(EEventType.EVENT_SUPERVISION, e => ((CGenericConnectionSupervision)e.Data).m_connection.m_connectionId == supervised.m_connectionId
+            && ((CGenericConnectionSupervision)e.Data).m_connection.m_currentState == EConnectionState.CallState_Null));
     }
 
     [Fact]
@@ -267,9 +271,11 @@ public class JobTests
             Assert.Equal(("Redirect", "400" + d[3]), (sent.Action, sent.Number));
             Assert.True(Released(r, d));
         }
-        Assert.Equal(EError.NOERROR, r.M.InterceptCall("1005", "2005"));
-        Assert.Equal(("Intercept", "2005"), (r.Pdu("PreTelCom").Action, r.Pdu("PreTelCom").Number));
-        Assert.NotNull(r.Connection("1005", Connected, "2005"));
+        r.Incoming("1001", "3008");
+        Assert.Equal(EError.NOERROR, r.M.InterceptCall("1005", "1001"));
+        Assert.Equal(("Intercept", "1001"), (r.Pdu("PreTelCom").Action, r.Pdu("PreTelCom").Number));
+        Assert.NotNull(r.Connection("1005", Connected, "3008"));
+        Assert.True(Released(r, "1001"));
     }
 
     [Fact]

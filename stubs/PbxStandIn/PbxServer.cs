@@ -53,6 +53,8 @@ namespace PbxStandIn
         readonly List<Socket> m_clients = new List<Socket>();
         readonly Dictionary<string, Socket> m_devices = new Dictionary<string, Socket>();
         readonly Dictionary<int, Cco> m_ccos = new Dictionary<int, Cco>();
+        // CCO ref of each supervision in progress, by "SUPERVISOR SUPERVISED"
+        readonly Dictionary<string, int> m_supervisions = new Dictionary<string, int>();
         int m_nextCco = 1, m_invoke;
 
         public void Start(int port)
@@ -332,7 +334,10 @@ namespace PbxStandIn
                 p.Action = "Intercept";
                 p.Text += " Intercept " + p.Number;
                 Print(p);
-                Cco c = NewCco(device, p.Number, Delivered, 19);
+                Cco ringing = m_ccos.Values.FirstOrDefault(x => x.Device == p.Number && x.Status1 == Offered);
+                if (ringing == null) { Log("PBX: nothing rings at " + p.Number); return; }
+                ReleaseCco(ringing, "intercepted by " + device);
+                Cco c = NewCco(device, ringing.Remote, Delivered, 19);
                 c.Remote2 = p.Number;
                 c.Status2 = Delivered;
                 SendTelCom(c, Connecting, ActiveStatus);
@@ -497,7 +502,9 @@ namespace PbxStandIn
                         return true;
                     case "supervise/4":
                         TelComArgument sup = new TelComArgument();
-                        sup.refCCO().SetValue(m_nextCco++);
+                        if (!m_supervisions.TryGetValue(a[1] + " " + a[2], out int supRef)) m_supervisions[a[1] + " " + a[2]] = supRef = m_nextCco++;
+                        if (a[3] == "stop") m_supervisions.Remove(a[1] + " " + a[2]);
+                        sup.refCCO().SetValue(supRef);
                         sup.telComType().SetValue(a[3] == "stop" ? SupervisionRelEvt : SupervisionEvt);
                         sup.telComStatus().SetValue(ActiveStatus);
                         sup.mainDirectoryNumber().internalNumber().SetValue(Bytes(a[1]));
