@@ -90,7 +90,7 @@ public static class Program
         if (word == "null") return null;
         if (t == typeof(IGenericDevice)) return monitor.getDeviceByNumber(word) ?? throw new ArgumentException("unknown device " + word);
         if (t.IsEnum) return Enum.Parse(t, word);
-        if (t == typeof(CPbxLink)) return Link(word.Substring(0, word.IndexOf('@')), word.Substring(word.IndexOf('@') + 1));
+        if (t == typeof(CPbxLink)) { string[] at = word.Split('@', 2); return Link(at[0], at[1]); }
         if (t == typeof(CForwardInfo)) return new CForwardInfo { Imm = word };
         return System.Convert.ChangeType(word, t);
     }

@@ -105,8 +105,8 @@ public class JobTests
         CGenericConnection supervised = ((CGenericConnectionSupervision)r.Event(EEventType.EVENT_SUPERVISION).Data).m_connection;
         Assert.Equal("1003", supervised.m_deviceNumber);
         r.Pbx.Command("supervise 1001 1003 stop");
-        Assert.NotNull(r.Event(EEventType.EVENT_SUPERVISION, e => ((CGenericConnectionSupervision)e.Data).m_connection.m_connectionId == supervised.m_connectionId
-            && ((CGenericConnectionSupervision)e.Data).m_connection.m_currentState == EConnectionState.CallState_Null));
+        Assert.NotNull(r.Event(EEventType.EVENT_SUPERVISION, e => e.Data is CGenericConnectionSupervision stop
+            && stop.m_connection.m_connectionId == supervised.m_connectionId && stop.m_connection.m_currentState == EConnectionState.CallState_Null));
     }
 
     [Fact]

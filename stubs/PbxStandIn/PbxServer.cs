@@ -502,8 +502,9 @@ namespace PbxStandIn
                         return true;
                     case "supervise/4":
                         TelComArgument sup = new TelComArgument();
-                        if (!m_supervisions.TryGetValue(a[1] + " " + a[2], out int supRef)) m_supervisions[a[1] + " " + a[2]] = supRef = m_nextCco++;
-                        if (a[3] == "stop") m_supervisions.Remove(a[1] + " " + a[2]);
+                        string pair = a[1] + " " + a[2];
+                        if (!m_supervisions.TryGetValue(pair, out int supRef)) m_supervisions[pair] = supRef = m_nextCco++;
+                        if (a[3] == "stop") m_supervisions.Remove(pair);
                         sup.refCCO().SetValue(supRef);
                         sup.telComType().SetValue(a[3] == "stop" ? SupervisionRelEvt : SupervisionEvt);
                         sup.telComStatus().SetValue(ActiveStatus);
