@@ -126,6 +126,16 @@ public class RuleTests
             CContext.Database.Clear();
             b.Stop();
         }
+        // two links as free as each other: the device counts once, on the link it was moved to
+        PbxServer c = new PbxServer { Log = _ => { } };
+        c.Start(0);
+        using (Rig r = new Rig(second: c))
+        {
+            r.Monitor.UpdatePbxLinkProperties(new CPbxLink { Guid = "link1", Ip = "127.0.0.1", Port = r.Pbx.Port, SiteGrappe = "1.1", MaxDevices = 10 });
+            r.Cti("1001");
+            Assert.Equal(1, r.Monitor.GetProvidersState().Sum(p => p.Current));
+        }
+        c.Stop();
     }
 
     [Fact]
@@ -150,13 +160,7 @@ public class RuleTests
         ServerFacility f = server.serverFacilityList().NewElement();
         server.serverFacilityList().Add(f);
         f.facility().groupInfo().groupStatus().SetValue(status);
-        ROS ros = new ROS();
-        ros.Invoke.invokeId().present().SetValue(1);
-        ros.Invoke.opcode().SetValue(serverValue_object.operationCode);
-        ros.Invoke.argument().SetValue(server);
-        var enc = PopcFactory.CreateEncoder();
-        enc.Encode(ros);
-        return new byte[] { 3, 0, (byte)((enc.Data.Length + 5) >> 8), (byte)(enc.Data.Length + 5), 0xE8 }.Concat(enc.Data).ToArray();
+        return Rig.Frame(server, serverValue_object.operationCode);
     }
 
     [Fact]

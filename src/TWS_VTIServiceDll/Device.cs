@@ -137,7 +137,10 @@ namespace Telvirex.TWS.Server.VTI
                             nRet = m_provider.SendPDU(m_pdu);
                             DevicePrintPdu(m_pdu, "Out");
                             if (nRet == -1)
+                            {
                                 DevicePrintPdu(m_pdu, "Err");
+                                sRet = EError.TECHNICAL;
+                            }
                         }
 
                     } else 
@@ -202,7 +205,10 @@ namespace Telvirex.TWS.Server.VTI
                             nRet = m_provider.SendPDU(m_pdu);
                             DevicePrintPdu(m_pdu, "Out");
                             if (nRet == -1)
+                            {
                                 DevicePrintPdu(m_pdu, "Err");
+                                sRet = EError.TECHNICAL;
+                            }
                         }
 
                     }
@@ -243,7 +249,10 @@ namespace Telvirex.TWS.Server.VTI
                             nRet = m_provider.SendPDU(m_pdu);
                             DevicePrintPdu(m_pdu, "Out");
                             if (nRet == -1)
+                            {
                                 DevicePrintPdu(m_pdu, "Err");
+                                sRet = EError.TECHNICAL;
+                            }
                         }
 
                     }
@@ -294,7 +303,10 @@ namespace Telvirex.TWS.Server.VTI
                             nRet = m_provider.SendPDU(m_pdu);
                             DevicePrintPdu(m_pdu, "Out");
                             if (nRet == -1)
+                            {
                                 DevicePrintPdu(m_pdu, "Err");
+                                sRet = EError.TECHNICAL;
+                            }
                         }
 
                     }
@@ -386,6 +398,7 @@ namespace Telvirex.TWS.Server.VTI
         {
         	string szLog = "CDevice({0})->ActionSendDTMF({1})";
             TWS_Logger.ClTrace.WriteLine(szLog, m_Device, szDTMF);
+            EError sRet = EError.OK;
 
             if (telCom != null)
             {
@@ -405,12 +418,15 @@ namespace Telvirex.TWS.Server.VTI
                     long nRet = m_provider.SendPDU(m_pdu);
                     DevicePrintPdu(m_pdu, "Out");
                     if (nRet == -1)
+                    {
                         DevicePrintPdu(m_pdu, "Err");
+                        sRet = EError.TECHNICAL;
+                    }
                     telCom.Com1.ComCall.ActionCallList.SetValue(VoieAction);
                 }
             }
 
-            return (EError.OK);
+            return (sRet);
         }
 
         public EError ActionSendDTMF(string szCall, string szDTMF)

@@ -254,9 +254,11 @@ namespace Telvirex.TWS.Server.VTI
                         if (ccoType == ECCoType.externalOut)
                         {
                             genericConnection1.m_currentState = EConnectionState.CallState_Null;
-                            connectionRetenvoyee.m_currentState = EConnectionState.CallState_Null;
+                            if (connectionRetenvoyee != null)
+                                connectionRetenvoyee.m_currentState = EConnectionState.CallState_Null;
                             genericConnection1.m_callAction = new CCallAction();
-                            connectionRetenvoyee.m_callAction = new CCallAction();
+                            if (connectionRetenvoyee != null)
+                                connectionRetenvoyee.m_callAction = new CCallAction();
 
                             updateCCoConnections(ref genericCCo);
 
@@ -264,7 +266,8 @@ namespace Telvirex.TWS.Server.VTI
                             if (isNameServiceEnable == true)
                             {
                                 CGenericConnection.save(genericConnection1, false);
-                                CGenericConnection.save(connectionRetenvoyee, false);
+                                if (connectionRetenvoyee != null)
+                                    CGenericConnection.save(connectionRetenvoyee, false);
                             }
                             base.sendGenericEvent(base.genericCCos);
 
@@ -272,7 +275,8 @@ namespace Telvirex.TWS.Server.VTI
                         genericCCo.m_ccoState = ECCoState.CCoState_Outgoing;
                         genericCCo.m_ccoType = ECCoType.internalIn;
                         genericConnection1.m_currentState = EConnectionState.CallState_Initiated;
-                        connectionRetenvoyee.m_currentState = EConnectionState.CallState_Initiated;
+                        if (connectionRetenvoyee != null)
+                            connectionRetenvoyee.m_currentState = EConnectionState.CallState_Initiated;
                         if ((uint)((Asn1EnumeratedType)telCom.telComType()).IntValue == (int)ETelComMessageTypes.TelComDestroy)
                         {
                             updateConnectionCallAction(genericConnection1, telCom);
@@ -361,7 +365,7 @@ namespace Telvirex.TWS.Server.VTI
                     {
                         updateConversationSpeakers(connectionRetenvoyee);
                         connectionRetenvoyee.updateGenericUser();
-                        genericConnection1.setCalledSpeaker(m_domainGuid, genericConnection1.m_connectionDirection, calledPhoneNumber);
+                        connectionRetenvoyee.setCalledSpeaker(m_domainGuid, connectionRetenvoyee.m_connectionDirection, calledPhoneNumber);
                         if (this != null)
                         {
 
@@ -494,7 +498,7 @@ namespace Telvirex.TWS.Server.VTI
 
                     }
 
-                    if (genericConnection1.m_currentState == EConnectionState.CallState_Null && connectionRetenvoyee.m_currentState != EConnectionState.CallState_Null)
+                    if (genericConnection1 != null && genericConnection1.m_currentState == EConnectionState.CallState_Null && connectionRetenvoyee.m_currentState != EConnectionState.CallState_Null)
                     {
                         p_genericConnections.Remove(connectionRetenvoyee.m_connectionId);
                         connectionRetenvoyee.m_connectionId = genericConnection1.m_connectionId;

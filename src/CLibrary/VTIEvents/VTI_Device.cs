@@ -270,8 +270,8 @@ namespace Telvirex.TWS.Server.VTI
                 if (p_genericConnections.ContainsKey(EConnectionNumber.c2.ToString() + cco.m_ccoId))
                 {
                     // Connection c2
-                    ccoConnections[1] = (CGenericConnection)p_genericConnections[EConnectionNumber.c2.ToString() + cco.m_ccoId];
-                    if (ccoConnections[1] != null)
+                    ccoConnections[nbCon] = (CGenericConnection)p_genericConnections[EConnectionNumber.c2.ToString() + cco.m_ccoId];
+                    if (ccoConnections[nbCon] != null)
                         ++nbCon;
                 }
 
@@ -332,6 +332,7 @@ namespace Telvirex.TWS.Server.VTI
                     connection.m_domainName = m_domainName;
                     connection.m_monitorSet = m_monitorSet;
                     p_genericConnections.Add(connectionId, connection);
+                    updateConnectionInfo(com, com2, ref connection, false);
                 }
             }
             else

@@ -80,7 +80,7 @@ namespace Telvirex.TWS.Server.VTI
                     }
                     else if (connections[0].m_Connections[1].m_currentState == EConnectionState.OnHold && connections[0].m_Connections[0].m_currentState == EConnectionState.QueryConference)
                     {
-                        m_genericDevice.TransferCall(connections[0].m_Connections[1].m_connectionId, connections[0].m_Connections[0].m_connectionId);
+                        m_genericDevice.TransferCall(connections[0].m_Connections[0].m_connectionId, connections[0].m_Connections[1].m_connectionId);
                         m_Script = string.Empty;
                         m_genericDevice.OnDeviceEvent = null;
                     }

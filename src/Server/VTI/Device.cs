@@ -89,6 +89,7 @@ namespace Telvirex.TWS.Server.VTI
                         if (ret == -1)
                         {
                             this.DevicePrintPdu(ros, "Err");
+                            result = TWS_Constants.EError.CTI_CONNECTION_FAIL;
                         }
                     }
                     finally
@@ -172,7 +173,10 @@ namespace Telvirex.TWS.Server.VTI
                         ret = m_provider.SendPDU(ros);
                         DevicePrintPdu(ros, "Out");
                         if (ret == -1)
+                        {
                             DevicePrintPdu(ros, "Err");
+                            result = TWS_Constants.EError.CTI_CONNECTION_FAIL;
+                        }
                     }
                     finally
                     {

@@ -245,6 +245,8 @@ namespace Telvirex.TWS.Server.VTI
 
         if(device.m_Site == -1)
         {
+          if(device.m_cpNumber != null && genericProvider.Contains(device.m_cpNumber))
+            ((CProvider)genericProvider[device.m_cpNumber]).RemoveDevice(device.m_Device);
           device.m_cpNumber = device.m_cpNumberOld = GetFreeProvider();
           if(device.m_cpNumber != null)
             ((CProvider)genericProvider[device.m_cpNumber]).AddDevice(device.m_Device);
@@ -385,7 +387,7 @@ namespace Telvirex.TWS.Server.VTI
         startNum = Convert.ToInt64(DeviceStart);
         endNum = Convert.ToInt64(DeviceEnd);
         // fixe problème de Dévices = "1 4000000 500"
-        if(startNum - endNum >= 50)
+        if(endNum - startNum >= 50)
           endNum = startNum + 50;
       }
       catch

@@ -231,6 +231,11 @@ public bool m_bCallGuidGenerator;
 
         result = base.updateProperties(pbxLink);
 
+        if (pbxLink.SiteGrappe == null)
+        {
+            pbxLink.SiteGrappe = "0.0";
+        }
+        m_szSiteGrappe = "";
         String[] sites=pbxLink.SiteGrappe.Split(";".ToCharArray());
 
         for ( int i =0 ; i< sites.Length;i++)
