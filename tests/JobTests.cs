@@ -110,7 +110,7 @@ public class JobTests
         connecting.telComStatus().SetValue((int)ETelComValues.ActiveTelCom);
         connecting.directoryNumber().internalNumber().SetValue(Encoding.ASCII.GetBytes("1001"));
         connecting.com1().comCall().remoteUser().identity().directoryNumber().internalNumber().SetValue(Encoding.ASCII.GetBytes("6000"));
-        r.Pbx.SendRaw(null, Rig.Frame(connecting, telComValue_object.operationCode));
+        r.Pbx.SendRaw(null, r.Pbx.Frame(connecting, telComValue_object.operationCode));
         Assert.NotNull(r.Connection("1001", EConnectionState.CallState_Initiated, "6000"));
         r.Pbx.Command("supervise 1001 1003 start");
         CGenericConnection supervised = ((CGenericConnectionSupervision)r.Event(EEventType.EVENT_SUPERVISION).Data).m_connection;
@@ -405,9 +405,9 @@ public class JobTests
         r.Cti("1001");
         CGenericConnection c = r.Outgoing("1001", "2001");
         CDeviceInfos info = r.Monitor.GetDevicesState("1000", "1010").Single();
+        Assert.Equal(("1001", 1, 1, "127.0.0.1", 1), (info.Device, info.Site, info.Cluster, info.Provider, info.Ccos));
         r.Cti("1060");
         Assert.Equal(new[] { "1001" }, r.Monitor.GetDevicesState("1000", "9999").Select(i => i.Device));
-        Assert.Equal(("1001", 1, 1, "127.0.0.1", 1), (info.Device, info.Site, info.Cluster, info.Provider, info.Ccos));
         Assert.Equal(Cco(c), r.Monitor.GetActiveCCo("1001").m_ccoId);
         Assert.Equal(c.m_connectionId, r.Monitor.GetActiveConnection("1001").m_connectionId);
         Assert.Single(r.Monitor.QueryGenericCCosByDevice("1001"));

@@ -4,14 +4,11 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using PbxStandIn;
-using PopcV3;
-using PopcV3.Remote_Operations_Generic_ROS_PDUs;
 using Telvirex.TWS.GenericClass;
 using Telvirex.TWS.Server.VTI;
 using TWS_Constants;
 using TWS_Context;
 using TWS_Database;
-using Unigone.Asn1RT.Type;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -120,18 +117,6 @@ public sealed class Rig : IDisposable
         CGenericConnection consult = Connection(device, EConnectionState.QueryConference, consulted);
         Assert.NotNull(consult);
         return (c, consult);
-    }
-
-    // A TPKT frame of that PDU, as the PBX sends it.
-    public static byte[] Frame(Asn1Type argument, long opcode)
-    {
-        ROS ros = new ROS();
-        ros.Invoke.invokeId().present().SetValue(1);
-        ros.Invoke.opcode().SetValue(opcode);
-        ros.Invoke.argument().SetValue(argument);
-        var enc = PopcFactory.CreateEncoder();
-        enc.Encode(ros);
-        return new byte[] { 3, 0, (byte)((enc.Data.Length + 5) >> 8), (byte)(enc.Data.Length + 5), 0xE8 }.Concat(enc.Data).ToArray();
     }
 
     public void Dispose()

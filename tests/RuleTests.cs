@@ -4,9 +4,7 @@ using System.Linq;
 using System.Text;
 using System.Threading;
 using PbxStandIn;
-using PopcV3;
 using PopcV3.MODULEPOPC;
-using PopcV3.Remote_Operations_Generic_ROS_PDUs;
 using Telvirex.TWS.GenericClass;
 using Telvirex.TWS.Server.VTI;
 using TWS_Constants;
@@ -143,24 +141,24 @@ public class RuleTests
     {
         using Rig r = new Rig();
         r.Cti("1001");
-        byte[] one = AgentFrame("1001", 5);
+        byte[] one = AgentFrame(r.Pbx, "1001", 5);
         r.Pbx.SendRaw(null, one.Take(3).ToArray());
         Thread.Sleep(100);
         r.Pbx.SendRaw(null, one.Skip(3).Take(6).ToArray());
         Thread.Sleep(100);
-        r.Pbx.SendRaw(null, one.Skip(9).Concat(AgentFrame("1001", 6)).Concat(AgentFrame("1001", 7)).ToArray());
+        r.Pbx.SendRaw(null, one.Skip(9).Concat(AgentFrame(r.Pbx, "1001", 6)).Concat(AgentFrame(r.Pbx, "1001", 7)).ToArray());
         Assert.True(Rig.Wait(() => r.Events.Find(EEventType.EVENT_AGENT).Length == 3));
         Assert.Equal(new object[] { 5, 6, 7 }, r.Events.Find(EEventType.EVENT_AGENT).Select(e => e.Data));
     }
 
-    static byte[] AgentFrame(string device, int status)
+    static byte[] AgentFrame(PbxServer pbx, string device, int status)
     {
         ServerArgument server = new ServerArgument();
         server.directoryNumber().internalNumber().SetValue(Encoding.ASCII.GetBytes(device));
         ServerFacility f = server.serverFacilityList().NewElement();
         server.serverFacilityList().Add(f);
         f.facility().groupInfo().groupStatus().SetValue(status);
-        return Rig.Frame(server, serverValue_object.operationCode);
+        return pbx.Frame(server, serverValue_object.operationCode);
     }
 
     [Fact]

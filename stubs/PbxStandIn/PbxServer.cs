@@ -140,7 +140,12 @@ namespace PbxStandIn
 
         void Send(Socket s, Asn1Type argument, long opcode)
         {
-            if (s == null) return;
+            if (s != null) SendRaw(s, Frame(argument, opcode));
+        }
+
+        // The TPKT frame of that PDU, as the PBX sends it.
+        public byte[] Frame(Asn1Type argument, long opcode)
+        {
             ROS ros = new ROS();
             ros.Invoke.invokeId().present().SetValue(m_invoke++);
             ros.Invoke.opcode().SetValue(opcode);
@@ -153,7 +158,7 @@ namespace PbxStandIn
             frame[3] = (byte)frame.Length;
             frame[4] = 0xE8;
             Buffer.BlockCopy(pdu, 0, frame, 5, pdu.Length);
-            SendRaw(s, frame);
+            return frame;
         }
 
         // Sends a frame as it is (to every link when s is null).
