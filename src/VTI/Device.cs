@@ -1,762 +1,353 @@
 using System;
-using System.Collections;
-using System.Collections.Generic;
-using PopcV3.MODULEPOPC;
+using System.Threading;
 using Unigone.Asn1RT.Type;
+using PopcV3.MODULEPOPC;
+using PopcV3.Remote_Operations_Generic_ROS_PDUs;
+using Telvirex.TWS.GenericClass;
 using TWS_Logger;
 using TWS_Constants;
-using Telvirex.TWS.GenericClass;
-using System.Threading;
+using TWS_Database;
+using TWS_Context;
 
 namespace Telvirex.TWS.Server.VTI
 {
-    public partial class Device : Telvirex.TWS.GenericClass.CGenericDevice, IDevice
+    [Serializable]
+    public partial class Device : CGenericDevice, IDevice, IGenericDevice
     {
         /// <summary>
-        /// Dispatch du OnTelCom
+        /// CODE de Site de l'équipement. Est utilisé pour Géolocaliser les Contacts.
+        /// </summary>
+        [NonSerialized]
+        public int m_Site;
+        /// <summary>
+        /// CODE de Cluster de l'équipement. Est utilisé pour Géolocaliser les Contacts.
+        /// </summary>
+        [NonSerialized]
+        public int m_Cluster;
+        /// <summary>
+        /// Indique que l'IHM est en auto answer ou non.
+        /// </summary>
+        public bool m_preOfferingAutoAnswer;
+        /// <summary>
+        /// Indique que la connexion disparue disparait lors du déconnectage.
+        /// </summary>
+        public bool m_disconnectAutoclear;
+        /// <summary>
+        /// Variables de PreTelCom.
+        /// </summary>
+        [NonSerialized]
+        public PreTelComArgument m_pretelCom;
+        /// <summary>
+        /// Variable de stockage des connexions.
+        /// </summary>
+        [NonSerialized]
+        private System.Collections.Hashtable p_telComs;
+        /// <summary>
+        /// Variable liée à l'évènement TelCom (Connexion Active).
+        /// </summary>
+        [NonSerialized]
+        private TelComArgument p_activeTelCom;
+        /// <summary>
+        /// Variable liée à l'évènement TelCom (Connexion Entrante).
+        /// </summary>
+        [NonSerialized]
+        private TelComArgument p_offeringTelCom;
+        /// <summary>
+        /// Variable liée à l'évènement VoiceOrder.
+        /// </summary>
+        [NonSerialized]
+        public VoiceOrdersArgument m_voiceOrders;
+        /// <summary>
+        /// Variable d'entrée de connexion de l'équipement.
+        /// </summary>
+        [NonSerialized]
+        public string m_fakeNumberIn;
+        /// <summary>
+        /// Variable de sortie de connexion de l'équipement.
+        /// </summary>
+        [NonSerialized]
+        public string m_fakeNumberOut;
+        /// <summary>
+        /// Variables de stockage de démarage du codage UA.
+        /// </summary>
+        public string m_szIpVoice;
+        public int m_iPortVoice;
+        public string m_szCodec;
+        public int m_frameRate;
+        /// <summary>
+        /// Variable liée à l'enregistremant préalable.
+        /// </summary>
+        [NonSerialized]
+        public ROS m_pdu;
+        /// <summary>
+        /// Variable de stockage des utilisateurs d'intercom.
+        /// </summary>
+        [NonSerialized]
+        public System.Collections.Hashtable m_intercomUsers;
+        /// <summary>
+        /// GetTelCom La méthode prends l'id de la telcom et renvoi l'objet TelCom correspondant.
+        /// </summary>
+        /// <param name="szCall"></param>
+        /// <returns></returns>
+        public PopcV3.MODULEPOPC.TelComArgument getTelcom(string szCall)
+        {
+            if (szCall.IndexOf("*") >= 0)
+            {
+                //Retrait du joker * s'il y en a un.
+                szCall = szCall.Replace("*", "");
+            }
+            string id = szCall.Substring(2, szCall.Length - 2);
+            return (PopcV3.MODULEPOPC.TelComArgument)p_telComs[id];
+        }
+        public PopcV3.MODULEPOPC.TelComArgument getTelcomByCCoId(string telcomId)
+        {
+            return (PopcV3.MODULEPOPC.TelComArgument)p_telComs[telcomId];
+        }
+        public PopcV3.MODULEPOPC.TelComArgument getActiveTelCom()
+        {
+            return p_activeTelCom;
+        }
+        public PopcV3.MODULEPOPC.TelComArgument getOfferingTelCom()
+        {
+            return p_offeringTelCom;
+        }
+        public Device()
+        {
+            m_voiceOrders = new VoiceOrdersArgument();
+            m_preOfferingAutoAnswer = true;
+            m_disconnectAutoclear = false;
+            m_pdu = new ROS();
+        }
+        /// <summary>
+        /// l'Enregistrement d'un Device.
+        /// </summary>
+        /// <param name="szDevice"></param>
+        /// <param name="domain"></param>
+        /// <param name="deviceType"></param>
+        public Device(string szDevice, CDomain domain, EServiceDeviceType deviceType, ref CGenericApplication genericApplication)
+            : base(szDevice, domain, deviceType, ref genericApplication)
+        {
+            TWS_Logger.ClTrace.WriteLine("Device->Device({0}-{1})", szDevice, domain.Name);
+            m_voiceOrders = new VoiceOrdersArgument();
+            m_Site = -1;
+            m_Cluster = -1;
+            m_pdu = new ROS();
+            m_preOfferingAutoAnswer = true;
+            m_disconnectAutoclear = false;
+            m_szIpVoice = "127.0.0.1";
+            m_iPortVoice = 1000;
+            m_szCodec = "G711Mu";
+            m_frameRate = 20;
+            m_LastError = EServerError.EServerErrorNone;
+        }
+         /// <summary>
+        /// L'enregistrement d'un User SIP
+        /// </summary>
+        /// <param name="user"></param>
+        /// <param name="device"></param>
+        /// <param name="domain"></param>
+        /// <param name="genericApplication"></param>
+        public Device(TWS_Database.CContact user, TWS_Database.CDevice device, TWS_Database.CDomain domain, ref CGenericApplication genericApplication)
+            : base(user, device, domain, ref genericApplication)
+        {
+            TWS_Logger.ClTrace.WriteLine("Device->Device({0}-{1})", device.Number, domain.Name);
+            m_voiceOrders = new VoiceOrdersArgument();
+            m_Site = -1;
+            m_Cluster = -1;
+            m_pdu = new ROS();
+            m_preOfferingAutoAnswer = true;
+            m_disconnectAutoclear = false;
+            m_szIpVoice = "127.0.0.1";
+            m_iPortVoice = 1000;
+            m_szCodec = "G711Mu";
+            m_frameRate = 20;
+            m_LastError = EServerError.EServerErrorNone;
+        }
+        /// <summary>
+        /// Methode de trace des exceptions.
+        /// </summary>
+        /// <param name="ex"></param>
+        /// <param name="source"></param>
+        public override void writeException(Exception ex, string source)
+        {
+            TWS_Logger.ClTrace.WriteLine("CDevice({0})->" + source + "->Exception: {1}", m_Device, ex.Message);
+            TWS_Logger.ClTraceEvt.WriteEvt("CDevice({0})->" + source + "->Exception:: {1}\n{2}\n{3}", System.Diagnostics.EventLogEntryType.Error, m_Device, ex.Message, ex.Source, ex.StackTrace);
+        }
+        /// <summary>
+        /// Methode renvoyant le XML d'un voice order.
+        /// </summary>
+        /// <param name="App"></param>
+        /// <returns></returns>
+        public override string getXMLVoiceOrderEvent(String App)
+        {
+            string xml = null;
+
+            try
+            {
+                xml = "<TWS_SERVER>";
+                xml += "<To>" + App + "</To>";
+                xml += "<Type>VoiceOrder</Type>";
+                xml += "<MainDevice>" + this.m_Device + "</MainDevice>";
+                xml += "<Device>" + this.m_Device + "</Device>";
+                xml += "<voCommand>" + m_voCommand + "</voCommand>";
+                xml += "<distantNetwork>" + m_distantNetwork + "</distantNetwork>";
+                xml += "<distantRTPTsapId>" + m_distantRTPTsapId + "</distantRTPTsapId>";
+                xml += "<distantRTCPTsapId>" + m_distantRTCPTsapId + "</distantRTCPTsapId>";
+                xml += "<distantcodageType>" + m_distantcodageType + "</distantcodageType>";
+                xml += "<distantcodageSubType>" + m_distantcodageSubType + "</distantcodageSubType>";
+                xml += "<distantframesNumber>" + m_distantframesNumber + "</distantframesNumber>";
+                xml += "</TWS_SERVER>";
+            }
+            catch (Exception ex)
+            {
+                writeException(ex, "getXMLVoiceOrderEvent");
+            }
+            return xml;
+        }
+        /// <summary>
+        /// Methode renvoyant le XML d'un envoi de Touche decimale.
+        /// </summary>
+        /// <param name="App"></param>
+        /// <returns></returns>
+        public override string getXMLVoiceOrderDTMFEvent(String App)
+        {
+            string xml = null;
+
+            xml = "<TWS_SERVER>";
+            xml += "<To>" + App + "</To>";
+            xml += "<Type>VoiceOrder</Type>";
+            xml += "<MainDevice>" + this.m_Device + "</MainDevice>";
+            xml += "<Device>" + this.m_Device + "</Device>";
+            xml += "<voCommand>dtmf</voCommand>";
+            xml += "<value>" + m_voDTMFEvent + "</value>";
+            xml += "</TWS_SERVER>";
+            return xml;
+        }
+
+        public void onPretelCom(PreTelComArgument pretelCom)
+        {
+            TWS_Logger.ClTrace.WriteLine("CDevice({0})-onPretelCom->Start({1})", m_Device, System.DateTime.Now.ToString());
+            bool mon = false;
+            try
+            {
+                Monitor.Enter(this, ref mon);
+
+                TWS_Logger.ClTrace.WriteLine("CDevice({0})-onPretelCom({1}->Enter({2})", m_Device, ((Asn1EnumeratedType)pretelCom.telComType()).IntValue, System.DateTime.Now.ToString());
+                m_pretelCom = new PreTelComArgument();
+                m_pretelCom.SetValue(pretelCom);
+            }
+            finally
+            {
+                if (mon)
+                {
+                    Monitor.Exit(this);
+                }
+            }
+        }
+        /// <summary>
+        /// Methode de notification des évènements TelCom.
         /// </summary>
         /// <param name="telCom"></param>
         /// <param name="deviceType"></param>
-        public void onDeviceTelCom(TelComArgument telCom, EServiceDeviceType deviceType)
+        public void onTelCom(PopcV3.MODULEPOPC.TelComArgument telCom, EServiceDeviceType deviceType)
         {
-            TWS_Logger.ClTrace.WriteLine("CDevice({0})-onTelCom({1})", new Object[] { base.m_Device, ((Asn1EnumeratedType)telCom.telComType()).IntValue });
+            TWS_Logger.ClTrace.WriteLine("CDevice({0})-onTelCom({1}->Start({2})", m_Device, ((Asn1EnumeratedType)telCom.telComType()).IntValue, System.DateTime.Now.ToString());
+            if (m_LastError != EServerError.EServerFailure)
+                WebClientSendServerErrorEvent(EServerError.EServerFailure);
+            bool mon = false;
             try
             {
-                CGenericCCo saveJournalisationCCO = null;
+                Monitor.Enter(this, ref mon);
+                TWS_Logger.ClTrace.WriteLine("CDevice({0})-onTelCom({1}->Enter({2})", m_Device, ((Asn1EnumeratedType)telCom.telComType()).IntValue, System.DateTime.Now.ToString());
 
-                CGenericConnection genericConnection1 = null;
-                CGenericConnection connectionRetenvoyee = null;
-
-
-
-                //Standard
-                if (((Com)telCom.Com1).IsComCall() == true)
-                {
-                    if (((Call)((Com)telCom.Com1).ComCall).Status == 5)
-                        return;
-                }
-
-                if (p_telComs == null)
-                    p_telComs = new Hashtable();
-
-                if (p_genericConnections == null)
-                    p_genericConnections = new Hashtable();
-
-                if (p_genericCCos == null)
-                    p_genericCCos = new Hashtable();
-
-                string CCOKey = ((Asn1Type)telCom.refCCO()).PrintableValue;
-
-                if (p_telComs.ContainsKey(CCOKey) == false)
-                {
-                    p_telComs.Add(CCOKey, telCom);
-                }
-                else
-                {
-                    p_telComs[CCOKey] = telCom;
-                }
-
-                if ((uint)((Asn1EnumeratedType)telCom.telComStatus()).IntValue == 8 &&
-                    this.m_preOfferingAutoAnswer == true)
-                {
-                    this.onPreOfferingTelCom(telCom);
-                }
-
-                
-                byte[] arr = ((Asn1OctetStringType)((DirectoryNumber)telCom.directoryNumber()).internalNumber()).ByteArrayValue;
-                string calledPhoneNumber;
-                Telvirex.TWS.GenericClass.ToolsBox.ByteToString(out calledPhoneNumber, ref arr);
-
-                int intstatus = ((Asn1EnumeratedType)telCom.telComStatus()).IntValue; ;
-                if (intstatus == (int)ETelComValues.ActiveTelCom || intstatus == (int)ETelComValues.WaitingTelCom)
-                {
-                    this.p_activeTelCom = telCom;
-                    this.p_activeCCoId = CCOKey;
-                    this.p_genericActiveConnection = base.getGenericConnection(EConnectionNumber.c1.ToString() + ((Asn1IntegerType)this.p_activeTelCom.refCCO()).IntValue.ToString());
-                }
-
-               
-                if (intstatus == (int)ETelComValues.OfferingTelCom)
-                {
-                    this.p_offeringTelCom = telCom;
-                }
-                
-
-                CGenericCCo genericCCo;
-                if (p_genericCCos.ContainsKey(CCOKey) == false)
-                {
-                    genericCCo = new CGenericCCo();
-                    genericCCo.m_conferenceBridgeId = ((System.DateTime.Now.Hour * 3600 * 1000) + (System.DateTime.Now.Minute * 60 * 1000) + (System.DateTime.Now.Second * 1000) + (System.DateTime.Now.Millisecond));
-                    p_genericCCos.Add(CCOKey, genericCCo);
-
-                }
-                else
-                {
-                    genericCCo = (CGenericCCo)p_genericCCos[CCOKey];
-
-                }
-
-                ECCoType ccoType = genericCCo.m_ccoType;
-
-                updateCCo(ref telCom, ref genericCCo);
-
-                string key1 = null;
-                string key2 = null;
-                switch (((Asn1EnumeratedType)telCom.telComType()).IntValue)
-                {
-                    case (int)ETelComMessageTypes.TelComEstablish:
-                        if(((Com)telCom.Com1).IsComCall() == true)
-                        {
-                            key1 = EConnectionNumber.c1.ToString() + CCOKey;
-                            genericConnection1 = updateConnection(key1, ((Com)telCom.com1()), null);
-                        }
-                        
-                        if (ccoType == ECCoType.internalIn)
-                        {
-                            key2 = EConnectionNumber.c2.ToString() + CCOKey;
-                            connectionRetenvoyee = getConnection(key2);
-
-                            EConnectionState GCcurrentState = genericConnection1.m_currentState;
-                            EStateReason GCCurrentReason = genericConnection1.m_currentReason;
-
-                            EConnectionState GC2currentState = connectionRetenvoyee.m_currentState;
-                            EStateReason GC2CurrentReason = connectionRetenvoyee.m_currentReason;
-
-                            ECCoState CCoCurrentState = genericCCo.m_ccoState;
-                            ECCoType CCoCurrentType = genericCCo.m_ccoType;
-
-
-                            genericConnection1.m_currentState = EConnectionState.CallState_Null;
-                            connectionRetenvoyee.m_currentState = EConnectionState.CallState_Null;
-
-                            genericConnection1.m_currentReason = EStateReason.InitiationReason_internalCall;
-                            connectionRetenvoyee.m_currentReason = EStateReason.InitiationReason_internalCall;
-
-
-
-                            updateCCoConnections(ref genericCCo);
-
-                            genericCCo.m_ccoState = ECCoState.CCoState_Null;
-                            genericCCo.m_ccoType = ECCoType.internalIn;
-                            base.sendGenericEvent(base.genericCCos);
-
-                            //Reset
-                            genericConnection1.m_currentState = GCcurrentState;
-                            genericConnection1.m_currentReason = GCCurrentReason;
-                            
-                            genericConnection1.m_eventReason = EEventReason.OldNewEvent;
-                            genericCCo.m_ccoState = CCoCurrentState;
-                            genericCCo.m_ccoType = CCoCurrentType;
-                        }
-                        if (telCom.HasCom2())
-                        {
-                            if(((Com)telCom.Com2).IsComCall())
-                            {
-                                key2 = EConnectionNumber.c2.ToString() + CCOKey;
-
-                                connectionRetenvoyee = updateConnection(key2, ((Com)telCom.com2()), null, false);
-                            }
-
-                        }
-                        updateConnectionCallAction(genericConnection1, telCom);
-                        //Gestion du CALLLOG de la connexion dont le cart broadworks est specifique -Normalement reçu pendant le sonnerie
-                        if (genericConnection1.m_currentReason == EStateReason.InitiationReason_vicarié)
-                        {
-                            genericConnection1.m_currentReason = this.getStateReason(((RemoteUser)((Call)((Com)telCom.com1()).comCall()).remoteUser()).status());
-                            if (genericConnection1.m_currentReason == EStateReason.CLEARING_CAUSE_NO_ANSWER)
-                            {
-                                genericConnection1.m_connectionDirection = EConnectionDirection.eOut;
-                            }
-                        }
-                        break;
-                    case (int)ETelComMessageTypes.TelComAnswer:
-                        if (((Com)telCom.Com1).IsComCall() == true)
-                        {
-                            key1 = EConnectionNumber.c1.ToString() + CCOKey;
-                            genericConnection1 = updateConnection(key1, ((Com)telCom.com1()), null);
-                        }
-
-                        if (((Com)telCom.Com2).IsComCall() == true)
-                        {
-                            key2 = EConnectionNumber.c2.ToString() + CCOKey;
-                            connectionRetenvoyee = updateConnection(key2, ((Com)telCom.com2()), null);
-                        }
-
-                        if (ccoType == ECCoType.internalIn)
-                        {
-                            if (genericConnection1.m_currentState == EConnectionState.CallState_Connected && connectionRetenvoyee.m_currentState == EConnectionState.CallState_Connected)
-                            {
-                                genericCCo.m_ccoType = ECCoType.internalIn;
-                            }
-                            else
-                            {
-                                EConnectionState CalledState = genericConnection1.m_currentState;
-                                EConnectionState CalledState2 = connectionRetenvoyee.m_currentState;
-
-                                EStateReason CalledReason = genericConnection1.m_currentReason;
-                                EStateReason CalledReason2 = connectionRetenvoyee.m_currentReason;
-
-                                ECCoState CCoCurrentState = genericCCo.m_ccoState;
-                                ECCoType CCoCurrentType = genericCCo.m_ccoType;
-
-                                genericConnection1.m_currentState = EConnectionState.CallState_Null;
-                                connectionRetenvoyee.m_currentState = EConnectionState.CallState_Null;
-
-
-                                genericConnection1.m_currentReason = EStateReason.InitiationReason_internalCall;
-                                connectionRetenvoyee.m_currentReason = EStateReason.InitiationReason_internalCall;
-
-                                
-                                updateCCoConnections(ref genericCCo);
-
-                                genericCCo.m_ccoState = ECCoState.CCoState_Null;
-                                genericCCo.m_ccoType = ECCoType.internalIn;
-
-                                //Pour ne pas avoir de latence entre l'evenement et le callaction de l'appel en cours 
-                                //Raison: lorsque l'on arrive ici les 2 postes sont en etat connecté d'ou l'evenement callaction incohérent
-                                genericConnection1.m_callAction = new CCallAction();
-                                connectionRetenvoyee.m_callAction = new CCallAction();
-                                base.sendGenericEvent(base.genericCCos);
-                                
-
-                                genericConnection1.m_currentState = CalledState;
-                                connectionRetenvoyee.m_currentState = CalledState2;
-                                genericConnection1.m_currentReason = CalledReason;
-                                connectionRetenvoyee.m_currentReason = CalledReason2;
-                                genericCCo.m_ccoState = CCoCurrentState;
-                                genericCCo.m_ccoType = CCoCurrentType;
-                            }
-                        }
-                        if (genericConnection1.m_lastState == EConnectionState.CallState_Initiated)
-                        {
-                            updateConnectionCallAction(genericConnection1, telCom);
-                            connectionRetenvoyee.m_callAction = new CCallAction();
-                        }
-                        else
-                        {
-                            updateConnectionCallAction(connectionRetenvoyee, telCom);
-                            genericConnection1.m_callAction = new CCallAction();
-                        }
-
-                        break;
-                    case (int)ETelComMessageTypes.TelComDestroy:
-                        if (telCom.Com1 != null)
-                        {
-                            key1 = EConnectionNumber.c1.ToString() + CCOKey;
-                            genericConnection1 = updateConnection(key1, ((Com)telCom.com1()), null);
-                        }
-
-                        if (telCom.HasCom2())
-                        {
-                            key2 = EConnectionNumber.c2.ToString() + CCOKey;
-                            connectionRetenvoyee = updateConnection(key2, ((Com)telCom.com2()), null);
-                        }
-                        if (ccoType == ECCoType.externalOut)
-                        {
-                            genericConnection1.m_currentState = EConnectionState.CallState_Null;
-                            if (connectionRetenvoyee != null)
-                                connectionRetenvoyee.m_currentState = EConnectionState.CallState_Null;
-                            genericConnection1.m_callAction = new CCallAction();
-                            if (connectionRetenvoyee != null)
-                                connectionRetenvoyee.m_callAction = new CCallAction();
-
-                            updateCCoConnections(ref genericCCo);
-
-                            genericCCo.m_ccoState = ECCoState.CCoState_Null;
-                            if (isNameServiceEnable == true)
-                            {
-                                CGenericConnection.save(genericConnection1, false);
-                                if (connectionRetenvoyee != null)
-                                    CGenericConnection.save(connectionRetenvoyee, false);
-                            }
-                            base.sendGenericEvent(base.genericCCos);
-
-                        }
-                        genericCCo.m_ccoState = ECCoState.CCoState_Outgoing;
-                        genericCCo.m_ccoType = ECCoType.internalIn;
-                        genericConnection1.m_currentState = EConnectionState.CallState_Initiated;
-                        if (connectionRetenvoyee != null)
-                            connectionRetenvoyee.m_currentState = EConnectionState.CallState_Initiated;
-                        if ((uint)((Asn1EnumeratedType)telCom.telComType()).IntValue == (int)ETelComMessageTypes.TelComDestroy)
-                        {
-                            updateConnectionCallAction(genericConnection1, telCom);
-                        }
-
-                        break;
-
-                    case (int)ETelComMessageTypes.TelComConclusion:
-                        if (telCom.Com1 != null)
-                        {
-                            key1 = EConnectionNumber.c1.ToString() + CCOKey;
-                            if (p_genericConnections.ContainsKey(key1))
-                            {
-                                genericConnection1 = updateConnection(key1, ((Com)telCom.com1()), null);
-                            }
-                        }
-
-
-                        if (telCom.HasCom2() == true)
-                        {
-                            if (((Com)telCom.Com2).IsComCall() == true)
-                            {
-                                key2 = EConnectionNumber.c2.ToString() + CCOKey;
-                                if (p_genericConnections.ContainsKey(key2))
-                                {
-                                    connectionRetenvoyee = updateConnection(key2, ((Com)telCom.com2()), null);
-                                }
-                            }
-                        }
-                        updateConnectionCallAction(genericConnection1, telCom);
-                        break;
-                    case (int)ETelComMessageTypes.TelComSupervisedStart:
-                    case (int)ETelComMessageTypes.TelComSupervisedStop:
-
-                        if (telCom.Com1 != null)
-                        {
-                            string keysup1 = EConnectionNumber.c1.ToString() + CCOKey;
-                            CGenericConnectionSupervision connection = updateSupervisionConnection(keysup1, telCom);
-                            this.WebClientSendSupervisionEvent(ref connection);
-                            return;
-                        }
-                        break;
-
-
-                }
-
-                updateCCoConnections(ref genericCCo);
-
-                if (genericCCo.m_ccoState == ECCoState.CCoState_Conference)
-                {
-                    genericConnection1.updateGenericUser();
-                    sendGenericEvent(genericCCo);
-                    return;
-                }
-
-
-                if (genericConnection1 != null)
-                {
-                    if (queueGuid != null)
-                        genericConnection1.m_queueGuid = queueGuid;
-
-                    genericConnection1.setCurrentState();
-
-                    if (genericConnection1.m_currentState != EConnectionState.CallState_Unknown)
-                    {
-                        updateConversationSpeakers(genericConnection1);
-                        genericConnection1.updateGenericUser();
-                        genericConnection1.setCalledSpeaker(m_domainGuid, genericConnection1.m_connectionDirection, calledPhoneNumber);
-
-                        if (this != null)
-                        {
-
-                            WebClientSendConnectionEvent(genericConnection1);
-                        }
-
-                    }
-
-                    this.setSpeakerCallLogForStats(ref genericConnection1);
-                }
-
-                if (connectionRetenvoyee != null)
-                {
-                    connectionRetenvoyee.setCurrentState();
-
-                    if (connectionRetenvoyee.m_currentState != EConnectionState.CallState_Unknown)
-                    {
-                        updateConversationSpeakers(connectionRetenvoyee);
-                        connectionRetenvoyee.updateGenericUser();
-                        connectionRetenvoyee.setCalledSpeaker(m_domainGuid, connectionRetenvoyee.m_connectionDirection, calledPhoneNumber);
-                        if (this != null)
-                        {
-
-                            WebClientSendConnectionEvent(connectionRetenvoyee);
-                        }
-
-                    }
-
-                    this.setSpeakerCallLogForStats(ref connectionRetenvoyee);
-                }
-
-                if (this.isFactelActionOk(ref telCom, 0x29))
-                {
-                    if (((RemoteUser)((Call)((Com)telCom.Com1).ComCall).RemoteUser2).Status != 0)
-                    {
-                        saveJournalisationCCO = new CGenericCCo();
-                        saveJournalisationCCO.m_ccoId = "*" + genericCCo.m_ccoId;
-                        saveJournalisationCCO.m_ccoState = ECCoState.CCoState_Offering;
-                        saveJournalisationCCO.m_ccoType = ECCoType.internalOut;
-                        CGenericConnection saveJournalisationConnection = new CGenericConnection();
-                        string keySaveJournalisation = EConnectionNumber.c1.ToString() + saveJournalisationCCO.m_ccoId;
-                        saveJournalisationConnection = updateConnection(keySaveJournalisation, ((Com)telCom.com1()), null);
-                        saveJournalisationConnection.m_currentState = EConnectionState.CallState_Ringing;
-                        saveJournalisationConnection.setSpeaker(0, this.m_domainGuid, saveJournalisationConnection.m_connectionDirection, getRemoteUserNumber(((Call)((Com)telCom.com1()).comCall()).remoteUser2()));
-                        updateConversationSpeakers(saveJournalisationConnection);
-                        saveJournalisationConnection.updateGenericUser();
-                        saveJournalisationConnection.m_connectionDirection = EConnectionDirection.eInt;
-                        saveJournalisationCCO.m_Connections = new CGenericConnection[1];
-                        saveJournalisationCCO.m_Connections[0] = saveJournalisationConnection;
-
-                        p_genericCCos.Add(saveJournalisationCCO.m_ccoId, saveJournalisationCCO);
-                    }
-                }
-                else if (p_genericCCos.ContainsKey("*" + genericCCo.m_ccoId))
-                {
-                    saveJournalisationCCO = (CGenericCCo)p_genericCCos["*" + genericCCo.m_ccoId];
-                    saveJournalisationCCO.m_ccoState = ECCoState.CCoState_Null;
-                    saveJournalisationCCO.m_ccoType = ECCoType.CCOStateFree;
-                    CGenericConnection saveJournalisationConnection = saveJournalisationCCO.m_Connections[0];
-                    saveJournalisationConnection.m_currentState = EConnectionState.CallState_Null;
-                    base.updateConverssationCallLog(saveJournalisationConnection);
-                }
-                base.sendGenericEvent(base.genericCCos);
-
-                if (OnDeviceEvent != null)
-                    OnDeviceEvent(base.genericCCos);
-
-                if (base.m_DeviceType == EServiceDeviceType.ePhoneDevice)
-                {
-                    CGenericSoundEvent genericSoundEvent = new CGenericSoundEvent(m_currentRingTone);
-                    base.sendGenericEvent(genericSoundEvent);
-                }
-
-                if (queueGuid != null)
-                {
-                    if (base.m_Device == "2014")
-                    {
-                        TWS_Logger.ClTrace.WriteLine("CDevice({0})-onTelCom({1}->Step8)", new Object[] { base.m_Device, ((Asn1EnumeratedType)telCom.telComType()).IntValue });
-                    }
-                    base.sendGenericQueueEvent(genericConnection1);
-                }
-
-                if (genericConnection1 != null)
-                {
-                    if (genericConnection1.m_currentState == EConnectionState.CallState_Null)
-                    {
-                        base.updateConverssationCallLog(genericConnection1);
-                        if (this.p_genericActiveConnection != null && this.p_genericActiveConnection.m_connectionId == genericConnection1.m_connectionId)
-                        {
-                            this.p_genericActiveConnection = null;
-                        }
-
-                        if (m_Delivered.Contains(genericConnection1))
-                        {
-                            m_Delivered.Remove(genericConnection1);
-                        }
-
-                        if (genericConnection1.m_currentReason != EStateReason.CLEARING_CAUSE_BUSY)
-                        {
-                            p_genericConnections.Remove(genericConnection1.m_connectionId);
-                        }
-                    }
-                    else if (genericConnection1.m_currentState == EConnectionState.CallState_Idle)
-                    {
-                        if (m_disconnectAutoclear == true)
-                        {
-                            this.ClearConnection(genericConnection1.m_connectionId);
-                        }
-                    }
-                    else if (genericConnection1.m_currentState == EConnectionState.CallState_Ringing &&
-                             genericConnection1.m_connectionDirection == EConnectionDirection.eOut)
-                    {
-                        if (genericConnection1.genericForwardedUser == null &&
-                            genericConnection1.genericLastRedirectedUser == null &&
-                            genericConnection1.m_Users != null && genericConnection1.m_Users.Length == 1)
-                        {
-                            m_lastCalledNumber = genericConnection1.m_Users[0].m_rawUserNumber;
-                        }
-                    }
-                }
-
-                if (connectionRetenvoyee != null)
-                {
-                    if (connectionRetenvoyee.m_currentState == EConnectionState.CallState_Null)
-                    {
-                        base.updateConverssationCallLog(connectionRetenvoyee);
-
-                        if (this.p_genericActiveConnection != null && this.p_genericActiveConnection.m_connectionId == connectionRetenvoyee.m_connectionId)
-                        {
-                            this.p_genericActiveConnection = null;
-                        }
-                        if (m_Delivered.Contains(connectionRetenvoyee))
-                        {
-                            m_Delivered.Remove(connectionRetenvoyee);
-                        }
-                        if (connectionRetenvoyee.m_currentReason != EStateReason.CLEARING_CAUSE_BUSY)
-                        {
-                            p_genericConnections.Remove(connectionRetenvoyee.m_connectionId);
-                        }
-                    }
-                    else if (connectionRetenvoyee.m_currentState == EConnectionState.CallState_Ringing &&
-                             connectionRetenvoyee.m_connectionDirection == EConnectionDirection.eOut)
-                    {
-                        if (connectionRetenvoyee.genericForwardedUser == null &&
-                            connectionRetenvoyee.genericLastRedirectedUser == null &&
-                            connectionRetenvoyee.m_Users != null && connectionRetenvoyee.m_Users.Length == 1)
-                        {
-                            m_lastCalledNumber = connectionRetenvoyee.m_Users[0].m_rawUserNumber;
-                        }
-
-                    }
-
-                    if (genericConnection1 != null && genericConnection1.m_currentState == EConnectionState.CallState_Null && connectionRetenvoyee.m_currentState != EConnectionState.CallState_Null)
-                    {
-                        p_genericConnections.Remove(connectionRetenvoyee.m_connectionId);
-                        connectionRetenvoyee.m_connectionId = genericConnection1.m_connectionId;
-                        p_genericConnections[connectionRetenvoyee.m_connectionId] =  connectionRetenvoyee;
-                        
-                    }
-
-                }
-
-                if (saveJournalisationCCO != null && saveJournalisationCCO.m_ccoState == ECCoState.CCoState_Null)
-                {
-                    p_genericCCos.Remove("*" + genericCCo.m_ccoId);
-                }
-                if (genericCCo.m_ccoState == ECCoState.CCoState_Null)
-                {
-                    p_genericCCos.Remove(genericCCo.m_ccoId);
-                    p_telComs.Remove(genericCCo.m_ccoId);
-                }
-
-                if (p_genericConnections.Count == 0)
-                {
-                    CGenericConnection connectionNull = null;
-                    WebClientSendConnectionEvent(connectionNull);
-
-
-                }
-
-
-                if (base.m_autoAnswerFrom != null && genericCCo.m_ccoState == ECCoState.CCoState_Offering)
-                {
-                    if (genericCCo.m_Connections[0].genericLastRedirectedUser != null)
-                    {
-                        if (genericCCo.m_Connections[0].genericLastRedirectedUser.m_internalPublicUserNumber == base.m_autoAnswerFrom)
-                        {
-                            base.m_autoAnswerFrom = null;
-                            System.Threading.Thread.Sleep(150);
-                            this.AnswerCall(ref telCom);
-                        }
-                    }
-                    else if (genericCCo.m_Connections[0].m_Users[0] != null)
-                    {
-                        if (genericCCo.m_Connections[0].m_Users[0].m_internalPublicUserNumber == base.m_autoAnswerFrom)
-                        {
-                            base.m_autoAnswerFrom = null;
-                            System.Threading.Thread.Sleep(500);
-                            this.AnswerCall(ref telCom);
-                        }
-                    }
-                }
-
-                base.m_autoAnswerFrom = null;
-            }
-            catch (Exception exc)
-            {
-                base.writeException(exc, "onDeviceTelCom");
-            }
-
-            ClTrace.WriteLine("CDevice({0})->OnTelCom()->CCos: {1} - Connections: {2}", new Object[] { base.m_Device, this.p_genericCCos.Count, this.p_genericConnections.Count });
-
-        }
-
-
-
-        public void onPreOfferingTelCom(TelComArgument telCom)
-        {
-            if (m_forwardInfo != null)
-            {
-                if (m_forwardInfo.Imm != null && m_forwardInfo.Imm != string.Empty)
-                {
-                    this.AcceptOfferingCallWithForwardInfo(ref telCom, m_forwardInfo.Imm, 0, 3);
-                    return;
-                }
-                else if (m_forwardInfo.ImmInt != null && m_forwardInfo.ImmInt != string.Empty &&
-                         this.getRemoteUserNumber(((Call)((Com)telCom.Com1).ComCall).RemoteUser).Length <= base.m_Device.Length)
-                {
-                    this.AcceptOfferingCallWithForwardInfo(ref telCom, m_forwardInfo.ImmInt, 0, 1);
-                    return;
-                }
-                else if (m_forwardInfo.ImmExt != null && m_forwardInfo.ImmExt != string.Empty &&
-                         this.getRemoteUserNumber(((Call)((Com)telCom.Com1).ComCall).RemoteUser).Length > base.m_Device.Length)
-                {
-                    this.AcceptOfferingCallWithForwardInfo(ref telCom, m_forwardInfo.ImmExt, 0, 2);
-                    return;
-                }
-                else if (m_forwardInfo.Busy != null && m_forwardInfo.Busy != string.Empty && p_genericConnections.Count >= 1)
-                {
-                    this.AcceptOfferingCallWithForwardInfo(ref telCom, m_forwardInfo.Busy, 0, 6);
-                    return;
-                }
-                else if (m_forwardInfo.BusyInt != null && m_forwardInfo.BusyInt != string.Empty && p_genericConnections.Count >= 1 &&
-                         this.getRemoteUserNumber(((Call)((Com)telCom.Com1).ComCall).RemoteUser).Length <= base.m_Device.Length)
-                {
-                    this.AcceptOfferingCallWithForwardInfo(ref telCom, m_forwardInfo.BusyInt, 0, 4);
-                    return;
-                }
-                else if (m_forwardInfo.BusyExt != null && m_forwardInfo.BusyExt != string.Empty && p_genericConnections.Count >= 1 &&
-                         this.getRemoteUserNumber(((Call)((Com)telCom.Com1).ComCall).RemoteUser).Length > base.m_Device.Length)
-                {
-                    this.AcceptOfferingCallWithForwardInfo(ref telCom, m_forwardInfo.BusyExt, 0, 5);
-                    return;
-                }
-                else if (m_forwardInfo.NoAns != null && m_forwardInfo.NoAns != string.Empty)
-                {
-                    this.AcceptOfferingCallWithForwardInfo(ref telCom, m_forwardInfo.NoAns, 1500, 9);
-                    return;
-                }
-                else if (m_forwardInfo.NoAnsInt != null && m_forwardInfo.NoAnsInt != string.Empty &&
-                         this.getRemoteUserNumber(((Call)((Com)telCom.Com1).ComCall).RemoteUser).Length <= base.m_Device.Length)
-                {
-                    this.AcceptOfferingCallWithForwardInfo(ref telCom, m_forwardInfo.NoAnsInt, 1500, 7);
-                    return;
-                }
-                else if (m_forwardInfo.NoAnsExt != null && m_forwardInfo.NoAnsExt != string.Empty &&
-                         this.getRemoteUserNumber(((Call)((Com)telCom.Com1).ComCall).RemoteUser).Length > base.m_Device.Length)
-                {
-                    this.AcceptOfferingCallWithForwardInfo(ref telCom, m_forwardInfo.NoAnsExt, 1500, 8);
-                    return;
-                }
-
-                else if (p_genericCCos.Count == 0)
-                {
-                    this.AnswerOfferingCall(ref telCom);
-                    return;
-
-                }
-                else if (m_ccoNumber > p_genericCCos.Count)
-                {
-                    this.AnswerOfferingCall(ref telCom);
-                    return;
-                }
-                else
-                {
-                    this.RejectOfferingCall(ref telCom);
-                    return;
-                }
-            }
-            else
-            {
-                if (p_genericCCos.Count == 0)
-                {
-                    this.AnswerOfferingCall(ref telCom);
-                    return;
-
-                }
-                else if (m_ccoNumber > p_genericCCos.Count)
-                {
-                    this.AnswerOfferingCall(ref telCom);
-                    return;
-                }
-                else
-                {
-                    this.RejectOfferingCall(ref telCom);
-                    return;
-                }
-            }
-
-        }
-
-        public void onSupervisionTelCom(TelComArgument telCom)
-        {
-            TWS_Logger.ClTrace.WriteLine("CDevice({0})-onSupervisionTelCom({1})", new Object[] { base.m_Device, ((Asn1EnumeratedType)telCom.telComType()).IntValue });
-            string key = ((Asn1Type)telCom.refCCO()).PrintableValue;
-            switch (((Asn1EnumeratedType)telCom.telComType()).IntValue)
-            {
-                case (int)ETelComMessageTypes.TelComSupervisedStart:
-                case (int)ETelComMessageTypes.TelComSupervisedStop:
-                    if (telCom.Com1 != null)
-                    {
-                        string key1 = EConnectionNumber.c1.ToString() + key;
-                        CGenericConnectionSupervision supervisedConnection = updateSupervisionConnection(key1, telCom);
-                        WebClientSendSupervisionEvent(ref supervisedConnection);
-                        if (!string.IsNullOrEmpty(this.supervisorGuid))
-                        {
-                            sendGenericSupervisionEvent(supervisedConnection);
-                        }
-                        else
-                        {
-                            if (!VTIXMLCallSupervisionOfIntercomOnly)
-                                sendGenericEvent(supervisedConnection);
-                        }
-                    }
-
-                    break;
-            }
-        }
-
-
-        public void onSupervisorTelCom(TelComArgument telCom)
-        {
-            TWS_Logger.ClTrace.WriteLine("CDevice({0})-onSupervisorTelCom({1})", new Object[] { base.m_Device, ((Asn1EnumeratedType)telCom.telComType()).IntValue });
-            string key = ((Asn1Type)telCom.refCCO()).PrintableValue;
-            switch (((Asn1EnumeratedType)telCom.telComType()).IntValue)
-            {
-                case (int)ETelComMessageTypes.SupervisorTelComSupervisedStart:
-                case (int)ETelComMessageTypes.SupervisorTelComSupervisedStop:
-                    if (telCom.Com1 != null)
-                    {
-                        string key1 = EConnectionNumber.c1.ToString() + key;
-                        CGenericConnectionSupervision supervisedConnection = updateSupervisionConnection(key1, telCom);
-                        string UserGuid = m_UserGuid;
-                        foreach (DictionaryEntry item in m_intercomUsers)
-                        {
-                            m_UserGuid = (string)item.Key;
-                            sendGenericEvent(supervisedConnection);
-                        }
-                        m_UserGuid = UserGuid;
-                        WebClientSendSupervisionEvent(ref supervisedConnection);
-                    }
-
-                    break;
-            }
-        }
-
-        public void onVoiceOrder(VoiceOrdersArgument voiceOrder)
-        {
-            lock (this)
-            {
-                TWS_Logger.ClTrace.WriteLine("CDevice({0})-onVoiceOrder(VoiceOrdersArgument)", new Object[] { base.m_Device });
                 try
                 {
-                    if (voiceOrder.OperationType != null && m_voiceOrders != null)
+                    switch (((Asn1EnumeratedType)telCom.telComType()).IntValue)
                     {
-                        m_voiceOrders.SetValue(voiceOrder);
-                        m_lastEvent = 7;
-
-                        OperationType operation = voiceOrder.operationType();
-                        if (operation.IsVOCommand())
-                        {
-
-                            Telvirex.TWS.GenericClass.CGenericRTPEvent genericRTPEvent = new Telvirex.TWS.GenericClass.CGenericRTPEvent();
-                            genericRTPEvent.setFromVTIVoiceOrder(m_voCommand, this.m_distantNetwork, m_distantRTPTsapId, m_distantRTCPTsapId, m_distantcodageType, m_distantcodageSubType, m_distantframesNumber, m_rtpPayloadType);
-                            base.sendGenericEvent(genericRTPEvent);
-                            this.WebClientSendVoiceOrderEvent();
-                        }
-                        else if (operation.IsVODTMFtoPlay())
-                        {
-                            CGenericDTMFToPlay genericDTMFToPlay = new CGenericDTMFToPlay();
-                            genericDTMFToPlay.dtmfEvent = m_voDTMFToPlay;
-                            genericDTMFToPlay.success = true;
-                            base.sendGenericEvent(genericDTMFToPlay);
-                        }
-                        else if (operation.IsVOEventDTMF())
-                        {
-                            CGenericDTMFEvent genericDTMFEvent = new CGenericDTMFEvent();
-                            genericDTMFEvent.dtmfEvent = m_voDTMFEvent;
-                            genericDTMFEvent.success = true;
-                            base.sendGenericEvent(genericDTMFEvent);
-                        }
-
+                        case (int)MODULEPOPC.MODULEPOPC_TelCom.mt_alerting:
+                        case (int)MODULEPOPC.MODULEPOPC_TelCom.mt_connecting:
+                        case (int)MODULEPOPC.MODULEPOPC_TelCom.mt_active:
+                        case (int)MODULEPOPC.MODULEPOPC_TelCom.mt_release:
+                            onDeviceTelCom(telCom, deviceType);
+                            break;
+                        case (int)MODULEPOPC.MODULEPOPC_TelCom.mt_supervisionEvt:
+                        case (int)MODULEPOPC.MODULEPOPC_TelCom.mt_supervisionRelEvt:
+                            onSupervisionTelCom(telCom);
+                            break;
                     }
-
                 }
-                catch (Exception exc)
+                catch (Exception ex)
                 {
-                    base.writeException(exc, "onVoiceOrder");
+                    writeException(ex, "onTelCom");
+                }
+                TWS_Logger.ClTrace.WriteLine("CDevice({0})-onTelCom({1}->Stop({2})", m_Device, ((Asn1EnumeratedType)telCom.telComType()).IntValue, System.DateTime.Now.ToString());
+            }
+            finally
+            {
+                if (mon)
+                {
+                    Monitor.Exit(this);
                 }
             }
         }
 
-    } //EndClass
-} // EndNameSpace
+        /// <summary>
+        /// Méthode de mise a jour des statistiques pour les connexions.
+        /// </summary>
+        /// <param name="connection"></param>
+        /// <param name="telCom"></param>
+        public void updateConnectionCallAction(CGenericConnection connection, PopcV3.MODULEPOPC.TelComArgument telCom)
+        { }
+        /// <summary>
+        /// Methode de notification pour les statistiques en speaker.
+        /// </summary>
+        /// <param name="connection"></param>
+        public void setSpeakerCallLogForStats(ref CGenericConnection connection)
+        {
+            //Appel en cours ? Update du stop
+            if (connection.m_currentState == EConnectionState.EConnectionStateConnected)
+            {
+                if (connection.m_connectionDirection == EConnectionDirection.EConnectionDirectionOutgoing)
+                    connection.setAltertingSpeakerCallLog(this.m_domainGuid, connection.m_connectionDirection, this.m_Device);
+                else if ((connection.m_connectionDirection == EConnectionDirection.EConnectionDirectionIncoming) && (connection.m_Users != null) &&
+                    (connection.m_Users.Length > 0) && (connection.m_Users[0] != null))
+                    connection.setAltertingSpeakerCallLog(this.m_domainGuid, connection.m_connectionDirection, connection.m_Users[0].m_publicUserNumber);
+            }
+            //Connexion etablie ?
+            if (connection.m_currentState == EConnectionState.EConnectionStateEstablished)
+            {
+                if (connection.m_connectionDirection == EConnectionDirection.EConnectionDirectionOutgoing)
+                    connection.setAnsweringSpeakerCallLog(this.m_domainGuid, connection.m_connectionDirection, this.m_Device);
+                else if ((connection.m_connectionDirection == EConnectionDirection.EConnectionDirectionIncoming) && (connection.m_Users != null) &&
+                    (connection.m_Users.Length > 0) && (connection.m_Users[0] != null))
+                    connection.setAnsweringSpeakerCallLog(this.m_domainGuid, connection.m_connectionDirection, connection.m_Users[0].m_publicUserNumber);
+            }
+            if ((connection.m_currentState == EConnectionState.EConnectionStateConnected) || (connection.m_currentState == EConnectionState.EConnectionStateEstablished))
+            {
+                if (connection.m_connectionDirection == EConnectionDirection.EConnectionDirectionOutgoing)
+                {
+                    if (connection.genericLastRedirectedUser != null)
+                    {
+                        connection.setLastRedirectedSpeakerCallLog(this.m_domainGuid, connection.m_connectionDirection, connection.genericLastRedirectedUser.m_publicUserNumber);
+                        connection.setCalledSpeakerCallLog(this.m_domainGuid, connection.m_connectionDirection, connection.genericLastRedirectedUser.m_publicUserNumber);
+                    }
+                    else
+                        connection.setCalledSpeakerCallLog(this.m_domainGuid, connection.m_connectionDirection, this.m_Device);
+                    if ((connection.m_Users != null) && (connection.m_Users.Length > 0) && (connection.m_Users[0] != null))
+                        connection.setCallingSpeakerCallLog(this.m_domainGuid, connection.m_connectionDirection, connection.m_Users[0].m_publicUserNumber);
+                }
+                else if (connection.m_connectionDirection == EConnectionDirection.EConnectionDirectionIncoming)
+                {
+                    if (connection.genericLastRedirectedUser != null)
+                    {
+                        connection.setLastRedirectedSpeakerCallLog(this.m_domainGuid, connection.m_connectionDirection, connection.genericLastRedirectedUser.m_publicUserNumber);
+                        connection.setCalledSpeakerCallLog(this.m_domainGuid, connection.m_connectionDirection, connection.genericLastRedirectedUser.m_publicUserNumber);
+                    }
+                    else if ((connection.m_Users != null) && (connection.m_Users.Length > 0) && (connection.m_Users[0] != null))
+                        connection.setCalledSpeakerCallLog(this.m_domainGuid, connection.m_connectionDirection, connection.m_Users[0].m_publicUserNumber);
+                    connection.setCallingSpeakerCallLog(this.m_domainGuid, connection.m_connectionDirection, this.m_Device);
+                }
+            }
+        }
+    }
+}

@@ -2,7 +2,7 @@
 // 127.0.0.1, reads and writes TPKT frames (03 00 LL LL E8 + PDU) with the PopcV3 stand-in, prints and
 // keeps each PDU it receives, answers ServiceCx / ServiceLib / ServiceAudit, answers each call action
 // with the TelCom(s) a PBX would send, and sends what a PBX sends unasked on typed commands.
-// Telcom types, statuses and action codes are those of src/Server/VTI/VTIConst.cs.
+// Telcom types, statuses and action codes are those of src/VTI/VTIConst.cs.
 using System;
 using System.Collections.Generic;
 using System.Linq;
