@@ -261,7 +261,7 @@ namespace Telvirex.TWS.Server.VTI
           {
             if(((CProvider)genericProvider[device.m_cpNumber]).IsMyProvider(szSiteGrappe))
             {
-              device.m_provider = (IGenericProvider)(genericProvider[device.m_cpNumber] as IProvider);
+              device.m_provider = genericProvider[device.m_cpNumber] as IProvider;
               device.m_pbxType = device.m_provider.m_pbxType;
               device.m_PbxVersion = device.m_provider.m_PbxVersion;
               device.m_ProtocolSubType = device.m_provider.m_ProtocolSubType;
@@ -312,7 +312,7 @@ namespace Telvirex.TWS.Server.VTI
 
         if(device.m_cpNumber != null)
         {
-          device.m_provider = (IGenericProvider)(genericProvider[device.m_cpNumber] as IProvider);
+          device.m_provider = genericProvider[device.m_cpNumber] as IProvider;
           device.m_pbxType = device.m_provider.m_pbxType;
           device.m_PbxVersion = device.m_provider.m_PbxVersion;
           device.m_ProtocolSubType = device.m_provider.m_ProtocolSubType;
@@ -332,7 +332,7 @@ namespace Telvirex.TWS.Server.VTI
         if(provider != null)
         {
           device.m_cpNumber = provider.m_Id;
-          device.m_provider = (IGenericProvider)(provider as IProvider);
+          device.m_provider = provider as IProvider;
           device.m_pbxType = device.m_provider.m_pbxType;
           device.m_PbxVersion = device.m_provider.m_PbxVersion;
           device.m_ProtocolSubType = device.m_provider.m_ProtocolSubType;
@@ -355,7 +355,7 @@ namespace Telvirex.TWS.Server.VTI
           {
             foreach(CProvider gprov in genericProvider.Values)
             {
-              prov = gprov as IProvider;
+              prov = gprov;
               CProviderInfos item = new CProviderInfos();
               item.Guid = prov.m_Id;
               item.Domain = m_domain.Name;
@@ -533,8 +533,8 @@ namespace Telvirex.TWS.Server.VTI
       {
         PopcV3.MODULEPOPC.ServiceAuditArgument auditArg = new PopcV3.MODULEPOPC.ServiceAuditArgument();
 
-        ((Unigone.Asn1RT.Type.Asn1IntegerType)auditArg.auditValue()).SetValue((long)0);
-        ((PopcV3.MODULEPOPC.DirectoryNumber)auditArg.directoryNumber()).internalNumber().BinaryStringValue = "";
+        auditArg.auditValue().SetValue(0);
+        auditArg.directoryNumber().internalNumber().BinaryStringValue = "";
 
         rosPdu.Invoke.opcode().SetValue(PopcV3.MODULEPOPC.serviceAuditValue_object.operationCode);
         rosPdu.Invoke.argument().SetValue(auditArg);
@@ -632,7 +632,6 @@ namespace Telvirex.TWS.Server.VTI
             {
               IFormatter formatter = new BinaryFormatter();
               Devices = (CDeviceList)formatter.Deserialize(s);
-              Devices = (CDeviceList)Devices;
               s.Close();
             }
             ClTrace.WriteLine("CMonitor->Deserialize Stop({0}-{1})", sSerFileName, m_domain.Name);
@@ -729,7 +728,7 @@ namespace Telvirex.TWS.Server.VTI
         {
           foreach (DictionaryEntry kvp in Devices)
           {
-            Device device = (Device)((DictionaryEntry)kvp).Value;
+            Device device = (Device)kvp.Value;
             if (m_Status == EServerStatus.SERVER_STATUS_STOPING)
               return;
 
@@ -838,12 +837,12 @@ namespace Telvirex.TWS.Server.VTI
             CGenericApplication application = new CGenericApplication(this, m_genericEventProvider);
             if (dev.MediaProtocole == EMediaProtocol.PROTOCOL_APP)
             {
-              gDev = (IGenericDevice)Devices.createDevice(dev.Number, m_domain, EServiceDeviceType.SERVICE_DEVICE_TYPE_VTIXML_SIP,
+              gDev = Devices.createDevice(dev.Number, m_domain, EServiceDeviceType.SERVICE_DEVICE_TYPE_VTIXML_SIP,
                                                         ref application);
             }
             else
             {
-              gDev = (IGenericDevice)Devices.createDevice(dev.Number, m_domain, EServiceDeviceType.SERVICE_DEVICE_TYPE_VTIXML_AGENT,
+              gDev = Devices.createDevice(dev.Number, m_domain, EServiceDeviceType.SERVICE_DEVICE_TYPE_VTIXML_AGENT,
                                                         ref application);
             }
           }

@@ -464,7 +464,7 @@ namespace Telvirex.TWS.Server.VTI
           {
             PopcV3.MODULEPOPC.PreTelComArgument m_pretelcom;
             m_pretelcom = (PopcV3.MODULEPOPC.PreTelComArgument)m_pdu.Invoke.argument().GetTypeValue();
-            sip = ((Unigone.Asn1RT.Type.Asn1OctetStringType)((PopcV3.MODULEPOPC.DirectoryNumber)m_pretelcom.directoryNumber()).internalNumber()).ByteArrayValue;
+            sip = m_pretelcom.directoryNumber().internalNumber().ByteArrayValue;
             ToolsBox.ByteToString(out sipdevice, ref sip);
             device = (Device)Devices[sipdevice];
             if (device != null)
@@ -486,16 +486,16 @@ namespace Telvirex.TWS.Server.VTI
             PopcV3.MODULEPOPC.TelComArgument m_telcom = null;
             m_telcom = (PopcV3.MODULEPOPC.TelComArgument)m_pdu.Invoke.argument().GetTypeValue();
 
-            sip = ((Unigone.Asn1RT.Type.Asn1OctetStringType)((PopcV3.MODULEPOPC.DirectoryNumber)m_telcom.mainDirectoryNumber()).internalNumber()).ByteArrayValue;
+            sip = m_telcom.mainDirectoryNumber().internalNumber().ByteArrayValue;
             
-            switch (((Unigone.Asn1RT.Type.Asn1EnumeratedType)m_telcom.telComType()).IntValue)
+            switch (m_telcom.telComType().IntValue)
             {
               case 0x80:
               case 0x81:
-                sip = ((Unigone.Asn1RT.Type.Asn1OctetStringType)((PopcV3.MODULEPOPC.DirectoryNumber)m_telcom.mainDirectoryNumber()).internalNumber()).ByteArrayValue;
+                sip = m_telcom.mainDirectoryNumber().internalNumber().ByteArrayValue;
                 break;
               default:
-                sip = ((Unigone.Asn1RT.Type.Asn1OctetStringType)((PopcV3.MODULEPOPC.DirectoryNumber)m_telcom.directoryNumber()).internalNumber()).ByteArrayValue;
+                sip = m_telcom.directoryNumber().internalNumber().ByteArrayValue;
                 break;
             }
            
@@ -515,10 +515,10 @@ namespace Telvirex.TWS.Server.VTI
             }
             else
             {
-              if (((Unigone.Asn1RT.Type.Asn1EnumeratedType)m_telcom.telComType()).IntValue != 0x81 &&
-                  ((Unigone.Asn1RT.Type.Asn1EnumeratedType)m_telcom.telComType()).IntValue != 0x80)
+              if (m_telcom.telComType().IntValue != 0x81 &&
+                  m_telcom.telComType().IntValue != 0x80)
               {
-                sip = ((Unigone.Asn1RT.Type.Asn1OctetStringType)((PopcV3.MODULEPOPC.DirectoryNumber)m_telcom.mainDirectoryNumber()).internalNumber()).ByteArrayValue;
+                sip = m_telcom.mainDirectoryNumber().internalNumber().ByteArrayValue;
                 ToolsBox.ByteToString(out sipdevice, ref sip);
                 device = (Device)Devices[sipdevice];
                 if (device != null)
@@ -536,7 +536,7 @@ namespace Telvirex.TWS.Server.VTI
             PopcV3.MODULEPOPC.VoiceOrdersArgument m_voiceOrders;
             m_voiceOrders = (PopcV3.MODULEPOPC.VoiceOrdersArgument)m_pdu.Invoke.argument().GetTypeValue();
 
-            sip = ((Unigone.Asn1RT.Type.Asn1OctetStringType)((PopcV3.MODULEPOPC.DirectoryNumber)m_voiceOrders.directoryNumber()).internalNumber()).ByteArrayValue;
+            sip = m_voiceOrders.directoryNumber().internalNumber().ByteArrayValue;
             ToolsBox.ByteToString(out sipdevice, ref sip);
             device = (Device)Devices[sipdevice];
             if (device != null)
@@ -557,7 +557,7 @@ namespace Telvirex.TWS.Server.VTI
             PopcV3.MODULEPOPC.ServiceCxArgument m_service;
             m_service = (PopcV3.MODULEPOPC.ServiceCxArgument)m_pdu.Invoke.argument().GetTypeValue();
 
-            sip = ((Unigone.Asn1RT.Type.Asn1OctetStringType)((PopcV3.MODULEPOPC.DirectoryNumber)m_service.directoryNumber()).internalNumber()).ByteArrayValue;
+            sip = m_service.directoryNumber().internalNumber().ByteArrayValue;
             ToolsBox.ByteToString(out sipdevice, ref sip);
             device = (Device)Devices[sipdevice];
             ClTrace.WriteLine("CMonitor({0})->ServiceCxArgument()", sipdevice);
@@ -568,11 +568,11 @@ namespace Telvirex.TWS.Server.VTI
               {
                 if (m_service.HasSignallingAddress())
                 {
-                  if (device.m_Site == -1 || (device.m_Site != (Int32)((PopcV3.MODULEPOPC.CSSite)((PopcV3.MODULEPOPC.SignallingAddress)m_service.signallingAddress()).site()).site().IntValue ||
-                                              device.m_Cluster != (Int32)((PopcV3.MODULEPOPC.CSSite)((PopcV3.MODULEPOPC.SignallingAddress)m_service.signallingAddress()).site()).cluster().IntValue))
+                  if (device.m_Site == -1 || (device.m_Site != (Int32)m_service.signallingAddress().site().site().IntValue ||
+                                              device.m_Cluster != (Int32)m_service.signallingAddress().site().cluster().IntValue))
                   {
-                    device.m_Site = (Int32)((PopcV3.MODULEPOPC.CSSite)((PopcV3.MODULEPOPC.SignallingAddress)m_service.signallingAddress()).site()).site().IntValue;
-                    device.m_Cluster = (Int32)((PopcV3.MODULEPOPC.CSSite)((PopcV3.MODULEPOPC.SignallingAddress)m_service.signallingAddress()).site()).cluster().IntValue;
+                    device.m_Site = (Int32)m_service.signallingAddress().site().site().IntValue;
+                    device.m_Cluster = (Int32)m_service.signallingAddress().site().cluster().IntValue;
                     ClTrace.WriteLine("VTIControl->ServiceCxArgument->SetSiteCluster({0},{1})", device.m_Site, device.m_Cluster);
 
                     GetMyProvider(device, false);
@@ -615,7 +615,7 @@ namespace Telvirex.TWS.Server.VTI
             PopcV3.MODULEPOPC.ServiceLibArgument m_servicelib;
             m_servicelib = (PopcV3.MODULEPOPC.ServiceLibArgument)m_pdu.Invoke.argument().GetTypeValue();
 
-            sip = ((Unigone.Asn1RT.Type.Asn1OctetStringType)((PopcV3.MODULEPOPC.DirectoryNumber)m_servicelib.directoryNumber()).internalNumber()).ByteArrayValue;
+            sip = m_servicelib.directoryNumber().internalNumber().ByteArrayValue;
             ToolsBox.ByteToString(out sipdevice, ref sip);
             device = (Device)Devices[sipdevice];
             if (device != null)
@@ -640,15 +640,15 @@ namespace Telvirex.TWS.Server.VTI
             if(m_auditResp.HasServiceMsg())
             {
               ClTrace.WriteLine("VTIControl->OnReceiveEvent() ServiceMsg");
-              if(((PopcV3.MODULEPOPC.ServiceMsg)m_auditResp.serviceMsg()).SiteOutofService != null)
+              if(m_auditResp.serviceMsg().SiteOutofService != null)
               {
-                ClTrace.WriteLine("VTIControl->OnReceiveEvent() siteOutofService({0})", ((PopcV3.MODULEPOPC.CSSite)((PopcV3.MODULEPOPC.ServiceMsg)m_auditResp.serviceMsg()).siteOutofService()).site().IntValue);
-                SiteOutOfService((Int32)((PopcV3.MODULEPOPC.CSSite)((PopcV3.MODULEPOPC.ServiceMsg)m_auditResp.serviceMsg()).siteOutofService()).site().IntValue, providerId);
+                ClTrace.WriteLine("VTIControl->OnReceiveEvent() siteOutofService({0})", m_auditResp.serviceMsg().siteOutofService().site().IntValue);
+                SiteOutOfService((Int32)m_auditResp.serviceMsg().siteOutofService().site().IntValue, providerId);
               }
-              else if(((PopcV3.MODULEPOPC.ServiceMsg)m_auditResp.serviceMsg()).SiteInService != null)
+              else if(m_auditResp.serviceMsg().SiteInService != null)
               {
-                ClTrace.WriteLine("VTIControl->OnReceiveEvent() siteInService({0})", ((PopcV3.MODULEPOPC.CSSite)((PopcV3.MODULEPOPC.ServiceMsg)m_auditResp.serviceMsg()).siteInService()).site().IntValue);
-                SiteInService((Int32)((PopcV3.MODULEPOPC.CSSite)((PopcV3.MODULEPOPC.ServiceMsg)m_auditResp.serviceMsg()).siteInService()).site().IntValue, providerId);
+                ClTrace.WriteLine("VTIControl->OnReceiveEvent() siteInService({0})", m_auditResp.serviceMsg().siteInService().site().IntValue);
+                SiteInService((Int32)m_auditResp.serviceMsg().siteInService().site().IntValue, providerId);
               }
             }
 
@@ -662,7 +662,7 @@ namespace Telvirex.TWS.Server.VTI
           {
             PopcV3.MODULEPOPC.ServerArgument m_server;
             m_server = (PopcV3.MODULEPOPC.ServerArgument)m_pdu.Invoke.argument().GetTypeValue();
-            sip = ((Unigone.Asn1RT.Type.Asn1OctetStringType)((PopcV3.MODULEPOPC.DirectoryNumber)m_server.directoryNumber()).internalNumber()).ByteArrayValue;
+            sip = m_server.directoryNumber().internalNumber().ByteArrayValue;
             ToolsBox.ByteToString(out sipdevice, ref sip);
             device = (Device)Devices[sipdevice];
             if (device != null)
@@ -700,7 +700,7 @@ namespace Telvirex.TWS.Server.VTI
         m_pdu = new PopcV3.Remote_Operations_Generic_ROS_PDUs.ROS();
         try
         {
-          m_dec.Decode(e.Pdu, (Unigone.Asn1RT.Type.Asn1Type)m_pdu);
+          m_dec.Decode(e.Pdu, m_pdu);
           device = OnReceiveEvent(e.Id, ref m_pdu);
           if (bPduTrace)
           {
@@ -756,7 +756,7 @@ namespace Telvirex.TWS.Server.VTI
         
         try
         {
-          m_dec.Decode(e.Pdu, (Unigone.Asn1RT.Type.Asn1Type)m_pdu);
+          m_dec.Decode(e.Pdu, m_pdu);
         }
         catch (Exception ex)
         {

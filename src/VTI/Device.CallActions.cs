@@ -15,10 +15,10 @@ namespace Telvirex.TWS.Server.VTI
             {
                 if (m_PbxVersion >= 1280)
                 {
-                    if (m_voiceOrders.HasMediaLinkType() && m_voiceOrders.mediaLinkType().IsNewMediaIP() && ((MODULEPOPC.NewMediaIP)m_voiceOrders.mediaLinkType().newMediaIP()).EmissionMedia != null)
+                    if (m_voiceOrders.HasMediaLinkType() && m_voiceOrders.mediaLinkType().IsNewMediaIP() && m_voiceOrders.mediaLinkType().newMediaIP().EmissionMedia != null)
                     {
-                        MODULEPOPC.EncodingParamsData encodingParamsData = (MODULEPOPC.EncodingParamsData)((MODULEPOPC.NewMediaIPData)m_voiceOrders.mediaLinkType().newMediaIP().emissionMedia()).encodingParams().Get(0);
-                        MODULEPOPC.FrameRateData frameRateData = (MODULEPOPC.FrameRateData)encodingParamsData.frameRate().Get(0);
+                        MODULEPOPC.EncodingParamsData encodingParamsData = m_voiceOrders.mediaLinkType().newMediaIP().emissionMedia().encodingParams().Get(0);
+                        MODULEPOPC.FrameRateData frameRateData = encodingParamsData.frameRate().Get(0);
 
                         return (int)frameRateData.IntValue;
                     }
@@ -38,15 +38,15 @@ namespace Telvirex.TWS.Server.VTI
             {
                 if (m_PbxVersion >= 1280)
                 {
-                    if (m_voiceOrders.HasMediaLinkType() && m_voiceOrders.mediaLinkType().IsNewMediaIP() && ((MODULEPOPC.NewMediaIP)m_voiceOrders.mediaLinkType().newMediaIP()).EmissionMedia != null)
+                    if (m_voiceOrders.HasMediaLinkType() && m_voiceOrders.mediaLinkType().IsNewMediaIP() && m_voiceOrders.mediaLinkType().newMediaIP().EmissionMedia != null)
                     {
-                        MODULEPOPC.EncodingParamsData encodingParamsData = (MODULEPOPC.EncodingParamsData)((MODULEPOPC.NewMediaIPData)m_voiceOrders.mediaLinkType().newMediaIP().emissionMedia()).encodingParams().Get(0);
-                        return (int)encodingParamsData.encodingLaw().IntValue;
+                        MODULEPOPC.EncodingParamsData encodingParamsData = m_voiceOrders.mediaLinkType().newMediaIP().emissionMedia().encodingParams().Get(0);
+                        return encodingParamsData.encodingLaw().IntValue;
                     }
                 }
                 else
                 {
-                    return (int)m_voiceOrders.mediaLinkType().mediaIP().emissionMedia().codageType().IntValue;
+                    return m_voiceOrders.mediaLinkType().mediaIP().emissionMedia().codageType().IntValue;
                 }
 
                 return 0;
@@ -59,10 +59,10 @@ namespace Telvirex.TWS.Server.VTI
             {
                 if (m_PbxVersion >= 1280)
                 {
-                    if (m_voiceOrders.HasMediaLinkType() && m_voiceOrders.mediaLinkType().IsNewMediaIP() && ((MODULEPOPC.NewMediaIP)m_voiceOrders.mediaLinkType().newMediaIP()).EmissionMedia != null)
+                    if (m_voiceOrders.HasMediaLinkType() && m_voiceOrders.mediaLinkType().IsNewMediaIP() && m_voiceOrders.mediaLinkType().newMediaIP().EmissionMedia != null)
                     {
-                        MODULEPOPC.EncodingParamsData encodingParamsData = (MODULEPOPC.EncodingParamsData)((MODULEPOPC.NewMediaIPData)m_voiceOrders.mediaLinkType().newMediaIP().emissionMedia()).encodingParams().Get(0);
-                        return (int)((MODULEPOPC.EncodingSubLawData)encodingParamsData.encodingSubLaw().Get(0)).IntValue;
+                        MODULEPOPC.EncodingParamsData encodingParamsData = m_voiceOrders.mediaLinkType().newMediaIP().emissionMedia().encodingParams().Get(0);
+                        return encodingParamsData.encodingSubLaw().Get(0).IntValue;
                     }
                 }
                 else
@@ -84,17 +84,17 @@ namespace Telvirex.TWS.Server.VTI
 
                     if (m_PbxVersion >= 1280)
                     {
-                        if (m_voiceOrders.HasMediaLinkType() && m_voiceOrders.mediaLinkType().IsNewMediaIP() && ((MODULEPOPC.NewMediaIP)m_voiceOrders.mediaLinkType().newMediaIP()).EmissionMedia != null)
+                        if (m_voiceOrders.HasMediaLinkType() && m_voiceOrders.mediaLinkType().IsNewMediaIP() && m_voiceOrders.mediaLinkType().newMediaIP().EmissionMedia != null)
                         {
-                            data = ((MODULEPOPC.NewMediaIPData)m_voiceOrders.mediaLinkType().newMediaIP().emissionMedia()).distantNetwork().ByteArrayValue;
+                            data = m_voiceOrders.mediaLinkType().newMediaIP().emissionMedia().distantNetwork().ByteArrayValue;
                             return ToolsBox.IpToString(ref data);
                         }
                     }
                     else
                     {
-                        if (m_voiceOrders.HasMediaLinkType() && m_voiceOrders.mediaLinkType().IsMediaIP() && ((MODULEPOPC.MediaIP)m_voiceOrders.mediaLinkType().mediaIP()).EmissionMedia != null)
+                        if (m_voiceOrders.HasMediaLinkType() && m_voiceOrders.mediaLinkType().IsMediaIP() && m_voiceOrders.mediaLinkType().mediaIP().EmissionMedia != null)
                         {
-                            data = ((MODULEPOPC.MediaIPData)m_voiceOrders.mediaLinkType().mediaIP().emissionMedia()).distantNetwork().ByteArrayValue;
+                            data = m_voiceOrders.mediaLinkType().mediaIP().emissionMedia().distantNetwork().ByteArrayValue;
                             return ToolsBox.IpToString(ref data);
                         }
                     }
@@ -115,14 +115,14 @@ namespace Telvirex.TWS.Server.VTI
             {
                 if (m_PbxVersion >= 1280)
                 {
-                    if (m_voiceOrders.HasMediaLinkType() && m_voiceOrders.mediaLinkType().IsNewMediaIP() && ((MODULEPOPC.NewMediaIP)m_voiceOrders.mediaLinkType().newMediaIP()).EmissionMedia != null)
+                    if (m_voiceOrders.HasMediaLinkType() && m_voiceOrders.mediaLinkType().IsNewMediaIP() && m_voiceOrders.mediaLinkType().newMediaIP().EmissionMedia != null)
                     {
-                        return (Int32)((MODULEPOPC.NewMediaIPData)m_voiceOrders.mediaLinkType().newMediaIP().emissionMedia()).distantRTPTsapId().IntValue;
+                        return (Int32)m_voiceOrders.mediaLinkType().newMediaIP().emissionMedia().distantRTPTsapId().IntValue;
                     }
                 }
-                else if (m_voiceOrders.HasMediaLinkType() && m_voiceOrders.mediaLinkType().IsMediaIP() && ((MODULEPOPC.MediaIP)m_voiceOrders.mediaLinkType().mediaIP()).EmissionMedia != null)
+                else if (m_voiceOrders.HasMediaLinkType() && m_voiceOrders.mediaLinkType().IsMediaIP() && m_voiceOrders.mediaLinkType().mediaIP().EmissionMedia != null)
                 {
-                    return (Int32)((MODULEPOPC.MediaIPData)m_voiceOrders.mediaLinkType().mediaIP().emissionMedia()).distantRTPTsapId().IntValue;
+                    return (Int32)m_voiceOrders.mediaLinkType().mediaIP().emissionMedia().distantRTPTsapId().IntValue;
                 }
 
                 return 0;
@@ -135,14 +135,14 @@ namespace Telvirex.TWS.Server.VTI
             {
                 if (m_PbxVersion >= 1280)
                 {
-                    if (m_voiceOrders.HasMediaLinkType() && m_voiceOrders.mediaLinkType().NewMediaIP != null && ((MODULEPOPC.NewMediaIP)m_voiceOrders.mediaLinkType().newMediaIP()).EmissionMedia != null)
+                    if (m_voiceOrders.HasMediaLinkType() && m_voiceOrders.mediaLinkType().NewMediaIP != null && m_voiceOrders.mediaLinkType().newMediaIP().EmissionMedia != null)
                     {
-                        return (Int32)((MODULEPOPC.NewMediaIPData)m_voiceOrders.mediaLinkType().newMediaIP().emissionMedia()).distantRTCPTsapId().IntValue;
+                        return (Int32)m_voiceOrders.mediaLinkType().newMediaIP().emissionMedia().distantRTCPTsapId().IntValue;
                     }
                 }
                 else
                 {
-                    return (Int32)((MODULEPOPC.MediaIPData)m_voiceOrders.mediaLinkType().mediaIP().emissionMedia()).distantRTCPTsapId().IntValue;
+                    return (Int32)m_voiceOrders.mediaLinkType().mediaIP().emissionMedia().distantRTCPTsapId().IntValue;
                 }
 
                 return 0;
@@ -155,7 +155,7 @@ namespace Telvirex.TWS.Server.VTI
             {
                 if (m_PbxVersion >= 1280 && m_voiceOrders.HasRtpPayloadTypes())
                 {
-                    return (Int32)((MODULEPOPC.RtpPayloadTypes)m_voiceOrders.RtpPayloadTypes).EmiRtpPayloadType;
+                    return (Int32)m_voiceOrders.RtpPayloadTypes.EmiRtpPayloadType;
                 }
 
                 return 0;
@@ -216,9 +216,9 @@ namespace Telvirex.TWS.Server.VTI
 
             actionCallList = new MODULEPOPC.ActionCallList();
 
-            actionChoice = ((MODULEPOPC.ActionChoiceSeqOf32)actionCallList.action_FacTel()).NewElement();
+            actionChoice = actionCallList.action_FacTel().NewElement();
             actionChoice.SetValue(2L);
-            ((MODULEPOPC.ActionChoiceSeqOf32)actionCallList.action_FacTel()).Add(actionChoice);
+            actionCallList.action_FacTel().Add(actionChoice);
 
             return SendAction_CallList(ref telCom, 2, actionCallList);
         }
@@ -364,9 +364,9 @@ namespace Telvirex.TWS.Server.VTI
 
                 actionCallList = new MODULEPOPC.ActionCallList();
 
-                actionChoice = ((MODULEPOPC.ActionChoiceSeqOf32)actionCallList.action_FacTel()).NewElement();
+                actionChoice = actionCallList.action_FacTel().NewElement();
                 actionChoice.SetValue(3L);
-                ((MODULEPOPC.ActionChoiceSeqOf32)actionCallList.action_FacTel()).Add(actionChoice);
+                actionCallList.action_FacTel().Add(actionChoice);
 
                 return SendAction_CallList(ref telCom, 2, actionCallList);
             }
@@ -423,13 +423,13 @@ namespace Telvirex.TWS.Server.VTI
                     return EError.ERR_CONNEXION;
                 }
 
-                if (((MODULEPOPC.Com)telCom.com2()).ComNum == null)
+                if (telCom.com2().ComNum == null)
                 {
                     ClTrace.WriteLine("CDevice->ConsultationCall({0}) - failed", m_Device);
                     return EError.ERR_CONNEXION;
                 }
 
-                if (!((MODULEPOPC.Num)((MODULEPOPC.Com)telCom.com2()).comNum()).actionNumList().HasAction_MakeConsultCall())
+                if (!telCom.com2().comNum().actionNumList().HasAction_MakeConsultCall())
                 {
                     ClTrace.WriteLine("CDevice->ConsultationCall({0}) - failed", m_Device);
                     return EError.ERR_CONNEXION;
@@ -438,8 +438,8 @@ namespace Telvirex.TWS.Server.VTI
                 actionNumList = new MODULEPOPC.ActionNumList();
                 returnConverted = new Byte[szTo.Length];
                 ToolsBox.StringToByte(szTo, ref returnConverted);
-                ((MODULEPOPC.NumToolbox)actionNumList.action_MakeConsultCall()).returnValue().SetValue(returnConverted);
-                ((MODULEPOPC.NumToolbox)actionNumList.action_MakeConsultCall()).dialNormal().SetValue(1);
+                actionNumList.action_MakeConsultCall().returnValue().SetValue(returnConverted);
+                actionNumList.action_MakeConsultCall().dialNormal().SetValue(1);
 
                 m_lastDeviceAction = EDeviceAction.CONSULTATION;
 
@@ -475,13 +475,13 @@ namespace Telvirex.TWS.Server.VTI
 
             if (telCom != null)
             {
-                if (((MODULEPOPC.Com)telCom.com2()).ComNum == null)
+                if (telCom.com2().ComNum == null)
                 {
                     ClTrace.WriteLine("CDevice->DivertCall({0}) - failed", m_Device);
                     return EError.ERR_CONNEXION;
                 }
 
-                if (!((MODULEPOPC.Num)((MODULEPOPC.Com)telCom.com2()).comNum()).actionNumList().HasAction_Redirect())
+                if (!telCom.com2().comNum().actionNumList().HasAction_Redirect())
                 {
                     ClTrace.WriteLine("CDevice->DivertCall({0}) - failed", m_Device);
                     return EError.ERR_CONNEXION;
@@ -490,8 +490,8 @@ namespace Telvirex.TWS.Server.VTI
                 actionNumList = new MODULEPOPC.ActionNumList();
                 returnConverted = new Byte[szTo.Length];
                 ToolsBox.StringToByte(szTo, ref returnConverted);
-                ((MODULEPOPC.NumToolbox)actionNumList.action_Redirect()).returnValue().SetValue(returnConverted);
-                ((MODULEPOPC.NumToolbox)actionNumList.action_Redirect()).dialNormal().SetValue(1);
+                actionNumList.action_Redirect().returnValue().SetValue(returnConverted);
+                actionNumList.action_Redirect().dialNormal().SetValue(1);
 
                 m_lastDeviceAction = EDeviceAction.DIVERT;
 

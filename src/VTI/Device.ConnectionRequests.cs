@@ -39,16 +39,14 @@ namespace Telvirex.TWS.Server.VTI
 
         public TWS_Constants.EError InterceptCallCTI(string szTo)
         {
-            Device cDevice = this;
-            ROS ros = null;
             long ret;
             TWS_Constants.EError result = TWS_Constants.EError.CTI_OK;
             const String m = "CDevice->InterceptCall({0}->{1})";
             ClTrace.WriteLine(m, m_Device, szTo);
-            bool __lockTaken = false;
+            bool lockTaken = false;
             try
             {
-                Monitor.Enter(cDevice = this, ref __lockTaken);
+                Monitor.Enter(this, ref lockTaken);
 
                 PreTelComArgument pretelCom = m_pretelCom;
                 if (isLastActionTimeToShort(TWS_Constants.EDeviceAction.ACTION_ANSWER_OFF_CALL))
@@ -74,27 +72,27 @@ namespace Telvirex.TWS.Server.VTI
 
                     m_lastDeviceAction = TWS_Constants.EDeviceAction.ACTION_ANSWER_OFF_CALL;
 
-                    bool __lockTaken2 = false;
+                    bool pduLockTaken = false;
                     try
                     {
-                        Monitor.Enter(ros = m_pdu, ref __lockTaken2);
+                        Monitor.Enter(m_pdu, ref pduLockTaken);
 
-                        ros.Invoke.opcode().SetValue(pretelComValue_object.operationCode);
-                        ros.Invoke.argument().SetValue(pretelCom);
+                        m_pdu.Invoke.opcode().SetValue(pretelComValue_object.operationCode);
+                        m_pdu.Invoke.argument().SetValue(pretelCom);
 
-                        ret = m_provider.SendPDU(ros);
+                        ret = m_provider.SendPDU(m_pdu);
 
-                        this.DevicePrintPdu(ros, "Out");
+                        this.DevicePrintPdu(m_pdu, "Out");
 
                         if (ret == -1)
                         {
-                            this.DevicePrintPdu(ros, "Err");
+                            this.DevicePrintPdu(m_pdu, "Err");
                             result = TWS_Constants.EError.CTI_CONNECTION_FAIL;
                         }
                     }
                     finally
                     {
-                        if (__lockTaken2) Monitor.Exit(ros);
+                        if (pduLockTaken) Monitor.Exit(m_pdu);
                     }
                 }
                 else
@@ -114,7 +112,7 @@ namespace Telvirex.TWS.Server.VTI
             }
             finally
             {
-                if (__lockTaken) Monitor.Exit(cDevice);
+                if (lockTaken) Monitor.Exit(this);
             }
 
             return result;
@@ -143,8 +141,6 @@ namespace Telvirex.TWS.Server.VTI
 
         override public TWS_Constants.EError MakeCall(string szTo)
         {
-            Device cDevice = this;
-            ROS ros = null;
             long ret;
             TWS_Constants.EError result = TWS_Constants.EError.CTI_OK;
             const String m = "CDevice->MakeCall({0}->{1})";
@@ -152,10 +148,10 @@ namespace Telvirex.TWS.Server.VTI
             if (isLastActionTimeToShort(TWS_Constants.EDeviceAction.ACTION_MAKE_CALL))
                 return TWS_Constants.EError.CTI_BAD_TIMING;
             m_lastDeviceAction = TWS_Constants.EDeviceAction.ACTION_MAKE_CALL;
-            bool __lockTaken = false;
+            bool lockTaken = false;
             try
             {
-                Monitor.Enter(cDevice = this, ref __lockTaken);
+                Monitor.Enter(this, ref lockTaken);
                 PreTelComArgument pretelCom = m_pretelCom;
                 if (pretelCom != null)
                 {
@@ -163,24 +159,24 @@ namespace Telvirex.TWS.Server.VTI
                     Telvirex.TWS.GenericClass.ToolsBox.StringToByte(szTo, ref convertedSzTo);
                     if (pretelCom.com1().comNum().ActionNumList != null)
                         pretelCom.com1().comNum().actionNumList().action_MakeCall().returnValue().SetValue(convertedSzTo);
-                    bool __lockTaken2 = false;
+                    bool pduLockTaken = false;
                     try
                     {
-                        Monitor.Enter(ros = m_pdu, ref __lockTaken2);
+                        Monitor.Enter(m_pdu, ref pduLockTaken);
 
-                        ros.Invoke.opcode().SetValue(pretelComValue_object.operationCode);
-                        ros.Invoke.argument().SetValue(pretelCom);
-                        ret = m_provider.SendPDU(ros);
-                        DevicePrintPdu(ros, "Out");
+                        m_pdu.Invoke.opcode().SetValue(pretelComValue_object.operationCode);
+                        m_pdu.Invoke.argument().SetValue(pretelCom);
+                        ret = m_provider.SendPDU(m_pdu);
+                        DevicePrintPdu(m_pdu, "Out");
                         if (ret == -1)
                         {
-                            DevicePrintPdu(ros, "Err");
+                            DevicePrintPdu(m_pdu, "Err");
                             result = TWS_Constants.EError.CTI_CONNECTION_FAIL;
                         }
                     }
                     finally
                     {
-                        if (__lockTaken2) Monitor.Exit(ros);
+                        if (pduLockTaken) Monitor.Exit(m_pdu);
                     }
                 }
                 else
@@ -200,7 +196,7 @@ namespace Telvirex.TWS.Server.VTI
             }
             finally
             {
-                if (__lockTaken) Monitor.Exit(cDevice);
+                if (lockTaken) Monitor.Exit(this);
             }
 
             return result;
@@ -397,11 +393,10 @@ namespace Telvirex.TWS.Server.VTI
             const String m = "CTIService()->CDevice()->SetForward({0}->{1}, fwd={2}, num={3})";
             ClTrace.WriteLine(m, m_Device, intFeature, intForwardType, szForwardNum);
 
-            bool __lockTaken = false;
-            Device cDevice = this;
+            bool lockTaken = false;
             try
             {
-                Monitor.Enter(cDevice = this, ref __lockTaken);
+                Monitor.Enter(this, ref lockTaken);
                 switch (intForwardType)
                 {
                     case 0:
@@ -457,7 +452,7 @@ namespace Telvirex.TWS.Server.VTI
             }
             finally
             {
-                if (__lockTaken) Monitor.Exit(cDevice);
+                if (lockTaken) Monitor.Exit(this);
             }
 
             return ret;
@@ -468,11 +463,10 @@ namespace Telvirex.TWS.Server.VTI
             const String m = "CTIService()->CDevice()->SetAllForwards({0})";
             ClTrace.WriteLine(m, m_Device);
 
-            bool __lockTaken = false;
-            Device cDevice = this;
+            bool lockTaken = false;
             try
             {
-                Monitor.Enter(cDevice = this, ref __lockTaken);
+                Monitor.Enter(this, ref lockTaken);
                 if (fwdToDelete != null)
                 {
                     if (!String.IsNullOrEmpty(fwdToDelete.Imm))
@@ -558,7 +552,7 @@ namespace Telvirex.TWS.Server.VTI
             }
             finally
             {
-                if (__lockTaken) Monitor.Exit(cDevice);
+                if (lockTaken) Monitor.Exit(this);
             }
 
             return m_forwardInfo;

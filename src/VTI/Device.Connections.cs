@@ -30,14 +30,14 @@ namespace Telvirex.TWS.Server.VTI
                         {
                             if (serviceCx.SupplementaryDatas.vmNumber().IsInternalNumber())
                             {
-                                byte[] m_bBuffer = ((Asn1OctetStringType)serviceCx.SupplementaryDatas.vmNumber().internalNumber()).ByteArrayValue;
+                                byte[] m_bBuffer = serviceCx.SupplementaryDatas.vmNumber().internalNumber().ByteArrayValue;
                                 string sAsciiValue;
                                 ToolsBox.ByteToString(out sAsciiValue, ref m_bBuffer);
                                 this.m_vmNumber = sAsciiValue;
                             }
                             else if (serviceCx.SupplementaryDatas.vmNumber().IsExternalNumber())
                             {
-                                byte[] m_bBuffer = ((Asn1OctetStringType)serviceCx.SupplementaryDatas.vmNumber().externalNumber().digits()).ByteArrayValue;
+                                byte[] m_bBuffer = serviceCx.SupplementaryDatas.vmNumber().externalNumber().digits().ByteArrayValue;
                                 string sAsciiValue;
                                 ToolsBox.ByteToString(out sAsciiValue, ref m_bBuffer);
                                 this.m_vmNumber = sAsciiValue;
@@ -46,7 +46,7 @@ namespace Telvirex.TWS.Server.VTI
 
                         if (serviceCx.SupplementaryDatas.HasMonitoringData())
                         {
-                            m_monitorSet = (int)((Asn1IntegerType)serviceCx.SupplementaryDatas.monitoringData().monitoredSet()).IntValue;
+                            m_monitorSet = (int)serviceCx.SupplementaryDatas.monitoringData().monitoredSet().IntValue;
                             CMonitor monitor = (CMonitor)m_genericApplication.m_genericMonitor;
                             if (monitor.m_sipDisplayLayout)
                             {
@@ -87,22 +87,22 @@ namespace Telvirex.TWS.Server.VTI
         {
             lock (this)
             {
-                ClTrace.WriteLine("CDevice({0})->onServiceLib(): {1}", m_Device, ((Asn1EnumeratedType)serviceLib.serviceLibStatus()).IntValue);
+                ClTrace.WriteLine("CDevice({0})->onServiceLib(): {1}", m_Device, serviceLib.serviceLibStatus().IntValue);
                 try
                 {
-                    if (((Asn1EnumeratedType)serviceLib.serviceLibStatus()).IntValue == (int)EServiceLibStatusChoice.msgResourceUnavailable)
+                    if (serviceLib.serviceLibStatus().IntValue == (int)EServiceLibStatusChoice.msgResourceUnavailable)
                     {
                         this.WebClientSendServerErrorEvent(EServerError.eAppNotAvailable);
                     }
-                    else if (((Asn1EnumeratedType)serviceLib.serviceLibStatus()).IntValue == (int)EServiceLibStatusChoice.msgCancelled)
+                    else if (serviceLib.serviceLibStatus().IntValue == (int)EServiceLibStatusChoice.msgCancelled)
                     {
                         ClTrace.WriteLine("CDevice({0})->onServiceLib(): {1}", m_Device, EServiceLibStatusChoice.msgCancelled.ToString());
                         this.WebClientSendServerErrorEvent(EServerError.eLogIn);
                         this.m_LastError = EServerError.eLogInFailed;
                     }
-                    else if (((Asn1EnumeratedType)serviceLib.serviceLibStatus()).IntValue == (int)EServiceLibStatusChoice.msgOK && this.m_DeviceType == EServiceDeviceType.eCTISIP)
+                    else if (serviceLib.serviceLibStatus().IntValue == (int)EServiceLibStatusChoice.msgOK && this.m_DeviceType == EServiceDeviceType.eCTISIP)
                     {
-                        ClTrace.WriteLine("CDevice({0})->onServiceLib CTISIP(): {1}", m_Device, ((Asn1EnumeratedType)serviceLib.serviceLibStatus()).IntValue);
+                        ClTrace.WriteLine("CDevice({0})->onServiceLib CTISIP(): {1}", m_Device, serviceLib.serviceLibStatus().IntValue);
                         if (this.m_DeviceType == EServiceDeviceType.eCTISIP)
                         {
                             WebClientSendServerErrorEvent(EServerError.eLogIn);
@@ -178,7 +178,7 @@ namespace Telvirex.TWS.Server.VTI
                             if (serverFacility.Facility.GroupInfo != null)
                             {
                                 var groupStatus = serverFacility.Facility.GroupInfo.GroupStatus;
-                                m_agentState = (int)serverFacility.facility().groupInfo().groupStatus().IntValue;
+                                m_agentState = serverFacility.facility().groupInfo().groupStatus().IntValue;
                                 this.WebClientSendAgentEvent();
                             }
                             if (serverFacility.Facility.PasswdInfo != null)
@@ -204,7 +204,7 @@ namespace Telvirex.TWS.Server.VTI
          */
         private ECCoState getCCoState(ref TelComArgument telCom)
         {
-            switch (((Asn1EnumeratedType)telCom.telComStatus()).IntValue)
+            switch (telCom.telComStatus().IntValue)
             {
                 case (int)EutTelComStatus.ingNetworkReattempt:
                     return ECCoState.eActive;
@@ -231,7 +231,7 @@ namespace Telvirex.TWS.Server.VTI
          */
         private ECCoType getCCoType(ref TelComArgument telCom)
         {
-            switch (((Asn1EnumeratedType)telCom.telComType()).IntValue)
+            switch (telCom.telComType().IntValue)
             {
                 case (int)EutTelComType.msgInit:
                     return ECCoType.eOutgoing;
@@ -349,7 +349,7 @@ namespace Telvirex.TWS.Server.VTI
                 connection.m_lastState = connection.m_currentState;
                 if (com.IsComCall())
                 {
-                    switch (((Asn1EnumeratedType)com.comCall().status()).IntValue)
+                    switch (com.comCall().status().IntValue)
                     {
                         case (int)ESatusChoice.delivered:
                             connection.m_currentState = getUserStatus(com.comCall().remoteUser().status());
@@ -500,7 +500,7 @@ namespace Telvirex.TWS.Server.VTI
             CGenericConnection connection = null;
             CGenericConnectionSupervision sconnection;
 
-            byte[] m_bBuffer = ((Asn1OctetStringType)telCom.directoryNumber().internalNumber()).ByteArrayValue;
+            byte[] m_bBuffer = telCom.directoryNumber().internalNumber().ByteArrayValue;
             string sAsciiValue;
             ToolsBox.ByteToString(out sAsciiValue, ref m_bBuffer);
 
@@ -516,7 +516,7 @@ namespace Telvirex.TWS.Server.VTI
 
         private EStateReason getStateReason(RemoteUserStatus ru)
         {
-            switch (((Asn1EnumeratedType)ru).IntValue)
+            switch (ru.IntValue)
             {
                 case (int)ERemoteUserStatus.ansByCOVR:
                     return EStateReason.eAnsByCOVR;

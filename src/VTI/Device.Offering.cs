@@ -58,7 +58,7 @@ namespace Telvirex.TWS.Server.VTI
 				actionChoice.SetValue(27);
 				action.action_FacTel().Add(actionChoice);
 
-				return this.SendAction_CallList(ref telCom, (byte) 0x02, action);
+				return this.SendAction_CallList(ref telCom, 0x02, action);
 			}
 
 			return EError.eErrorInvalidInstance;
@@ -107,7 +107,7 @@ namespace Telvirex.TWS.Server.VTI
 				actionChoice.SetValue(27);
 				action.action_FacTel().Add(actionChoice);
 
-				return this.SendAction_CallList(ref telCom, (byte) 0x02, action);
+				return this.SendAction_CallList(ref telCom, 0x02, action);
 			}
 
 			return EError.eErrorInvalidInstance;

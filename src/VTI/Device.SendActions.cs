@@ -74,7 +74,7 @@ namespace Telvirex.TWS.Server.VTI
 
         private int getRemoteUserType(RemoteUser ru)
         {
-            return (int)ru.Type_;
+            return ru.Type_;
         }
 
         #endregion
@@ -111,7 +111,7 @@ namespace Telvirex.TWS.Server.VTI
                             {
                                 telCom.com1().comCall().actionCallList().ResetType();
                                 ActionChoice Action1 = VoieAction.action_SpecialKeys().NewElement();
-                                Action1.SetValue((long)Action);
+                                Action1.SetValue(Action);
                                 VoieAction.action_SpecialKeys().Add((ActionChoiceSeqOf3._element_)Action1);
                                 telCom.com1().comCall().actionCallList().SetValue(VoieAction);
                             }
@@ -123,7 +123,7 @@ namespace Telvirex.TWS.Server.VTI
                             {
                                 telCom.com2().comCall().actionCallList().ResetType();
                                 ActionChoice Action2 = VoieAction.action_SpecialKeys().NewElement();
-                                Action2.SetValue((long)Action);
+                                Action2.SetValue(Action);
                                 VoieAction.action_SpecialKeys().Add((ActionChoiceSeqOf3._element_)Action2);
                                 telCom.com2().comCall().actionCallList().SetValue(VoieAction);
                             }
@@ -177,7 +177,7 @@ namespace Telvirex.TWS.Server.VTI
                             {
                                 telCom.com1().comCall().actionCallList().ResetType();
                                 ActionChoice Action1 = VoieAction.action_FacTel().NewElement();
-                                Action1.SetValue((long)Action);
+                                Action1.SetValue(Action);
                                 VoieAction.action_FacTel().Add((ActionChoiceSeqOf32._element_)Action1);
                                 telCom.com1().comCall().actionCallList().SetValue(VoieAction);
                             }
@@ -190,7 +190,7 @@ namespace Telvirex.TWS.Server.VTI
 
                                 telCom.com2().comCall().actionCallList().ResetType();
                                 ActionChoice Action2 = VoieAction.action_FacTel().NewElement();
-                                Action2.SetValue((long)Action);
+                                Action2.SetValue(Action);
                                 VoieAction.action_FacTel().Add((ActionChoiceSeqOf32._element_)Action2);
                                 telCom.com2().comCall().actionCallList().SetValue(VoieAction);
                             }

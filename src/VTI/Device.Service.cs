@@ -44,71 +44,71 @@ namespace Telvirex.TWS.Server.VTI
 
                 if (this.m_PbxVersion > 1280)
                 {
-                    ((Asn1IntegerType)serviceCxarg.versionNumber()).SetValue(this.m_PbxVersion);
+                    serviceCxarg.versionNumber().SetValue(this.m_PbxVersion);
 
                     byte[] bDev = new byte[m_Device.Length];
                     ToolsBox.StringToByte(m_Device, ref bDev);
-                    ((Asn1OctetStringType)((DirectoryNumber)serviceCxarg.directoryNumber()).internalNumber()).SetValue(bDev);
+                    serviceCxarg.directoryNumber().internalNumber().SetValue(bDev);
 
                     byte[] bPdev = new byte[4];
                     ToolsBox.StringToByte(sDevPassword, ref bPdev);
-                    ((Asn1OctetStringType)serviceCxarg.password()).SetValue(bPdev);
+                    serviceCxarg.password().SetValue(bPdev);
 
-                    ((SupervisionParams)((VariousParameters)serviceCxarg.variousParameters()).SupervisionParams).Mode = (int)(EMPOPC.EMMode)EMPOPC.EMMode.notPresent;
+                    serviceCxarg.variousParameters().SupervisionParams.Mode = (int)EMPOPC.EMMode.notPresent;
 
-                    ((RtpPayload)((VariousParameters)serviceCxarg.variousParameters()).RtpPayloadDTMF).RtpPayloadHandling = (int)(EMMODULEPOPC.EMRtpPayloadHandling)EMMODULEPOPC.EMRtpPayloadHandling.notsent;
+                    serviceCxarg.variousParameters().RtpPayloadDTMF.RtpPayloadHandling = (int)EMMODULEPOPC.EMRtpPayloadHandling.notsent;
 
-                    NewMediaIPData elemNewMediaIPData = ((NewMediaIPDataSeqOf4)serviceCxarg.newMediaIP()).NewElement();
-                    ((NewMediaIPDataSeqOf4)serviceCxarg.newMediaIP()).Add(elemNewMediaIPData);
+                    NewMediaIPData elemNewMediaIPData = serviceCxarg.newMediaIP().NewElement();
+                    serviceCxarg.newMediaIP().Add(elemNewMediaIPData);
                     byte[] bFrame = new byte[4];
                     ToolsBox.IpToByte(szIpRTP, ref bFrame);
-                    ((Asn1OctetStringType)elemNewMediaIPData.distantNetwork()).SetValue(bFrame);
-                    ((Asn1IntegerType)elemNewMediaIPData.distantRTPTsapId()).SetValue(RTPPORT);
-                    ((Asn1IntegerType)elemNewMediaIPData.distantRTCPTsapId()).SetValue(RTCPPORT);
+                    elemNewMediaIPData.distantNetwork().SetValue(bFrame);
+                    elemNewMediaIPData.distantRTPTsapId().SetValue(RTPPORT);
+                    elemNewMediaIPData.distantRTCPTsapId().SetValue(RTCPPORT);
 
-                    EncodingParamsData encoding = ((EncodingParamsDataSeqOf4)elemNewMediaIPData.encodingParams()).NewElement();
-                    ((EncodingParamsDataSeqOf4)elemNewMediaIPData.encodingParams()).Add(encoding);
+                    EncodingParamsData encoding = elemNewMediaIPData.encodingParams().NewElement();
+                    elemNewMediaIPData.encodingParams().Add(encoding);
 
-                    ((Asn1EnumeratedType)encoding.encodingLawType()).SetValue(0);
-                    ((Asn1EnumeratedType)encoding.encodingLawMode()).SetValue((int)EMMODULEPOPC.EMCodingLawMode.defaultMode);
-                    ((Asn1EnumeratedType)encoding.encodingLaw()).SetValue((int)EMMODULEPOPC.EMCodingLaw.g711alaw);
+                    encoding.encodingLawType().SetValue(0);
+                    encoding.encodingLawMode().SetValue((int)EMMODULEPOPC.EMCodingLawMode.defaultMode);
+                    encoding.encodingLaw().SetValue((int)EMMODULEPOPC.EMCodingLaw.g711alaw);
 
-                    EncodingSubLawData encSubLawData = ((EncodingSubLawDataSeqOf4)encoding.encodingSubLaw()).NewElement();
-                    ((EncodingSubLawDataSeqOf4)encoding.encodingSubLaw()).Add(encSubLawData);
-                    ((Asn1EnumeratedType)encSubLawData).SetValue((int)(EMMODULEPOPC.EMEncodingSubLaw)EMMODULEPOPC.EMEncodingSubLaw.g721_32);
+                    EncodingSubLawData encSubLawData = encoding.encodingSubLaw().NewElement();
+                    encoding.encodingSubLaw().Add(encSubLawData);
+                    encSubLawData.SetValue((int)EMMODULEPOPC.EMEncodingSubLaw.g721_32);
 
-                    ((Asn1BitStringType)encoding.flags()).SetValue(0);
+                    encoding.flags().SetValue(0);
 
-                    FrameRateData framerate50 = ((FrameRateDataSeqOf4)encoding.frameRate()).NewElement();
-                    ((FrameRateDataSeqOf4)encoding.frameRate()).Add(framerate50);
-                    ((Asn1IntegerType)framerate50).SetValue(1);
-                    FrameRateData framerate60 = ((FrameRateDataSeqOf4)encoding.frameRate()).NewElement();
-                    ((FrameRateDataSeqOf4)encoding.frameRate()).Add(framerate60);
-                    ((Asn1IntegerType)framerate60).SetValue(2);
+                    FrameRateData framerate50 = encoding.frameRate().NewElement();
+                    encoding.frameRate().Add(framerate50);
+                    framerate50.SetValue(1);
+                    FrameRateData framerate60 = encoding.frameRate().NewElement();
+                    encoding.frameRate().Add(framerate60);
+                    framerate60.SetValue(2);
                 }
                 else
                 {
-                    ((Asn1IntegerType)serviceCxarg.versionNumber()).SetValue((int)0);
+                    serviceCxarg.versionNumber().SetValue(0);
 
                     byte[] bPdev = new byte[4];
                     ToolsBox.StringToByte(sDevPassword, ref bPdev);
-                    ((Asn1OctetStringType)serviceCxarg.password()).SetValue(bPdev);
+                    serviceCxarg.password().SetValue(bPdev);
 
                     byte[] bDev = new byte[m_Device.Length];
                     ToolsBox.StringToByte(m_Device, ref bDev);
-                    ((Asn1OctetStringType)((DirectoryNumber)serviceCxarg.directoryNumber()).internalNumber()).SetValue(bDev);
+                    serviceCxarg.directoryNumber().internalNumber().SetValue(bDev);
 
-                    MediaIPData MediaIPelem = ((MediaIPDataSeqOf3)serviceCxarg.mediaIP()).NewElement();
-                    ((Asn1EnumeratedType)MediaIPelem.codageType()).SetValue((int)EncType);
+                    MediaIPData MediaIPelem = serviceCxarg.mediaIP().NewElement();
+                    MediaIPelem.codageType().SetValue(EncType);
 
-                    ((Asn1IntegerType)MediaIPelem.framesNumber()).SetValue((int)FramesNumber);
+                    MediaIPelem.framesNumber().SetValue(FramesNumber);
                     byte[] bFrame = new byte[4];
                     ToolsBox.IpToByte(szIpRTP, ref bFrame);
-                    ((Asn1OctetStringType)MediaIPelem.distantNetwork()).SetValue(bFrame);
-                    ((Asn1IntegerType)MediaIPelem.distantRTPTsapId()).SetValue(RTPPORT);
-                    ((Asn1IntegerType)MediaIPelem.distantRTCPTsapId()).SetValue(RTCPPORT);
+                    MediaIPelem.distantNetwork().SetValue(bFrame);
+                    MediaIPelem.distantRTPTsapId().SetValue(RTPPORT);
+                    MediaIPelem.distantRTCPTsapId().SetValue(RTCPPORT);
 
-                    ((MediaIPDataSeqOf3)serviceCxarg.mediaIP()).Add((MediaIPDataSeqOf3._element_)MediaIPelem);
+                    serviceCxarg.mediaIP().Add((MediaIPDataSeqOf3._element_)MediaIPelem);
                 }
 
                 //ROS m_pdu begin
@@ -137,66 +137,66 @@ namespace Telvirex.TWS.Server.VTI
 
         public void encodeMediaIP(ref NewMediaIPData MediaIP, string codec)
         {
-            EncodingParamsData encoding = ((EncodingParamsDataSeqOf4)MediaIP.encodingParams()).NewElement();
-            ((EncodingParamsDataSeqOf4)MediaIP.encodingParams()).Add(encoding);
+            EncodingParamsData encoding = MediaIP.encodingParams().NewElement();
+            MediaIP.encodingParams().Add(encoding);
 
-            ((Asn1EnumeratedType)encoding.encodingLawType()).SetValue(0);
-            ((Asn1EnumeratedType)encoding.encodingLawMode()).SetValue((int)EMMODULEPOPC.EMCodingLawMode.defaultMode);
-            ((Asn1EnumeratedType)encoding.encodingLaw()).SetValue((int)EMMODULEPOPC.EMCodingLaw.g711mulaw);
+            encoding.encodingLawType().SetValue(0);
+            encoding.encodingLawMode().SetValue((int)EMMODULEPOPC.EMCodingLawMode.defaultMode);
+            encoding.encodingLaw().SetValue((int)EMMODULEPOPC.EMCodingLaw.g711mulaw);
 
-            EncodingSubLawData encSubLawData = ((EncodingSubLawDataSeqOf4)encoding.encodingSubLaw()).NewElement();
-            ((EncodingSubLawDataSeqOf4)encoding.encodingSubLaw()).Add(encSubLawData);
-            ((Asn1EnumeratedType)encSubLawData).SetValue((int)(EMMODULEPOPC.EMEncodingSubLaw)EMMODULEPOPC.EMEncodingSubLaw.g711alaw);
+            EncodingSubLawData encSubLawData = encoding.encodingSubLaw().NewElement();
+            encoding.encodingSubLaw().Add(encSubLawData);
+            encSubLawData.SetValue((int)EMMODULEPOPC.EMEncodingSubLaw.g711alaw);
 
-            ((Asn1BitStringType)encoding.flags()).SetValue(0);
+            encoding.flags().SetValue(0);
 
-            FrameRateData framerate50 = ((FrameRateDataSeqOf4)encoding.frameRate()).NewElement();
-            ((FrameRateDataSeqOf4)encoding.frameRate()).Add(framerate50);
-            ((Asn1IntegerType)framerate50).SetValue(20);
-            FrameRateData framerate60 = ((FrameRateDataSeqOf4)encoding.frameRate()).NewElement();
-            ((FrameRateDataSeqOf4)encoding.frameRate()).Add(framerate60);
-            ((Asn1IntegerType)framerate60).SetValue(30);
-            encoding = ((EncodingParamsDataSeqOf4)MediaIP.encodingParams()).NewElement();
-            ((EncodingParamsDataSeqOf4)MediaIP.encodingParams()).Add(encoding);
+            FrameRateData framerate50 = encoding.frameRate().NewElement();
+            encoding.frameRate().Add(framerate50);
+            framerate50.SetValue(20);
+            FrameRateData framerate60 = encoding.frameRate().NewElement();
+            encoding.frameRate().Add(framerate60);
+            framerate60.SetValue(30);
+            encoding = MediaIP.encodingParams().NewElement();
+            MediaIP.encodingParams().Add(encoding);
 
-            ((Asn1EnumeratedType)encoding.encodingLawType()).SetValue(0);
-            ((Asn1EnumeratedType)encoding.encodingLawMode()).SetValue((int)EMMODULEPOPC.EMCodingLawMode.defaultMode);
-            ((Asn1EnumeratedType)encoding.encodingLaw()).SetValue((int)EMMODULEPOPC.EMCodingLaw.g711mulaw);
+            encoding.encodingLawType().SetValue(0);
+            encoding.encodingLawMode().SetValue((int)EMMODULEPOPC.EMCodingLawMode.defaultMode);
+            encoding.encodingLaw().SetValue((int)EMMODULEPOPC.EMCodingLaw.g711mulaw);
 
-            encSubLawData = ((EncodingSubLawDataSeqOf4)encoding.encodingSubLaw()).NewElement();
-            ((EncodingSubLawDataSeqOf4)encoding.encodingSubLaw()).Add(encSubLawData);
-            ((Asn1EnumeratedType)encSubLawData).SetValue((int)(EMMODULEPOPC.EMEncodingSubLaw)EMMODULEPOPC.EMEncodingSubLaw.coderegA);
+            encSubLawData = encoding.encodingSubLaw().NewElement();
+            encoding.encodingSubLaw().Add(encSubLawData);
+            encSubLawData.SetValue((int)EMMODULEPOPC.EMEncodingSubLaw.coderegA);
 
-            ((Asn1BitStringType)encoding.flags()).SetValue(0);
+            encoding.flags().SetValue(0);
 
-            framerate50 = ((FrameRateDataSeqOf4)encoding.frameRate()).NewElement();
-            ((FrameRateDataSeqOf4)encoding.frameRate()).Add(framerate50);
-            ((Asn1IntegerType)framerate50).SetValue(20);
-            framerate60 = ((FrameRateDataSeqOf4)encoding.frameRate()).NewElement();
-            ((FrameRateDataSeqOf4)encoding.frameRate()).Add(framerate60);
-            ((Asn1IntegerType)framerate60).SetValue(30);
-            encoding = ((EncodingParamsDataSeqOf4)MediaIP.encodingParams()).NewElement();
-            ((EncodingParamsDataSeqOf4)MediaIP.encodingParams()).Add(encoding);
+            framerate50 = encoding.frameRate().NewElement();
+            encoding.frameRate().Add(framerate50);
+            framerate50.SetValue(20);
+            framerate60 = encoding.frameRate().NewElement();
+            encoding.frameRate().Add(framerate60);
+            framerate60.SetValue(30);
+            encoding = MediaIP.encodingParams().NewElement();
+            MediaIP.encodingParams().Add(encoding);
 
-            ((Asn1EnumeratedType)encoding.encodingLawType()).SetValue(0);
-            ((Asn1EnumeratedType)encoding.encodingLawMode()).SetValue((int)EMMODULEPOPC.EMCodingLawMode.defaultMode);
-            ((Asn1EnumeratedType)encoding.encodingLaw()).SetValue((int)EMMODULEPOPC.EMCodingLaw.g723);
+            encoding.encodingLawType().SetValue(0);
+            encoding.encodingLawMode().SetValue((int)EMMODULEPOPC.EMCodingLawMode.defaultMode);
+            encoding.encodingLaw().SetValue((int)EMMODULEPOPC.EMCodingLaw.g723);
 
-            encSubLawData = ((EncodingSubLawDataSeqOf4)encoding.encodingSubLaw()).NewElement();
-            ((EncodingSubLawDataSeqOf4)encoding.encodingSubLaw()).Add(encSubLawData);
-            ((Asn1EnumeratedType)encSubLawData).SetValue((int)(EMMODULEPOPC.EMEncodingSubLaw)EMMODULEPOPC.EMEncodingSubLaw.iTU_G_7234E);
+            encSubLawData = encoding.encodingSubLaw().NewElement();
+            encoding.encodingSubLaw().Add(encSubLawData);
+            encSubLawData.SetValue((int)EMMODULEPOPC.EMEncodingSubLaw.iTU_G_7234E);
 
-            ((Asn1BitStringType)encoding.flags()).SetValue(0);
+            encoding.flags().SetValue(0);
 
-            framerate50 = ((FrameRateDataSeqOf4)encoding.frameRate()).NewElement();
-            ((FrameRateDataSeqOf4)encoding.frameRate()).Add(framerate50);
-            ((Asn1IntegerType)framerate50).SetValue(20);
-            framerate60 = ((FrameRateDataSeqOf4)encoding.frameRate()).NewElement();
-            ((FrameRateDataSeqOf4)encoding.frameRate()).Add(framerate60);
-            ((Asn1IntegerType)framerate60).SetValue(30);
-            FrameRateData framerate40 = ((FrameRateDataSeqOf4)encoding.frameRate()).NewElement();
-            ((FrameRateDataSeqOf4)encoding.frameRate()).Add(framerate40);
-            ((Asn1IntegerType)framerate40).SetValue(40);
+            framerate50 = encoding.frameRate().NewElement();
+            encoding.frameRate().Add(framerate50);
+            framerate50.SetValue(20);
+            framerate60 = encoding.frameRate().NewElement();
+            encoding.frameRate().Add(framerate60);
+            framerate60.SetValue(30);
+            FrameRateData framerate40 = encoding.frameRate().NewElement();
+            encoding.frameRate().Add(framerate40);
+            framerate40.SetValue(40);
         }
 
         public long SendServiceCxPhone()
@@ -213,27 +213,27 @@ namespace Telvirex.TWS.Server.VTI
                 TWS_Logger.ClTrace.WriteLine("VTIControl->SendServiceCxPhone({0}-{1}-{2}-{3})", m_Device, szIpRTP, RTPPORT, m_szCodec);
                 ServiceCxArgument serviceCxarg = new ServiceCxArgument();
 
-                ((Asn1IntegerType)serviceCxarg.versionNumber()).SetValue(m_PbxVersion);
+                serviceCxarg.versionNumber().SetValue(m_PbxVersion);
 
                 byte[] bDev = new byte[m_Device.Length];
                 ToolsBox.StringToByte(m_Device, ref bDev);
-                ((Asn1OctetStringType)((DirectoryNumber)serviceCxarg.directoryNumber()).internalNumber()).SetValue(bDev);
+                serviceCxarg.directoryNumber().internalNumber().SetValue(bDev);
 
                 byte[] bPdev = new byte[4];
                 ToolsBox.StringToByte(sDevPassword, ref bPdev);
-                ((Asn1OctetStringType)serviceCxarg.password()).SetValue(bPdev);
+                serviceCxarg.password().SetValue(bPdev);
 
-                ((SupervisionParams)((VariousParameters)serviceCxarg.variousParameters()).SupervisionParams).Mode = (int)(EMPOPC.EMMode)EMPOPC.EMMode.exist;
+                serviceCxarg.variousParameters().SupervisionParams.Mode = (int)EMPOPC.EMMode.exist;
 
-                ((RtpPayload)((VariousParameters)serviceCxarg.variousParameters()).RtpPayloadDTMF).RtpPayloadHandling = (int)(EMMODULEPOPC.EMRtpPayloadHandling)EMMODULEPOPC.EMRtpPayloadHandling.sent;
+                serviceCxarg.variousParameters().RtpPayloadDTMF.RtpPayloadHandling = (int)EMMODULEPOPC.EMRtpPayloadHandling.sent;
 
-                NewMediaIPData elemNewMediaIPData = ((NewMediaIPDataSeqOf4)serviceCxarg.newMediaIP()).NewElement();
-                ((NewMediaIPDataSeqOf4)serviceCxarg.newMediaIP()).Add(elemNewMediaIPData);
+                NewMediaIPData elemNewMediaIPData = serviceCxarg.newMediaIP().NewElement();
+                serviceCxarg.newMediaIP().Add(elemNewMediaIPData);
                 byte[] bFrame = new byte[4];
                 ToolsBox.IpToByte(szIpRTP, ref bFrame);
-                ((Asn1OctetStringType)elemNewMediaIPData.distantNetwork()).SetValue(bFrame);
-                ((Asn1IntegerType)elemNewMediaIPData.distantRTPTsapId()).SetValue(RTPPORT);
-                ((Asn1IntegerType)elemNewMediaIPData.distantRTCPTsapId()).SetValue(RTPPORT + 1);
+                elemNewMediaIPData.distantNetwork().SetValue(bFrame);
+                elemNewMediaIPData.distantRTPTsapId().SetValue(RTPPORT);
+                elemNewMediaIPData.distantRTCPTsapId().SetValue(RTPPORT + 1);
 
                 encodeMediaIP(ref elemNewMediaIPData, sCodec.ToUpper());
 
@@ -281,59 +281,59 @@ namespace Telvirex.TWS.Server.VTI
 
                 if (this.m_PbxVersion >= 1280)
                 {
-                    ((Asn1IntegerType)serviceCxarg.versionNumber()).SetValue(m_PbxVersion);
+                    serviceCxarg.versionNumber().SetValue(m_PbxVersion);
 
                     byte[] bDev = new byte[m_Device.Length];
                     ToolsBox.StringToByte(m_Device, ref bDev);
-                    ((Asn1OctetStringType)((DirectoryNumber)serviceCxarg.directoryNumber()).internalNumber()).SetValue(bDev);
+                    serviceCxarg.directoryNumber().internalNumber().SetValue(bDev);
 
                     byte[] bPdev = new byte[sDevPassword.Length];
                     ToolsBox.StringToByte(sDevPassword, ref bPdev);
-                    ((Asn1OctetStringType)serviceCxarg.password()).SetValue(bPdev);
+                    serviceCxarg.password().SetValue(bPdev);
 
-                    ((SupervisionParams)((VariousParameters)serviceCxarg.variousParameters()).SupervisionParams).Mode = (int)(EMPOPC.EMMode)EMPOPC.EMMode.notPresent;
+                    serviceCxarg.variousParameters().SupervisionParams.Mode = (int)EMPOPC.EMMode.notPresent;
 
-                    ((RtpPayload)((VariousParameters)serviceCxarg.variousParameters()).RtpPayloadDTMF).RtpPayloadHandling = (int)(EMMODULEPOPC.EMRtpPayloadHandling)EMMODULEPOPC.EMRtpPayloadHandling.notsent;
+                    serviceCxarg.variousParameters().RtpPayloadDTMF.RtpPayloadHandling = (int)EMMODULEPOPC.EMRtpPayloadHandling.notsent;
 
-                    NewMediaIPData elemNewMediaIPData = ((NewMediaIPDataSeqOf4)serviceCxarg.newMediaIP()).NewElement();
-                    ((NewMediaIPDataSeqOf4)serviceCxarg.newMediaIP()).Add(elemNewMediaIPData);
+                    NewMediaIPData elemNewMediaIPData = serviceCxarg.newMediaIP().NewElement();
+                    serviceCxarg.newMediaIP().Add(elemNewMediaIPData);
                     byte[] bFrame = new byte[4];
                     ToolsBox.IpToByte("0.0.0.0", ref bFrame);
-                    ((Asn1OctetStringType)elemNewMediaIPData.distantNetwork()).SetValue(bFrame);
-                    ((Asn1IntegerType)elemNewMediaIPData.distantRTPTsapId()).SetValue(0);
-                    ((Asn1IntegerType)elemNewMediaIPData.distantRTCPTsapId()).SetValue(0);
+                    elemNewMediaIPData.distantNetwork().SetValue(bFrame);
+                    elemNewMediaIPData.distantRTPTsapId().SetValue(0);
+                    elemNewMediaIPData.distantRTCPTsapId().SetValue(0);
 
-                    EncodingParamsData encoding = ((EncodingParamsDataSeqOf4)elemNewMediaIPData.encodingParams()).NewElement();
-                    ((EncodingParamsDataSeqOf4)elemNewMediaIPData.encodingParams()).Add(encoding);
+                    EncodingParamsData encoding = elemNewMediaIPData.encodingParams().NewElement();
+                    elemNewMediaIPData.encodingParams().Add(encoding);
 
-                    ((Asn1EnumeratedType)encoding.encodingLawType()).SetValue(0);
-                    ((Asn1EnumeratedType)encoding.encodingLawMode()).SetValue((int)EMMODULEPOPC.EMCodingLawMode.defaultMode);
-                    ((Asn1EnumeratedType)encoding.encodingLaw()).SetValue((int)EMMODULEPOPC.EMCodingLaw.g711alaw);
+                    encoding.encodingLawType().SetValue(0);
+                    encoding.encodingLawMode().SetValue((int)EMMODULEPOPC.EMCodingLawMode.defaultMode);
+                    encoding.encodingLaw().SetValue((int)EMMODULEPOPC.EMCodingLaw.g711alaw);
 
-                    EncodingSubLawData encSubLawData = ((EncodingSubLawDataSeqOf4)encoding.encodingSubLaw()).NewElement();
-                    ((EncodingSubLawDataSeqOf4)encoding.encodingSubLaw()).Add(encSubLawData);
-                    ((Asn1EnumeratedType)encSubLawData).SetValue((int)(EMMODULEPOPC.EMEncodingSubLaw)EMMODULEPOPC.EMEncodingSubLaw.g721_32);
+                    EncodingSubLawData encSubLawData = encoding.encodingSubLaw().NewElement();
+                    encoding.encodingSubLaw().Add(encSubLawData);
+                    encSubLawData.SetValue((int)EMMODULEPOPC.EMEncodingSubLaw.g721_32);
 
-                    ((Asn1BitStringType)encoding.flags()).SetValue(0);
+                    encoding.flags().SetValue(0);
 
-                    FrameRateData framerate50 = ((FrameRateDataSeqOf4)encoding.frameRate()).NewElement();
-                    ((FrameRateDataSeqOf4)encoding.frameRate()).Add(framerate50);
-                    ((Asn1IntegerType)framerate50).SetValue(1);
-                    FrameRateData framerate60 = ((FrameRateDataSeqOf4)encoding.frameRate()).NewElement();
-                    ((FrameRateDataSeqOf4)encoding.frameRate()).Add(framerate60);
-                    ((Asn1IntegerType)framerate60).SetValue(2);
+                    FrameRateData framerate50 = encoding.frameRate().NewElement();
+                    encoding.frameRate().Add(framerate50);
+                    framerate50.SetValue(1);
+                    FrameRateData framerate60 = encoding.frameRate().NewElement();
+                    encoding.frameRate().Add(framerate60);
+                    framerate60.SetValue(2);
                 }
                 else
                 {
-                    ((Asn1IntegerType)serviceCxarg.versionNumber()).SetValue((int)0);
+                    serviceCxarg.versionNumber().SetValue(0);
 
                     byte[] bPdev = new byte[sDevPassword.Length];
                     ToolsBox.StringToByte(sDevPassword, ref bPdev);
-                    ((Asn1OctetStringType)serviceCxarg.password()).SetValue(bPdev);
+                    serviceCxarg.password().SetValue(bPdev);
 
                     byte[] bDev = new byte[m_Device.Length];
                     ToolsBox.StringToByte(m_Device, ref bDev);
-                    ((Asn1OctetStringType)((DirectoryNumber)serviceCxarg.directoryNumber()).internalNumber()).SetValue(bDev);
+                    serviceCxarg.directoryNumber().internalNumber().SetValue(bDev);
                 }
 
                 //ROS m_pdu begin
@@ -374,10 +374,10 @@ namespace Telvirex.TWS.Server.VTI
 
                 byte[] bDev = new byte[m_Device.Length];
                 ToolsBox.StringToByte(m_Device, ref bDev);
-                ((Asn1OctetStringType)((DirectoryNumber)serviceLibarg.mainDirectoryNumber()).internalNumber()).SetValue(bDev);
-                ((Asn1OctetStringType)((DirectoryNumber)serviceLibarg.directoryNumber()).internalNumber()).SetValue(bDev);
+                serviceLibarg.mainDirectoryNumber().internalNumber().SetValue(bDev);
+                serviceLibarg.directoryNumber().internalNumber().SetValue(bDev);
 
-                ((Asn1EnumeratedType)serviceLibarg.serviceLibStatus()).SetValue((int)(EMMODULEPOPC.EMserviceLibStatus)EMMODULEPOPC.EMserviceLibStatus.free);
+                serviceLibarg.serviceLibStatus().SetValue((int)EMMODULEPOPC.EMserviceLibStatus.free);
 
                 if (m_currentAction == TWS_Constants.EDeviceAction.Move)
                 {
@@ -438,7 +438,7 @@ namespace Telvirex.TWS.Server.VTI
             {
                 OperationType optype = m_voiceOrders.operationType();
 
-                int value = ((Asn1EnumeratedType)optype.vOCommand()).IntValue;
+                int value = optype.vOCommand().IntValue;
 
                 return value;
             }

@@ -19,7 +19,7 @@ namespace Telvirex.TWS.Server.VTI
         /// <param name="deviceType"></param>
         public void onDeviceTelCom(TelComArgument telCom, EServiceDeviceType deviceType)
         {
-            TWS_Logger.ClTrace.WriteLine("CDevice({0})-onTelCom({1})", new Object[] { base.m_Device, ((Asn1EnumeratedType)telCom.telComType()).IntValue });
+            TWS_Logger.ClTrace.WriteLine("CDevice({0})-onTelCom({1})", new Object[] { base.m_Device, telCom.telComType().IntValue });
             try
             {
                 CGenericCCo saveJournalisationCCO = null;
@@ -30,9 +30,9 @@ namespace Telvirex.TWS.Server.VTI
 
 
                 //Standard
-                if (((Com)telCom.Com1).IsComCall() == true)
+                if (telCom.Com1.IsComCall() == true)
                 {
-                    if (((Call)((Com)telCom.Com1).ComCall).Status == 5)
+                    if (telCom.Com1.ComCall.Status == 5)
                         return;
                 }
 
@@ -45,7 +45,7 @@ namespace Telvirex.TWS.Server.VTI
                 if (p_genericCCos == null)
                     p_genericCCos = new Hashtable();
 
-                string CCOKey = ((Asn1Type)telCom.refCCO()).PrintableValue;
+                string CCOKey = telCom.refCCO().PrintableValue;
 
                 if (p_telComs.ContainsKey(CCOKey) == false)
                 {
@@ -56,23 +56,23 @@ namespace Telvirex.TWS.Server.VTI
                     p_telComs[CCOKey] = telCom;
                 }
 
-                if ((uint)((Asn1EnumeratedType)telCom.telComStatus()).IntValue == 8 &&
+                if ((uint)telCom.telComStatus().IntValue == 8 &&
                     this.m_preOfferingAutoAnswer == true)
                 {
                     this.onPreOfferingTelCom(telCom);
                 }
 
                 
-                byte[] arr = ((Asn1OctetStringType)((DirectoryNumber)telCom.directoryNumber()).internalNumber()).ByteArrayValue;
+                byte[] arr = telCom.directoryNumber().internalNumber().ByteArrayValue;
                 string calledPhoneNumber;
                 Telvirex.TWS.GenericClass.ToolsBox.ByteToString(out calledPhoneNumber, ref arr);
 
-                int intstatus = ((Asn1EnumeratedType)telCom.telComStatus()).IntValue; ;
+                int intstatus = telCom.telComStatus().IntValue; ;
                 if (intstatus == (int)ETelComValues.ActiveTelCom || intstatus == (int)ETelComValues.WaitingTelCom)
                 {
                     this.p_activeTelCom = telCom;
                     this.p_activeCCoId = CCOKey;
-                    this.p_genericActiveConnection = base.getGenericConnection(EConnectionNumber.c1.ToString() + ((Asn1IntegerType)this.p_activeTelCom.refCCO()).IntValue.ToString());
+                    this.p_genericActiveConnection = base.getGenericConnection(EConnectionNumber.c1.ToString() + this.p_activeTelCom.refCCO().IntValue.ToString());
                 }
 
                
@@ -102,13 +102,13 @@ namespace Telvirex.TWS.Server.VTI
 
                 string key1 = null;
                 string key2 = null;
-                switch (((Asn1EnumeratedType)telCom.telComType()).IntValue)
+                switch (telCom.telComType().IntValue)
                 {
                     case (int)ETelComMessageTypes.TelComEstablish:
-                        if(((Com)telCom.Com1).IsComCall() == true)
+                        if(telCom.Com1.IsComCall() == true)
                         {
                             key1 = EConnectionNumber.c1.ToString() + CCOKey;
-                            genericConnection1 = updateConnection(key1, ((Com)telCom.com1()), null);
+                            genericConnection1 = updateConnection(key1, telCom.com1(), null);
                         }
                         
                         if (ccoType == ECCoType.internalIn)
@@ -150,11 +150,11 @@ namespace Telvirex.TWS.Server.VTI
                         }
                         if (telCom.HasCom2())
                         {
-                            if(((Com)telCom.Com2).IsComCall())
+                            if(telCom.Com2.IsComCall())
                             {
                                 key2 = EConnectionNumber.c2.ToString() + CCOKey;
 
-                                connectionRetenvoyee = updateConnection(key2, ((Com)telCom.com2()), null, false);
+                                connectionRetenvoyee = updateConnection(key2, telCom.com2(), null, false);
                             }
 
                         }
@@ -162,7 +162,7 @@ namespace Telvirex.TWS.Server.VTI
                         //Gestion du CALLLOG de la connexion dont le cart broadworks est specifique -Normalement reçu pendant le sonnerie
                         if (genericConnection1.m_currentReason == EStateReason.InitiationReason_vicarié)
                         {
-                            genericConnection1.m_currentReason = this.getStateReason(((RemoteUser)((Call)((Com)telCom.com1()).comCall()).remoteUser()).status());
+                            genericConnection1.m_currentReason = this.getStateReason(telCom.com1().comCall().remoteUser().status());
                             if (genericConnection1.m_currentReason == EStateReason.CLEARING_CAUSE_NO_ANSWER)
                             {
                                 genericConnection1.m_connectionDirection = EConnectionDirection.eOut;
@@ -170,16 +170,16 @@ namespace Telvirex.TWS.Server.VTI
                         }
                         break;
                     case (int)ETelComMessageTypes.TelComAnswer:
-                        if (((Com)telCom.Com1).IsComCall() == true)
+                        if (telCom.Com1.IsComCall() == true)
                         {
                             key1 = EConnectionNumber.c1.ToString() + CCOKey;
-                            genericConnection1 = updateConnection(key1, ((Com)telCom.com1()), null);
+                            genericConnection1 = updateConnection(key1, telCom.com1(), null);
                         }
 
-                        if (((Com)telCom.Com2).IsComCall() == true)
+                        if (telCom.Com2.IsComCall() == true)
                         {
                             key2 = EConnectionNumber.c2.ToString() + CCOKey;
-                            connectionRetenvoyee = updateConnection(key2, ((Com)telCom.com2()), null);
+                            connectionRetenvoyee = updateConnection(key2, telCom.com2(), null);
                         }
 
                         if (ccoType == ECCoType.internalIn)
@@ -243,13 +243,13 @@ namespace Telvirex.TWS.Server.VTI
                         if (telCom.Com1 != null)
                         {
                             key1 = EConnectionNumber.c1.ToString() + CCOKey;
-                            genericConnection1 = updateConnection(key1, ((Com)telCom.com1()), null);
+                            genericConnection1 = updateConnection(key1, telCom.com1(), null);
                         }
 
                         if (telCom.HasCom2())
                         {
                             key2 = EConnectionNumber.c2.ToString() + CCOKey;
-                            connectionRetenvoyee = updateConnection(key2, ((Com)telCom.com2()), null);
+                            connectionRetenvoyee = updateConnection(key2, telCom.com2(), null);
                         }
                         if (ccoType == ECCoType.externalOut)
                         {
@@ -277,7 +277,7 @@ namespace Telvirex.TWS.Server.VTI
                         genericConnection1.m_currentState = EConnectionState.CallState_Initiated;
                         if (connectionRetenvoyee != null)
                             connectionRetenvoyee.m_currentState = EConnectionState.CallState_Initiated;
-                        if ((uint)((Asn1EnumeratedType)telCom.telComType()).IntValue == (int)ETelComMessageTypes.TelComDestroy)
+                        if ((uint)telCom.telComType().IntValue == (int)ETelComMessageTypes.TelComDestroy)
                         {
                             updateConnectionCallAction(genericConnection1, telCom);
                         }
@@ -290,19 +290,19 @@ namespace Telvirex.TWS.Server.VTI
                             key1 = EConnectionNumber.c1.ToString() + CCOKey;
                             if (p_genericConnections.ContainsKey(key1))
                             {
-                                genericConnection1 = updateConnection(key1, ((Com)telCom.com1()), null);
+                                genericConnection1 = updateConnection(key1, telCom.com1(), null);
                             }
                         }
 
 
                         if (telCom.HasCom2() == true)
                         {
-                            if (((Com)telCom.Com2).IsComCall() == true)
+                            if (telCom.Com2.IsComCall() == true)
                             {
                                 key2 = EConnectionNumber.c2.ToString() + CCOKey;
                                 if (p_genericConnections.ContainsKey(key2))
                                 {
-                                    connectionRetenvoyee = updateConnection(key2, ((Com)telCom.com2()), null);
+                                    connectionRetenvoyee = updateConnection(key2, telCom.com2(), null);
                                 }
                             }
                         }
@@ -379,7 +379,7 @@ namespace Telvirex.TWS.Server.VTI
 
                 if (this.isFactelActionOk(ref telCom, 0x29))
                 {
-                    if (((RemoteUser)((Call)((Com)telCom.Com1).ComCall).RemoteUser2).Status != 0)
+                    if (telCom.Com1.ComCall.RemoteUser2.Status != 0)
                     {
                         saveJournalisationCCO = new CGenericCCo();
                         saveJournalisationCCO.m_ccoId = "*" + genericCCo.m_ccoId;
@@ -387,9 +387,9 @@ namespace Telvirex.TWS.Server.VTI
                         saveJournalisationCCO.m_ccoType = ECCoType.internalOut;
                         CGenericConnection saveJournalisationConnection = new CGenericConnection();
                         string keySaveJournalisation = EConnectionNumber.c1.ToString() + saveJournalisationCCO.m_ccoId;
-                        saveJournalisationConnection = updateConnection(keySaveJournalisation, ((Com)telCom.com1()), null);
+                        saveJournalisationConnection = updateConnection(keySaveJournalisation, telCom.com1(), null);
                         saveJournalisationConnection.m_currentState = EConnectionState.CallState_Ringing;
-                        saveJournalisationConnection.setSpeaker(0, this.m_domainGuid, saveJournalisationConnection.m_connectionDirection, getRemoteUserNumber(((Call)((Com)telCom.com1()).comCall()).remoteUser2()));
+                        saveJournalisationConnection.setSpeaker(0, this.m_domainGuid, saveJournalisationConnection.m_connectionDirection, getRemoteUserNumber(telCom.com1().comCall().remoteUser2()));
                         updateConversationSpeakers(saveJournalisationConnection);
                         saveJournalisationConnection.updateGenericUser();
                         saveJournalisationConnection.m_connectionDirection = EConnectionDirection.eInt;
@@ -423,7 +423,7 @@ namespace Telvirex.TWS.Server.VTI
                 {
                     if (base.m_Device == "2014")
                     {
-                        TWS_Logger.ClTrace.WriteLine("CDevice({0})-onTelCom({1}->Step8)", new Object[] { base.m_Device, ((Asn1EnumeratedType)telCom.telComType()).IntValue });
+                        TWS_Logger.ClTrace.WriteLine("CDevice({0})-onTelCom({1}->Step8)", new Object[] { base.m_Device, telCom.telComType().IntValue });
                     }
                     base.sendGenericQueueEvent(genericConnection1);
                 }
@@ -572,13 +572,13 @@ namespace Telvirex.TWS.Server.VTI
                     return;
                 }
                 else if (m_forwardInfo.ImmInt != null && m_forwardInfo.ImmInt != string.Empty &&
-                         this.getRemoteUserNumber(((Call)((Com)telCom.Com1).ComCall).RemoteUser).Length <= base.m_Device.Length)
+                         this.getRemoteUserNumber(telCom.Com1.ComCall.RemoteUser).Length <= base.m_Device.Length)
                 {
                     this.AcceptOfferingCallWithForwardInfo(ref telCom, m_forwardInfo.ImmInt, 0, 1);
                     return;
                 }
                 else if (m_forwardInfo.ImmExt != null && m_forwardInfo.ImmExt != string.Empty &&
-                         this.getRemoteUserNumber(((Call)((Com)telCom.Com1).ComCall).RemoteUser).Length > base.m_Device.Length)
+                         this.getRemoteUserNumber(telCom.Com1.ComCall.RemoteUser).Length > base.m_Device.Length)
                 {
                     this.AcceptOfferingCallWithForwardInfo(ref telCom, m_forwardInfo.ImmExt, 0, 2);
                     return;
@@ -589,13 +589,13 @@ namespace Telvirex.TWS.Server.VTI
                     return;
                 }
                 else if (m_forwardInfo.BusyInt != null && m_forwardInfo.BusyInt != string.Empty && p_genericConnections.Count >= 1 &&
-                         this.getRemoteUserNumber(((Call)((Com)telCom.Com1).ComCall).RemoteUser).Length <= base.m_Device.Length)
+                         this.getRemoteUserNumber(telCom.Com1.ComCall.RemoteUser).Length <= base.m_Device.Length)
                 {
                     this.AcceptOfferingCallWithForwardInfo(ref telCom, m_forwardInfo.BusyInt, 0, 4);
                     return;
                 }
                 else if (m_forwardInfo.BusyExt != null && m_forwardInfo.BusyExt != string.Empty && p_genericConnections.Count >= 1 &&
-                         this.getRemoteUserNumber(((Call)((Com)telCom.Com1).ComCall).RemoteUser).Length > base.m_Device.Length)
+                         this.getRemoteUserNumber(telCom.Com1.ComCall.RemoteUser).Length > base.m_Device.Length)
                 {
                     this.AcceptOfferingCallWithForwardInfo(ref telCom, m_forwardInfo.BusyExt, 0, 5);
                     return;
@@ -606,13 +606,13 @@ namespace Telvirex.TWS.Server.VTI
                     return;
                 }
                 else if (m_forwardInfo.NoAnsInt != null && m_forwardInfo.NoAnsInt != string.Empty &&
-                         this.getRemoteUserNumber(((Call)((Com)telCom.Com1).ComCall).RemoteUser).Length <= base.m_Device.Length)
+                         this.getRemoteUserNumber(telCom.Com1.ComCall.RemoteUser).Length <= base.m_Device.Length)
                 {
                     this.AcceptOfferingCallWithForwardInfo(ref telCom, m_forwardInfo.NoAnsInt, 1500, 7);
                     return;
                 }
                 else if (m_forwardInfo.NoAnsExt != null && m_forwardInfo.NoAnsExt != string.Empty &&
-                         this.getRemoteUserNumber(((Call)((Com)telCom.Com1).ComCall).RemoteUser).Length > base.m_Device.Length)
+                         this.getRemoteUserNumber(telCom.Com1.ComCall.RemoteUser).Length > base.m_Device.Length)
                 {
                     this.AcceptOfferingCallWithForwardInfo(ref telCom, m_forwardInfo.NoAnsExt, 1500, 8);
                     return;
@@ -659,9 +659,9 @@ namespace Telvirex.TWS.Server.VTI
 
         public void onSupervisionTelCom(TelComArgument telCom)
         {
-            TWS_Logger.ClTrace.WriteLine("CDevice({0})-onSupervisionTelCom({1})", new Object[] { base.m_Device, ((Asn1EnumeratedType)telCom.telComType()).IntValue });
-            string key = ((Asn1Type)telCom.refCCO()).PrintableValue;
-            switch (((Asn1EnumeratedType)telCom.telComType()).IntValue)
+            TWS_Logger.ClTrace.WriteLine("CDevice({0})-onSupervisionTelCom({1})", new Object[] { base.m_Device, telCom.telComType().IntValue });
+            string key = telCom.refCCO().PrintableValue;
+            switch (telCom.telComType().IntValue)
             {
                 case (int)ETelComMessageTypes.TelComSupervisedStart:
                 case (int)ETelComMessageTypes.TelComSupervisedStop:
@@ -688,9 +688,9 @@ namespace Telvirex.TWS.Server.VTI
 
         public void onSupervisorTelCom(TelComArgument telCom)
         {
-            TWS_Logger.ClTrace.WriteLine("CDevice({0})-onSupervisorTelCom({1})", new Object[] { base.m_Device, ((Asn1EnumeratedType)telCom.telComType()).IntValue });
-            string key = ((Asn1Type)telCom.refCCO()).PrintableValue;
-            switch (((Asn1EnumeratedType)telCom.telComType()).IntValue)
+            TWS_Logger.ClTrace.WriteLine("CDevice({0})-onSupervisorTelCom({1})", new Object[] { base.m_Device, telCom.telComType().IntValue });
+            string key = telCom.refCCO().PrintableValue;
+            switch (telCom.telComType().IntValue)
             {
                 case (int)ETelComMessageTypes.SupervisorTelComSupervisedStart:
                 case (int)ETelComMessageTypes.SupervisorTelComSupervisedStop:

@@ -232,7 +232,7 @@ namespace Telvirex.TWS.Server.VTI
             {
                 Monitor.Enter(this, ref mon);
 
-                TWS_Logger.ClTrace.WriteLine("CDevice({0})-onPretelCom({1}->Enter({2})", m_Device, ((Asn1EnumeratedType)pretelCom.telComType()).IntValue, System.DateTime.Now.ToString());
+                TWS_Logger.ClTrace.WriteLine("CDevice({0})-onPretelCom({1}->Enter({2})", m_Device, pretelCom.telComType().IntValue, System.DateTime.Now.ToString());
                 m_pretelCom = new PreTelComArgument();
                 m_pretelCom.SetValue(pretelCom);
             }
@@ -251,18 +251,18 @@ namespace Telvirex.TWS.Server.VTI
         /// <param name="deviceType"></param>
         public void onTelCom(PopcV3.MODULEPOPC.TelComArgument telCom, EServiceDeviceType deviceType)
         {
-            TWS_Logger.ClTrace.WriteLine("CDevice({0})-onTelCom({1}->Start({2})", m_Device, ((Asn1EnumeratedType)telCom.telComType()).IntValue, System.DateTime.Now.ToString());
+            TWS_Logger.ClTrace.WriteLine("CDevice({0})-onTelCom({1}->Start({2})", m_Device, telCom.telComType().IntValue, System.DateTime.Now.ToString());
             if (m_LastError != EServerError.EServerFailure)
                 WebClientSendServerErrorEvent(EServerError.EServerFailure);
             bool mon = false;
             try
             {
                 Monitor.Enter(this, ref mon);
-                TWS_Logger.ClTrace.WriteLine("CDevice({0})-onTelCom({1}->Enter({2})", m_Device, ((Asn1EnumeratedType)telCom.telComType()).IntValue, System.DateTime.Now.ToString());
+                TWS_Logger.ClTrace.WriteLine("CDevice({0})-onTelCom({1}->Enter({2})", m_Device, telCom.telComType().IntValue, System.DateTime.Now.ToString());
 
                 try
                 {
-                    switch (((Asn1EnumeratedType)telCom.telComType()).IntValue)
+                    switch (telCom.telComType().IntValue)
                     {
                         case (int)MODULEPOPC.MODULEPOPC_TelCom.mt_alerting:
                         case (int)MODULEPOPC.MODULEPOPC_TelCom.mt_connecting:
@@ -280,7 +280,7 @@ namespace Telvirex.TWS.Server.VTI
                 {
                     writeException(ex, "onTelCom");
                 }
-                TWS_Logger.ClTrace.WriteLine("CDevice({0})-onTelCom({1}->Stop({2})", m_Device, ((Asn1EnumeratedType)telCom.telComType()).IntValue, System.DateTime.Now.ToString());
+                TWS_Logger.ClTrace.WriteLine("CDevice({0})-onTelCom({1}->Stop({2})", m_Device, telCom.telComType().IntValue, System.DateTime.Now.ToString());
             }
             finally
             {

@@ -327,7 +327,7 @@ public bool m_bCallGuidGenerator;
             }
 
 
-            ((PopcV3.Remote_Operations_Generic_ROS_PDUs.InvokeId) pdu.Invoke.invokeId()).present().SetValue(m_InvokeID++);
+            pdu.Invoke.invokeId().present().SetValue(m_InvokeID++);
 
             #endregion
             m_enc.Encode(pdu);
@@ -371,7 +371,7 @@ public bool m_bCallGuidGenerator;
                 }
 
 
-                ((PopcV3.Remote_Operations_Generic_ROS_PDUs.InvokeId) pdu.Invoke.invokeId()).present().SetValue(m_InvokeID++);
+                pdu.Invoke.invokeId().present().SetValue(m_InvokeID++);
 
 
                 m_enc.Encode(pdu);
