@@ -450,7 +450,7 @@ namespace Telvirex.TWS.Server.VTI
       iRawPduCounter++;
     }
 
-    private Device OnReceiveEvent(String providerId, ref PopcV3.Remote_Operations_Generic_ROS_PDUs.ROS m_pdu)
+    private Device OnReceiveEvent(String providerId, ref PopcV3.Remote_Operations_Generic_ROS_PDUs.ROS pdu)
     {
       Device device = null;
       Byte[] sip;
@@ -458,20 +458,20 @@ namespace Telvirex.TWS.Server.VTI
 
       try
       {
-        if(m_pdu.IsInvoke() && m_pdu.Invoke.HasArgument())
+        if(pdu.IsInvoke() && pdu.Invoke.HasArgument())
         {
-          if(m_pdu.Invoke.argument().GetTypeValue() is PopcV3.MODULEPOPC.PreTelComArgument)
+          if(pdu.Invoke.argument().GetTypeValue() is PopcV3.MODULEPOPC.PreTelComArgument)
           {
-            PopcV3.MODULEPOPC.PreTelComArgument m_pretelcom;
-            m_pretelcom = (PopcV3.MODULEPOPC.PreTelComArgument)m_pdu.Invoke.argument().GetTypeValue();
-            sip = m_pretelcom.directoryNumber().internalNumber().ByteArrayValue;
+            PopcV3.MODULEPOPC.PreTelComArgument pretelCom;
+            pretelCom = (PopcV3.MODULEPOPC.PreTelComArgument)pdu.Invoke.argument().GetTypeValue();
+            sip = pretelCom.directoryNumber().internalNumber().ByteArrayValue;
             ToolsBox.ByteToString(out sipdevice, ref sip);
             device = (Device)Devices[sipdevice];
             if (device != null)
             {
               if (device.m_provider.m_Id == providerId)
               {
-                device.onPretelCom(m_pretelcom);
+                device.onPretelCom(pretelCom);
               }
               else
               {
@@ -481,21 +481,21 @@ namespace Telvirex.TWS.Server.VTI
 
             m_evtServiceCx.Set();
           }
-          else if(m_pdu.Invoke.argument().GetTypeValue() is PopcV3.MODULEPOPC.TelComArgument)
+          else if(pdu.Invoke.argument().GetTypeValue() is PopcV3.MODULEPOPC.TelComArgument)
           {
-            PopcV3.MODULEPOPC.TelComArgument m_telcom = null;
-            m_telcom = (PopcV3.MODULEPOPC.TelComArgument)m_pdu.Invoke.argument().GetTypeValue();
+            PopcV3.MODULEPOPC.TelComArgument telCom = null;
+            telCom = (PopcV3.MODULEPOPC.TelComArgument)pdu.Invoke.argument().GetTypeValue();
 
-            sip = m_telcom.mainDirectoryNumber().internalNumber().ByteArrayValue;
+            sip = telCom.mainDirectoryNumber().internalNumber().ByteArrayValue;
             
-            switch (m_telcom.telComType().IntValue)
+            switch (telCom.telComType().IntValue)
             {
               case 0x80:
               case 0x81:
-                sip = m_telcom.mainDirectoryNumber().internalNumber().ByteArrayValue;
+                sip = telCom.mainDirectoryNumber().internalNumber().ByteArrayValue;
                 break;
               default:
-                sip = m_telcom.directoryNumber().internalNumber().ByteArrayValue;
+                sip = telCom.directoryNumber().internalNumber().ByteArrayValue;
                 break;
             }
            
@@ -506,7 +506,7 @@ namespace Telvirex.TWS.Server.VTI
             {
               if (device.m_provider.m_Id == providerId)
               {
-                device.onTelCom(m_telcom, EServiceDeviceType.SERVICE_DEVICE_TYPE_VTIXML_SIP);
+                device.onTelCom(telCom, EServiceDeviceType.SERVICE_DEVICE_TYPE_VTIXML_SIP);
               }
               else
               {
@@ -515,35 +515,35 @@ namespace Telvirex.TWS.Server.VTI
             }
             else
             {
-              if (m_telcom.telComType().IntValue != 0x81 &&
-                  m_telcom.telComType().IntValue != 0x80)
+              if (telCom.telComType().IntValue != 0x81 &&
+                  telCom.telComType().IntValue != 0x80)
               {
-                sip = m_telcom.mainDirectoryNumber().internalNumber().ByteArrayValue;
+                sip = telCom.mainDirectoryNumber().internalNumber().ByteArrayValue;
                 ToolsBox.ByteToString(out sipdevice, ref sip);
                 device = (Device)Devices[sipdevice];
                 if (device != null)
                 {
                   if (device.m_provider.m_Id == providerId)
                   {
-                    device.onTelCom(m_telcom, EServiceDeviceType.SERVICE_DEVICE_TYPE_VTIXML_SIP);
+                    device.onTelCom(telCom, EServiceDeviceType.SERVICE_DEVICE_TYPE_VTIXML_SIP);
                   }
                 }
               }
             }
           }
-          else if(m_pdu.Invoke.argument().GetTypeValue() is PopcV3.MODULEPOPC.VoiceOrdersArgument)
+          else if(pdu.Invoke.argument().GetTypeValue() is PopcV3.MODULEPOPC.VoiceOrdersArgument)
           {
-            PopcV3.MODULEPOPC.VoiceOrdersArgument m_voiceOrders;
-            m_voiceOrders = (PopcV3.MODULEPOPC.VoiceOrdersArgument)m_pdu.Invoke.argument().GetTypeValue();
+            PopcV3.MODULEPOPC.VoiceOrdersArgument voiceOrders;
+            voiceOrders = (PopcV3.MODULEPOPC.VoiceOrdersArgument)pdu.Invoke.argument().GetTypeValue();
 
-            sip = m_voiceOrders.directoryNumber().internalNumber().ByteArrayValue;
+            sip = voiceOrders.directoryNumber().internalNumber().ByteArrayValue;
             ToolsBox.ByteToString(out sipdevice, ref sip);
             device = (Device)Devices[sipdevice];
             if (device != null)
             {
               if (device.m_provider.m_Id == providerId)
               {
-                device.onVoiceOrder(m_voiceOrders);
+                device.onVoiceOrder(voiceOrders);
               }
               else
               {
@@ -552,12 +552,12 @@ namespace Telvirex.TWS.Server.VTI
             }
 
           }
-          else if(m_pdu.Invoke.argument().GetTypeValue() is PopcV3.MODULEPOPC.ServiceCxArgument)
+          else if(pdu.Invoke.argument().GetTypeValue() is PopcV3.MODULEPOPC.ServiceCxArgument)
           {
-            PopcV3.MODULEPOPC.ServiceCxArgument m_service;
-            m_service = (PopcV3.MODULEPOPC.ServiceCxArgument)m_pdu.Invoke.argument().GetTypeValue();
+            PopcV3.MODULEPOPC.ServiceCxArgument serviceCx;
+            serviceCx = (PopcV3.MODULEPOPC.ServiceCxArgument)pdu.Invoke.argument().GetTypeValue();
 
-            sip = m_service.directoryNumber().internalNumber().ByteArrayValue;
+            sip = serviceCx.directoryNumber().internalNumber().ByteArrayValue;
             ToolsBox.ByteToString(out sipdevice, ref sip);
             device = (Device)Devices[sipdevice];
             ClTrace.WriteLine("CMonitor({0})->ServiceCxArgument()", sipdevice);
@@ -566,13 +566,13 @@ namespace Telvirex.TWS.Server.VTI
             {
               if (device.m_provider.m_Id == providerId)
               {
-                if (m_service.HasSignallingAddress())
+                if (serviceCx.HasSignallingAddress())
                 {
-                  if (device.m_Site == -1 || (device.m_Site != (Int32)m_service.signallingAddress().site().site().IntValue ||
-                                              device.m_Cluster != (Int32)m_service.signallingAddress().site().cluster().IntValue))
+                  if (device.m_Site == -1 || (device.m_Site != (Int32)serviceCx.signallingAddress().site().site().IntValue ||
+                                              device.m_Cluster != (Int32)serviceCx.signallingAddress().site().cluster().IntValue))
                   {
-                    device.m_Site = (Int32)m_service.signallingAddress().site().site().IntValue;
-                    device.m_Cluster = (Int32)m_service.signallingAddress().site().cluster().IntValue;
+                    device.m_Site = (Int32)serviceCx.signallingAddress().site().site().IntValue;
+                    device.m_Cluster = (Int32)serviceCx.signallingAddress().site().cluster().IntValue;
                     ClTrace.WriteLine("VTIControl->ServiceCxArgument->SetSiteCluster({0},{1})", device.m_Site, device.m_Cluster);
 
                     GetMyProvider(device, false);
@@ -606,23 +606,23 @@ namespace Telvirex.TWS.Server.VTI
             {
               if (device.m_provider.m_Id == providerId)
               {
-                device.onServiceCx(m_service);
+                device.onServiceCx(serviceCx);
               }
             }           
           }
-          else if(m_pdu.Invoke.argument().GetTypeValue() is PopcV3.MODULEPOPC.ServiceLibArgument)
+          else if(pdu.Invoke.argument().GetTypeValue() is PopcV3.MODULEPOPC.ServiceLibArgument)
           {
-            PopcV3.MODULEPOPC.ServiceLibArgument m_servicelib;
-            m_servicelib = (PopcV3.MODULEPOPC.ServiceLibArgument)m_pdu.Invoke.argument().GetTypeValue();
+            PopcV3.MODULEPOPC.ServiceLibArgument serviceLib;
+            serviceLib = (PopcV3.MODULEPOPC.ServiceLibArgument)pdu.Invoke.argument().GetTypeValue();
 
-            sip = m_servicelib.directoryNumber().internalNumber().ByteArrayValue;
+            sip = serviceLib.directoryNumber().internalNumber().ByteArrayValue;
             ToolsBox.ByteToString(out sipdevice, ref sip);
             device = (Device)Devices[sipdevice];
             if (device != null)
             {
               if (device.m_provider.m_Id == providerId)
               {
-                device.onServiceLib(m_servicelib);
+                device.onServiceLib(serviceLib);
                 if (device.m_LastError == EServerError.SERVER_ERROR_SIP_NOT_FOUND)
                   Devices.Remove(device.m_Device);
               }
@@ -632,23 +632,23 @@ namespace Telvirex.TWS.Server.VTI
               }
             }
           }
-          else if(m_pdu.Invoke.argument().GetTypeValue() is PopcV3.MODULEPOPC.ServiceAuditArgument)
+          else if(pdu.Invoke.argument().GetTypeValue() is PopcV3.MODULEPOPC.ServiceAuditArgument)
           {
-            PopcV3.MODULEPOPC.ServiceAuditArgument m_auditResp;
-            m_auditResp = (PopcV3.MODULEPOPC.ServiceAuditArgument)m_pdu.Invoke.argument().GetTypeValue();
+            PopcV3.MODULEPOPC.ServiceAuditArgument auditResp;
+            auditResp = (PopcV3.MODULEPOPC.ServiceAuditArgument)pdu.Invoke.argument().GetTypeValue();
 
-            if(m_auditResp.HasServiceMsg())
+            if(auditResp.HasServiceMsg())
             {
               ClTrace.WriteLine("VTIControl->OnReceiveEvent() ServiceMsg");
-              if(m_auditResp.serviceMsg().SiteOutofService != null)
+              if(auditResp.serviceMsg().SiteOutofService != null)
               {
-                ClTrace.WriteLine("VTIControl->OnReceiveEvent() siteOutofService({0})", m_auditResp.serviceMsg().siteOutofService().site().IntValue);
-                SiteOutOfService((Int32)m_auditResp.serviceMsg().siteOutofService().site().IntValue, providerId);
+                ClTrace.WriteLine("VTIControl->OnReceiveEvent() siteOutofService({0})", auditResp.serviceMsg().siteOutofService().site().IntValue);
+                SiteOutOfService((Int32)auditResp.serviceMsg().siteOutofService().site().IntValue, providerId);
               }
-              else if(m_auditResp.serviceMsg().SiteInService != null)
+              else if(auditResp.serviceMsg().SiteInService != null)
               {
-                ClTrace.WriteLine("VTIControl->OnReceiveEvent() siteInService({0})", m_auditResp.serviceMsg().siteInService().site().IntValue);
-                SiteInService((Int32)m_auditResp.serviceMsg().siteInService().site().IntValue, providerId);
+                ClTrace.WriteLine("VTIControl->OnReceiveEvent() siteInService({0})", auditResp.serviceMsg().siteInService().site().IntValue);
+                SiteInService((Int32)auditResp.serviceMsg().siteInService().site().IntValue, providerId);
               }
             }
 
@@ -658,18 +658,18 @@ namespace Telvirex.TWS.Server.VTI
               provider.m_RecvAudit = provider.m_SendAudit = 0;
             }
           }
-          else if(m_pdu.Invoke.argument().GetTypeValue() is PopcV3.MODULEPOPC.ServerArgument)
+          else if(pdu.Invoke.argument().GetTypeValue() is PopcV3.MODULEPOPC.ServerArgument)
           {
-            PopcV3.MODULEPOPC.ServerArgument m_server;
-            m_server = (PopcV3.MODULEPOPC.ServerArgument)m_pdu.Invoke.argument().GetTypeValue();
-            sip = m_server.directoryNumber().internalNumber().ByteArrayValue;
+            PopcV3.MODULEPOPC.ServerArgument server;
+            server = (PopcV3.MODULEPOPC.ServerArgument)pdu.Invoke.argument().GetTypeValue();
+            sip = server.directoryNumber().internalNumber().ByteArrayValue;
             ToolsBox.ByteToString(out sipdevice, ref sip);
             device = (Device)Devices[sipdevice];
             if (device != null)
             {
               if (device.m_provider.m_Id == providerId || device.m_currentAction == EDeviceAction.ACTION_PROVIDER_CHANGED)
               {
-                device.onServerArgument(m_server);
+                device.onServerArgument(server);
               }
               else
               {
@@ -694,21 +694,21 @@ namespace Telvirex.TWS.Server.VTI
         ClTrace.WriteLine("CMonitor({0})->TryEnter: {1}", m_domain.Name, ok);
       }
       Device device = null;
-      PopcV3.Remote_Operations_Generic_ROS_PDUs.ROS m_pdu = null;
+      PopcV3.Remote_Operations_Generic_ROS_PDUs.ROS pdu = null;
       try
       {        
-        m_pdu = new PopcV3.Remote_Operations_Generic_ROS_PDUs.ROS();
+        pdu = new PopcV3.Remote_Operations_Generic_ROS_PDUs.ROS();
         try
         {
-          m_dec.Decode(e.Pdu, m_pdu);
-          device = OnReceiveEvent(e.Id, ref m_pdu);
+          m_dec.Decode(e.Pdu, pdu);
+          device = OnReceiveEvent(e.Id, ref pdu);
           if (bPduTrace)
           {
             if (e.lgPdu != 15)
             {
               if (device != null)
               {
-                PrintPdu(device.m_Device, m_pdu, "In", e.Id);
+                PrintPdu(device.m_Device, pdu, "In", e.Id);
               }
             }
           }
@@ -726,7 +726,7 @@ namespace Telvirex.TWS.Server.VTI
       catch (Exception ex)
       {
         writeException(ex, "Asn1decoder");
-        PrintPdu("*", m_pdu, "ExpRecEvt", e.Id);
+        PrintPdu("*", pdu, "ExpRecEvt", e.Id);
       }
       finally
       {
@@ -741,8 +741,8 @@ namespace Telvirex.TWS.Server.VTI
     {
       ProviderEventArgs e = o as ProviderEventArgs;
       Device device = null;
-      PopcV3.Remote_Operations_Generic_ROS_PDUs.ROS m_pdu = null;
-      m_pdu = new PopcV3.Remote_Operations_Generic_ROS_PDUs.ROS();
+      PopcV3.Remote_Operations_Generic_ROS_PDUs.ROS pdu = null;
+      pdu = new PopcV3.Remote_Operations_Generic_ROS_PDUs.ROS();
       
       lock (m_dec)
       {
@@ -756,7 +756,7 @@ namespace Telvirex.TWS.Server.VTI
         
         try
         {
-          m_dec.Decode(e.Pdu, m_pdu);
+          m_dec.Decode(e.Pdu, pdu);
         }
         catch (Exception ex)
         {
@@ -769,20 +769,20 @@ namespace Telvirex.TWS.Server.VTI
         }
       }
 
-      device = OnReceiveEvent(e.Id, ref m_pdu);
+      device = OnReceiveEvent(e.Id, ref pdu);
       if(bPduTrace)
       {
         if(e.lgPdu != 15)
         {
           if(device != null)
           {
-            PrintPdu(device.m_Device, m_pdu, "In", e.Id);
+            PrintPdu(device.m_Device, pdu, "In", e.Id);
           }
         }
       }
     }
     
-    private void ReceiveAlarm001(object sender, ProviderEventArgs e)
+    private void ReceiveAlarmOnThreadPool(object sender, ProviderEventArgs e)
     {        
       Int32 workerThreads;
       Int32 completionPortThreads;

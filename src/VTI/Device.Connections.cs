@@ -30,16 +30,16 @@ namespace Telvirex.TWS.Server.VTI
                         {
                             if (serviceCx.SupplementaryDatas.vmNumber().IsInternalNumber())
                             {
-                                byte[] m_bBuffer = serviceCx.SupplementaryDatas.vmNumber().internalNumber().ByteArrayValue;
+                                byte[] buffer = serviceCx.SupplementaryDatas.vmNumber().internalNumber().ByteArrayValue;
                                 string sAsciiValue;
-                                ToolsBox.ByteToString(out sAsciiValue, ref m_bBuffer);
+                                ToolsBox.ByteToString(out sAsciiValue, ref buffer);
                                 this.m_vmNumber = sAsciiValue;
                             }
                             else if (serviceCx.SupplementaryDatas.vmNumber().IsExternalNumber())
                             {
-                                byte[] m_bBuffer = serviceCx.SupplementaryDatas.vmNumber().externalNumber().digits().ByteArrayValue;
+                                byte[] buffer = serviceCx.SupplementaryDatas.vmNumber().externalNumber().digits().ByteArrayValue;
                                 string sAsciiValue;
-                                ToolsBox.ByteToString(out sAsciiValue, ref m_bBuffer);
+                                ToolsBox.ByteToString(out sAsciiValue, ref buffer);
                                 this.m_vmNumber = sAsciiValue;
                             }
                         }
@@ -151,19 +151,19 @@ namespace Telvirex.TWS.Server.VTI
                                         // Send it
                                         if (!this.m_VMTWSFIRST)
                                         {
-                                            CNotification m_notification = new CNotification();
-                                            m_notification.Acls = new List<string>();
-                                            m_notification.Acls.Add(this.m_UserGuid);
-                                            m_notification.ActionType = EActionType.eCMD;
-                                            m_notification.CreatedAt = DateTime.Now;
-                                            m_notification.NotifGuid = "PBXVOICEMAIL-" + this.m_UserGuid;
-                                            m_notification.OwnerGuid = this.m_UserGuid;
-                                            m_notification.Parameter = string.Empty;
+                                            CNotification notification = new CNotification();
+                                            notification.Acls = new List<string>();
+                                            notification.Acls.Add(this.m_UserGuid);
+                                            notification.ActionType = EActionType.eCMD;
+                                            notification.CreatedAt = DateTime.Now;
+                                            notification.NotifGuid = "PBXVOICEMAIL-" + this.m_UserGuid;
+                                            notification.OwnerGuid = this.m_UserGuid;
+                                            notification.Parameter = string.Empty;
                                             if (m_vmNumberOfMessage == 1)
-                                                m_notification.Summary = "*";
+                                                notification.Summary = "*";
                                             else
-                                                m_notification.Summary = m_vmNumberOfMessage.ToString();
-                                            CContext.Controllers.Notifications.SendNotification(m_notification, true);
+                                                notification.Summary = m_vmNumberOfMessage.ToString();
+                                            CContext.Controllers.Notifications.SendNotification(notification, true);
                                         }
                                     }
                                 }
@@ -500,9 +500,9 @@ namespace Telvirex.TWS.Server.VTI
             CGenericConnection connection = null;
             CGenericConnectionSupervision sconnection;
 
-            byte[] m_bBuffer = telCom.directoryNumber().internalNumber().ByteArrayValue;
+            byte[] buffer = telCom.directoryNumber().internalNumber().ByteArrayValue;
             string sAsciiValue;
-            ToolsBox.ByteToString(out sAsciiValue, ref m_bBuffer);
+            ToolsBox.ByteToString(out sAsciiValue, ref buffer);
 
             connection = new CGenericConnection(m_domainGuid, m_UserGuid, connectionId);
             connection.m_connectionId = connectionId;

@@ -25,7 +25,7 @@ namespace Telvirex.TWS.Server.VTI
                 CGenericCCo saveJournalisationCCO = null;
 
                 CGenericConnection genericConnection1 = null;
-                CGenericConnection connectionRetenvoyee = null;
+                CGenericConnection genericConnection2 = null;
 
 
 
@@ -114,23 +114,23 @@ namespace Telvirex.TWS.Server.VTI
                         if (ccoType == ECCoType.internalIn)
                         {
                             key2 = EConnectionNumber.c2.ToString() + CCOKey;
-                            connectionRetenvoyee = getConnection(key2);
+                            genericConnection2 = getConnection(key2);
 
                             EConnectionState GCcurrentState = genericConnection1.m_currentState;
                             EStateReason GCCurrentReason = genericConnection1.m_currentReason;
 
-                            EConnectionState GC2currentState = connectionRetenvoyee.m_currentState;
-                            EStateReason GC2CurrentReason = connectionRetenvoyee.m_currentReason;
+                            EConnectionState GC2currentState = genericConnection2.m_currentState;
+                            EStateReason GC2CurrentReason = genericConnection2.m_currentReason;
 
                             ECCoState CCoCurrentState = genericCCo.m_ccoState;
                             ECCoType CCoCurrentType = genericCCo.m_ccoType;
 
 
                             genericConnection1.m_currentState = EConnectionState.CallState_Null;
-                            connectionRetenvoyee.m_currentState = EConnectionState.CallState_Null;
+                            genericConnection2.m_currentState = EConnectionState.CallState_Null;
 
                             genericConnection1.m_currentReason = EStateReason.InitiationReason_internalCall;
-                            connectionRetenvoyee.m_currentReason = EStateReason.InitiationReason_internalCall;
+                            genericConnection2.m_currentReason = EStateReason.InitiationReason_internalCall;
 
 
 
@@ -154,7 +154,7 @@ namespace Telvirex.TWS.Server.VTI
                             {
                                 key2 = EConnectionNumber.c2.ToString() + CCOKey;
 
-                                connectionRetenvoyee = updateConnection(key2, telCom.com2(), null, false);
+                                genericConnection2 = updateConnection(key2, telCom.com2(), null, false);
                             }
 
                         }
@@ -179,32 +179,32 @@ namespace Telvirex.TWS.Server.VTI
                         if (telCom.Com2.IsComCall() == true)
                         {
                             key2 = EConnectionNumber.c2.ToString() + CCOKey;
-                            connectionRetenvoyee = updateConnection(key2, telCom.com2(), null);
+                            genericConnection2 = updateConnection(key2, telCom.com2(), null);
                         }
 
                         if (ccoType == ECCoType.internalIn)
                         {
-                            if (genericConnection1.m_currentState == EConnectionState.CallState_Connected && connectionRetenvoyee.m_currentState == EConnectionState.CallState_Connected)
+                            if (genericConnection1.m_currentState == EConnectionState.CallState_Connected && genericConnection2.m_currentState == EConnectionState.CallState_Connected)
                             {
                                 genericCCo.m_ccoType = ECCoType.internalIn;
                             }
                             else
                             {
                                 EConnectionState CalledState = genericConnection1.m_currentState;
-                                EConnectionState CalledState2 = connectionRetenvoyee.m_currentState;
+                                EConnectionState CalledState2 = genericConnection2.m_currentState;
 
                                 EStateReason CalledReason = genericConnection1.m_currentReason;
-                                EStateReason CalledReason2 = connectionRetenvoyee.m_currentReason;
+                                EStateReason CalledReason2 = genericConnection2.m_currentReason;
 
                                 ECCoState CCoCurrentState = genericCCo.m_ccoState;
                                 ECCoType CCoCurrentType = genericCCo.m_ccoType;
 
                                 genericConnection1.m_currentState = EConnectionState.CallState_Null;
-                                connectionRetenvoyee.m_currentState = EConnectionState.CallState_Null;
+                                genericConnection2.m_currentState = EConnectionState.CallState_Null;
 
 
                                 genericConnection1.m_currentReason = EStateReason.InitiationReason_internalCall;
-                                connectionRetenvoyee.m_currentReason = EStateReason.InitiationReason_internalCall;
+                                genericConnection2.m_currentReason = EStateReason.InitiationReason_internalCall;
 
                                 
                                 updateCCoConnections(ref genericCCo);
@@ -215,14 +215,14 @@ namespace Telvirex.TWS.Server.VTI
                                 //Pour ne pas avoir de latence entre l'evenement et le callaction de l'appel en cours 
                                 //Raison: lorsque l'on arrive ici les 2 postes sont en etat connecté d'ou l'evenement callaction incohérent
                                 genericConnection1.m_callAction = new CCallAction();
-                                connectionRetenvoyee.m_callAction = new CCallAction();
+                                genericConnection2.m_callAction = new CCallAction();
                                 base.sendGenericEvent(base.genericCCos);
                                 
 
                                 genericConnection1.m_currentState = CalledState;
-                                connectionRetenvoyee.m_currentState = CalledState2;
+                                genericConnection2.m_currentState = CalledState2;
                                 genericConnection1.m_currentReason = CalledReason;
-                                connectionRetenvoyee.m_currentReason = CalledReason2;
+                                genericConnection2.m_currentReason = CalledReason2;
                                 genericCCo.m_ccoState = CCoCurrentState;
                                 genericCCo.m_ccoType = CCoCurrentType;
                             }
@@ -230,11 +230,11 @@ namespace Telvirex.TWS.Server.VTI
                         if (genericConnection1.m_lastState == EConnectionState.CallState_Initiated)
                         {
                             updateConnectionCallAction(genericConnection1, telCom);
-                            connectionRetenvoyee.m_callAction = new CCallAction();
+                            genericConnection2.m_callAction = new CCallAction();
                         }
                         else
                         {
-                            updateConnectionCallAction(connectionRetenvoyee, telCom);
+                            updateConnectionCallAction(genericConnection2, telCom);
                             genericConnection1.m_callAction = new CCallAction();
                         }
 
@@ -249,16 +249,16 @@ namespace Telvirex.TWS.Server.VTI
                         if (telCom.HasCom2())
                         {
                             key2 = EConnectionNumber.c2.ToString() + CCOKey;
-                            connectionRetenvoyee = updateConnection(key2, telCom.com2(), null);
+                            genericConnection2 = updateConnection(key2, telCom.com2(), null);
                         }
                         if (ccoType == ECCoType.externalOut)
                         {
                             genericConnection1.m_currentState = EConnectionState.CallState_Null;
-                            if (connectionRetenvoyee != null)
-                                connectionRetenvoyee.m_currentState = EConnectionState.CallState_Null;
+                            if (genericConnection2 != null)
+                                genericConnection2.m_currentState = EConnectionState.CallState_Null;
                             genericConnection1.m_callAction = new CCallAction();
-                            if (connectionRetenvoyee != null)
-                                connectionRetenvoyee.m_callAction = new CCallAction();
+                            if (genericConnection2 != null)
+                                genericConnection2.m_callAction = new CCallAction();
 
                             updateCCoConnections(ref genericCCo);
 
@@ -266,8 +266,8 @@ namespace Telvirex.TWS.Server.VTI
                             if (isNameServiceEnable == true)
                             {
                                 CGenericConnection.save(genericConnection1, false);
-                                if (connectionRetenvoyee != null)
-                                    CGenericConnection.save(connectionRetenvoyee, false);
+                                if (genericConnection2 != null)
+                                    CGenericConnection.save(genericConnection2, false);
                             }
                             base.sendGenericEvent(base.genericCCos);
 
@@ -275,8 +275,8 @@ namespace Telvirex.TWS.Server.VTI
                         genericCCo.m_ccoState = ECCoState.CCoState_Outgoing;
                         genericCCo.m_ccoType = ECCoType.internalIn;
                         genericConnection1.m_currentState = EConnectionState.CallState_Initiated;
-                        if (connectionRetenvoyee != null)
-                            connectionRetenvoyee.m_currentState = EConnectionState.CallState_Initiated;
+                        if (genericConnection2 != null)
+                            genericConnection2.m_currentState = EConnectionState.CallState_Initiated;
                         if ((uint)telCom.telComType().IntValue == (int)ETelComMessageTypes.TelComDestroy)
                         {
                             updateConnectionCallAction(genericConnection1, telCom);
@@ -302,7 +302,7 @@ namespace Telvirex.TWS.Server.VTI
                                 key2 = EConnectionNumber.c2.ToString() + CCOKey;
                                 if (p_genericConnections.ContainsKey(key2))
                                 {
-                                    connectionRetenvoyee = updateConnection(key2, telCom.com2(), null);
+                                    genericConnection2 = updateConnection(key2, telCom.com2(), null);
                                 }
                             }
                         }
@@ -357,24 +357,24 @@ namespace Telvirex.TWS.Server.VTI
                     this.setSpeakerCallLogForStats(ref genericConnection1);
                 }
 
-                if (connectionRetenvoyee != null)
+                if (genericConnection2 != null)
                 {
-                    connectionRetenvoyee.setCurrentState();
+                    genericConnection2.setCurrentState();
 
-                    if (connectionRetenvoyee.m_currentState != EConnectionState.CallState_Unknown)
+                    if (genericConnection2.m_currentState != EConnectionState.CallState_Unknown)
                     {
-                        updateConversationSpeakers(connectionRetenvoyee);
-                        connectionRetenvoyee.updateGenericUser();
-                        connectionRetenvoyee.setCalledSpeaker(m_domainGuid, connectionRetenvoyee.m_connectionDirection, calledPhoneNumber);
+                        updateConversationSpeakers(genericConnection2);
+                        genericConnection2.updateGenericUser();
+                        genericConnection2.setCalledSpeaker(m_domainGuid, genericConnection2.m_connectionDirection, calledPhoneNumber);
                         if (this != null)
                         {
 
-                            WebClientSendConnectionEvent(connectionRetenvoyee);
+                            WebClientSendConnectionEvent(genericConnection2);
                         }
 
                     }
 
-                    this.setSpeakerCallLogForStats(ref connectionRetenvoyee);
+                    this.setSpeakerCallLogForStats(ref genericConnection2);
                 }
 
                 if (this.isFactelActionOk(ref telCom, 0x29))
@@ -467,42 +467,42 @@ namespace Telvirex.TWS.Server.VTI
                     }
                 }
 
-                if (connectionRetenvoyee != null)
+                if (genericConnection2 != null)
                 {
-                    if (connectionRetenvoyee.m_currentState == EConnectionState.CallState_Null)
+                    if (genericConnection2.m_currentState == EConnectionState.CallState_Null)
                     {
-                        base.updateConverssationCallLog(connectionRetenvoyee);
+                        base.updateConverssationCallLog(genericConnection2);
 
-                        if (this.p_genericActiveConnection != null && this.p_genericActiveConnection.m_connectionId == connectionRetenvoyee.m_connectionId)
+                        if (this.p_genericActiveConnection != null && this.p_genericActiveConnection.m_connectionId == genericConnection2.m_connectionId)
                         {
                             this.p_genericActiveConnection = null;
                         }
-                        if (m_Delivered.Contains(connectionRetenvoyee))
+                        if (m_Delivered.Contains(genericConnection2))
                         {
-                            m_Delivered.Remove(connectionRetenvoyee);
+                            m_Delivered.Remove(genericConnection2);
                         }
-                        if (connectionRetenvoyee.m_currentReason != EStateReason.CLEARING_CAUSE_BUSY)
+                        if (genericConnection2.m_currentReason != EStateReason.CLEARING_CAUSE_BUSY)
                         {
-                            p_genericConnections.Remove(connectionRetenvoyee.m_connectionId);
+                            p_genericConnections.Remove(genericConnection2.m_connectionId);
                         }
                     }
-                    else if (connectionRetenvoyee.m_currentState == EConnectionState.CallState_Ringing &&
-                             connectionRetenvoyee.m_connectionDirection == EConnectionDirection.eOut)
+                    else if (genericConnection2.m_currentState == EConnectionState.CallState_Ringing &&
+                             genericConnection2.m_connectionDirection == EConnectionDirection.eOut)
                     {
-                        if (connectionRetenvoyee.genericForwardedUser == null &&
-                            connectionRetenvoyee.genericLastRedirectedUser == null &&
-                            connectionRetenvoyee.m_Users != null && connectionRetenvoyee.m_Users.Length == 1)
+                        if (genericConnection2.genericForwardedUser == null &&
+                            genericConnection2.genericLastRedirectedUser == null &&
+                            genericConnection2.m_Users != null && genericConnection2.m_Users.Length == 1)
                         {
-                            m_lastCalledNumber = connectionRetenvoyee.m_Users[0].m_rawUserNumber;
+                            m_lastCalledNumber = genericConnection2.m_Users[0].m_rawUserNumber;
                         }
 
                     }
 
-                    if (genericConnection1 != null && genericConnection1.m_currentState == EConnectionState.CallState_Null && connectionRetenvoyee.m_currentState != EConnectionState.CallState_Null)
+                    if (genericConnection1 != null && genericConnection1.m_currentState == EConnectionState.CallState_Null && genericConnection2.m_currentState != EConnectionState.CallState_Null)
                     {
-                        p_genericConnections.Remove(connectionRetenvoyee.m_connectionId);
-                        connectionRetenvoyee.m_connectionId = genericConnection1.m_connectionId;
-                        p_genericConnections[connectionRetenvoyee.m_connectionId] =  connectionRetenvoyee;
+                        p_genericConnections.Remove(genericConnection2.m_connectionId);
+                        genericConnection2.m_connectionId = genericConnection1.m_connectionId;
+                        p_genericConnections[genericConnection2.m_connectionId] =  genericConnection2;
                         
                     }
 

@@ -511,12 +511,12 @@ public bool m_bCallGuidGenerator;
 
 			m_msOut.Position = 0;
                 
-            Int16 ushLongueur = IPAddress.HostToNetworkOrder((Int16)0x300);
+            Int16 tpktVersion = IPAddress.HostToNetworkOrder((Int16)0x300);
             Int16 lgpdu = IPAddress.HostToNetworkOrder((Int16)(pduEnc.Length + 5));
 
 			Byte crc  = 0xe8;
 						
-			m_bwOut.Write(ushLongueur);
+			m_bwOut.Write(tpktVersion);
 			m_bwOut.Write(lgpdu);
 			m_bwOut.Write(crc);
 			m_bwOut.Write(pduEnc, 0, pduEnc.Length);
