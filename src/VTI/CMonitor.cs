@@ -490,8 +490,8 @@ namespace Telvirex.TWS.Server.VTI
             
             switch (telCom.telComType().IntValue)
             {
-              case 0x80:
-              case 0x81:
+              case (int)ETelComMessageTypes.TelComSupervisedStart:
+              case (int)ETelComMessageTypes.TelComSupervisedStop:
                 sip = telCom.mainDirectoryNumber().internalNumber().ByteArrayValue;
                 break;
               default:
@@ -515,8 +515,8 @@ namespace Telvirex.TWS.Server.VTI
             }
             else
             {
-              if (telCom.telComType().IntValue != 0x81 &&
-                  telCom.telComType().IntValue != 0x80)
+              if (telCom.telComType().IntValue != (int)ETelComMessageTypes.TelComSupervisedStop &&
+                  telCom.telComType().IntValue != (int)ETelComMessageTypes.TelComSupervisedStart)
               {
                 sip = telCom.mainDirectoryNumber().internalNumber().ByteArrayValue;
                 ToolsBox.ByteToString(out sipdevice, ref sip);

@@ -231,7 +231,7 @@ namespace Telvirex.TWS.Server.VTI
 
                 // action_facTel
                 ActionChoice el3 = acl.action_FacTel().NewElement();
-                el3.SetValue(0);    // c0_Unhold
+                el3.SetValue((long)VTIConst.ActionFacTel.c0_Unhold);
                 acl.action_FacTel().Add((ActionChoiceSeqOf32._element_)el3);
 
                 return SendAction_CallList(ref telCom, 1, acl);
@@ -609,7 +609,7 @@ namespace Telvirex.TWS.Server.VTI
                 ActionCallList acl = new ActionCallList();
 
                 ActionChoice el3 = acl.action_FacTel().NewElement();
-                el3.SetValue(40);
+                el3.SetValue((long)VTIConst.ActionFacTel.c40_Decline);
                 acl.action_FacTel().Add((ActionChoiceSeqOf32._element_)el3);
 
                 return SendAction_CallList(ref telCom, 2, acl);

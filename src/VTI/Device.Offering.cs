@@ -20,7 +20,7 @@ namespace Telvirex.TWS.Server.VTI
 		
 			if(telCom != null)
 			{
-				if (!isFactelActionOk(ref telCom, 39))
+				if (!isFactelActionOk(ref telCom, (int)VTIConst.ActionFacTel.c39_Accept))
 				{
 					ClTrace.WriteLine("CDevice->AcceptOfferingCallWithForwardInfo->c9_Accept({0}) - failed", this.m_Device);
 					return EError.eErrorWrongParameters;
@@ -70,7 +70,7 @@ namespace Telvirex.TWS.Server.VTI
 		
 			if(telCom != null)
 			{
-				if (!isFactelActionOk(ref telCom, 39))
+				if (!isFactelActionOk(ref telCom, (int)VTIConst.ActionFacTel.c39_Accept))
 				{
 					ClTrace.WriteLine("CDevice->AcceptOfferingCallWithForwardInfo->c9_Accept({0}) - failed", this.m_Device);
 					return EError.eErrorWrongParameters;

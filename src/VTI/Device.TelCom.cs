@@ -56,7 +56,7 @@ namespace Telvirex.TWS.Server.VTI
                     p_telComs[CCOKey] = telCom;
                 }
 
-                if ((uint)telCom.telComStatus().IntValue == 8 &&
+                if ((uint)telCom.telComStatus().IntValue == (int)EutTelComStatus.rqtTeleServiceRequest &&
                     this.m_preOfferingAutoAnswer == true)
                 {
                     this.onPreOfferingTelCom(telCom);
