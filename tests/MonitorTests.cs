@@ -1,4 +1,4 @@
-// One test a job (../shared/DESIGN.md "The jobs"): the host's call on the monitor, what the PBX received, what the clients got.
+// One test a feature of the service: the host's call on the monitor, what the PBX received, what the clients got.
 using System;
 using System.IO;
 using System.Linq;
@@ -14,7 +14,7 @@ using TWS_Context;
 using TWS_Database;
 using Xunit;
 
-public class JobTests
+public class MonitorTests
 {
     const EConnectionState Connected = EConnectionState.CallState_Connected, Ringing = EConnectionState.CallState_Ringing,
         Held = EConnectionState.OnHold, Consulted = EConnectionState.QueryConference;
@@ -24,7 +24,7 @@ public class JobTests
     static bool Released(Rig r, string device) { return Rig.Wait(() => r.Monitor.QueryGenericCCosByDevice(device).Length == 0); }
 
     [Fact]
-    public void Job01_Link_ConnectsFramesReconnectsAndIsManaged()
+    public void Link_ConnectsFramesReconnectsAndIsManaged()
     {
         using Rig r = new Rig();
         Assert.Equal(1, r.Pbx.Connections);
@@ -47,7 +47,7 @@ public class JobTests
     }
 
     [Fact]
-    public void Job02_Audit_AnsweredKeepsTheLinkSiteMessagesAndSilenceRestartsIt()
+    public void Audit_AnsweredKeepsTheLinkSiteMessagesAndSilenceRestartsIt()
     {
         using Rig r = new Rig(parameters: new (string, object)[] { ("TWS_VTIXML-Audit", 100), ("TWS_VTIXML-AuditLost", 2) });
         Assert.NotNull(r.Pdu("ServiceAudit", nth: 6));
@@ -62,7 +62,7 @@ public class JobTests
     }
 
     [Fact]
-    public void Job03_CtiMonitor_ServiceCxAnswerSetsTheDeviceAndStopSendsServiceLib()
+    public void CtiMonitor_ServiceCxAnswerSetsTheDeviceAndStopSendsServiceLib()
     {
         using Rig r = new Rig(pbx: new PbxServer { Site = 4, Cluster = 2, VmNumber = "8123", MonitoredSet = 7 });
         Device d = r.Cti("1001");
@@ -78,7 +78,7 @@ public class JobTests
     }
 
     [Fact]
-    public void Job04_Softphone_ServiceCxCarriesTheMediaAddressAndCodecs()
+    public void Softphone_ServiceCxCarriesTheMediaAddressAndCodecs()
     {
         using Rig r = new Rig();
         Assert.Equal(EError.NOERROR, r.Monitor.WebStartVoipMonitor("TWS-CAL", "1002", "127.0.0.1", 40000, "G711A", 20));
@@ -93,7 +93,7 @@ public class JobTests
     }
 
     [Fact]
-    public void Job05_CallEvents_TelComsBecomeConnectionsCCosAndSupervisionEvents()
+    public void CallEvents_TelComsBecomeConnectionsCCosAndSupervisionEvents()
     {
         using Rig r = new Rig();
         r.Cti("1001");
@@ -121,7 +121,7 @@ public class JobTests
     }
 
     [Fact]
-    public void Job06_MakeCall_SendsThePreTelComAndTheCallConnects()
+    public void MakeCall_SendsThePreTelComAndTheCallConnects()
     {
         using Rig r = new Rig();
         r.Cti("1001");
@@ -134,7 +134,7 @@ public class JobTests
     }
 
     [Fact]
-    public void Job07_Answer_ByIdQueuedAndAutomaticallyFromANumber()
+    public void Answer_ByIdQueuedAndAutomaticallyFromANumber()
     {
         using Rig r = new Rig();
         foreach (string d in new[] { "1001", "1002", "1003" }) r.Cti(d);
@@ -151,7 +151,7 @@ public class JobTests
     }
 
     [Fact]
-    public void Job08_ClearAndTransferByHangingUp()
+    public void ClearAndTransferByHangingUp()
     {
         using Rig r = new Rig();
         foreach (string d in new[] { "1001", "1002", "1003", "1004" }) r.Cti(d);
@@ -173,7 +173,7 @@ public class JobTests
     }
 
     [Fact]
-    public void Job09_HoldRetrieveReconnectAlternate()
+    public void HoldRetrieveReconnectAlternate()
     {
         using Rig r = new Rig();
         foreach (string d in new[] { "1001", "1002", "1003", "1004", "1005", "1006" }) r.Cti(d);
@@ -210,7 +210,7 @@ public class JobTests
     }
 
     [Fact]
-    public void Job10_Consultation_HoldsTheCallAndCallsTheNumber()
+    public void Consultation_HoldsTheCallAndCallsTheNumber()
     {
         using Rig r = new Rig();
         r.Cti("1001");
@@ -228,7 +228,7 @@ public class JobTests
     }
 
     [Fact]
-    public void Job11_SingleStepTransferAndMake2CallTransfer()
+    public void SingleStepTransferAndMake2CallTransfer()
     {
         using Rig r = new Rig();
         foreach (string d in new[] { "1001", "1002", "1003" }) r.Cti(d);
@@ -246,7 +246,7 @@ public class JobTests
     }
 
     [Fact]
-    public void Job12_Conference_OfTheTwoCallsOfOneCCo()
+    public void Conference_OfTheTwoCallsOfOneCCo()
     {
         using Rig r = new Rig();
         foreach (string d in new[] { "1001", "1002", "1003" }) r.Cti(d);
@@ -264,7 +264,7 @@ public class JobTests
     }
 
     [Fact]
-    public void Job13_DivertAndIntercept()
+    public void DivertAndIntercept()
     {
         using Rig r = new Rig();
         foreach (string d in new[] { "1001", "1002", "1003", "1004", "1005" }) r.Cti(d);
@@ -290,7 +290,7 @@ public class JobTests
     }
 
     [Fact]
-    public void Job14_IntrudeAndCallbackOnARingingCall()
+    public void IntrudeAndCallbackOnARingingCall()
     {
         using Rig r = new Rig(pbx: new PbxServer { AnswerDelayMs = -1 });
         foreach (string d in new[] { "1001", "1002", "1003", "1004" })
@@ -319,7 +319,7 @@ public class JobTests
     }
 
     [Fact]
-    public void Job15_Offering_AcceptRejectForwardAndTheAutomaticAnswer()
+    public void Offering_AcceptRejectForwardAndTheAutomaticAnswer()
     {
         using Rig r = new Rig();
         foreach (string d in new[] { "1002", "1003", "1004" })
@@ -343,7 +343,7 @@ public class JobTests
     }
 
     [Fact]
-    public void Job16_Forwards_SetAndUsedByTheOffering()
+    public void Forwards_SetAndUsedByTheOffering()
     {
         using Rig r = new Rig();
         r.Cti("1001");
@@ -358,7 +358,7 @@ public class JobTests
     }
 
     [Fact]
-    public void Job17_Dtmf_SentOnTheActiveCall()
+    public void Dtmf_SentOnTheActiveCall()
     {
         using Rig r = new Rig();
         r.Cti("1001");
@@ -368,7 +368,7 @@ public class JobTests
     }
 
     [Fact]
-    public void Job18_VoiceOrders_RtpMediaDtmfToPlayDtmfEventAndTheirXml()
+    public void VoiceOrders_RtpMediaDtmfToPlayDtmfEventAndTheirXml()
     {
         using Rig r = new Rig();
         r.Monitor.WebStartVoipMonitor("TWS-CAL", "1002", "127.0.0.1", 40000, "G711A", 20);
@@ -385,7 +385,7 @@ public class JobTests
     }
 
     [Fact]
-    public void Job19_ServerFacilities_VoicemailForwardAndAgentGroup()
+    public void ServerFacilities_VoicemailForwardAndAgentGroup()
     {
         using Rig r = new Rig();
         r.Cti("1001");
@@ -399,7 +399,7 @@ public class JobTests
     }
 
     [Fact]
-    public void Job20_Queries_DevicesActiveCallsCCosAndDeviceSets()
+    public void Queries_DevicesActiveCallsCCosAndDeviceSets()
     {
         using Rig r = new Rig();
         r.Cti("1001");
@@ -418,7 +418,7 @@ public class JobTests
     }
 
     [Fact]
-    public void Job21_SavedDevicesAreMonitoredAgainOnARestoringStart()
+    public void SavedDevicesAreMonitoredAgainOnARestoringStart()
     {
         string file = AppDomain.CurrentDomain.BaseDirectory + "TWS_VTIXMLServices_saved.ser";
         using (Rig first = new Rig(domain: "saved"))
@@ -434,7 +434,7 @@ public class JobTests
     }
 
     [Fact]
-    public void Job22_PduTracesRawPduTraceAndSysLog()
+    public void PduTracesRawPduTraceAndSysLog()
     {
         using Rig r = new Rig();
         r.Cti("1001");
@@ -459,7 +459,7 @@ public class JobTests
     }
 
     [Fact]
-    public void Job23_AutoStartOfTheDatabaseUsersAndConfigChanges()
+    public void AutoStartOfTheDatabaseUsersAndConfigChanges()
     {
         CContext.Database.Add(new CContact { Guid = "user1", IsUser = true, DomainGuid = "auto", Devices = { new CDevice { Number = "3001", Protocole = EProtocol.PROTOCOL_VTIXML } } });
         try
