@@ -3,7 +3,6 @@ using Telvirex.TWS.GenericClass;
 using TWS_Database;
 using Unigone.Asn1RT.Type;
 using PopcV3.MODULEPOPC;
-using PopcV3.Remote_Operations_Generic_ROS_PDUs;
 using TWS_Logger;
 using System.Threading;
 using System.Net.NetworkInformation;

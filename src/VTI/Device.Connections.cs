@@ -1,7 +1,6 @@
 using System;
 using System.Text;
 using PopcV3.MODULEPOPC;
-using Unigone.Asn1RT.Type;
 using Telvirex.TWS.GenericClass;
 using TWS_Constants;
 using TWS_Logger;

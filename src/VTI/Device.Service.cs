@@ -8,7 +8,6 @@ using Telvirex.TWS.GenericClass;
 using PopcV3.Remote_Operations_Generic_ROS_PDUs;
 using PopcV3.MODULEPOPC;
 
-using Unigone.Asn1RT.Type;
 
 using TWS_Constants;
 using TWS_Logger;

@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using PopcV3.MODULEPOPC;
-using Unigone.Asn1RT.Type;
 using TWS_Logger;
 using TWS_Constants;
 using Telvirex.TWS.GenericClass;

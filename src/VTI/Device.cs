@@ -1,6 +1,5 @@
 using System;
 using System.Threading;
-using Unigone.Asn1RT.Type;
 using PopcV3.MODULEPOPC;
 using PopcV3.Remote_Operations_Generic_ROS_PDUs;
 using Telvirex.TWS.GenericClass;
