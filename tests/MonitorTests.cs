@@ -148,6 +148,20 @@ public class MonitorTests
         Assert.Equal(EError.NOERROR, r.M.AutoAnswerCallFrom("1003", "7777"));
         r.Pbx.Command("call 1003 7777");
         Assert.NotNull(r.Connection("1003", Connected, "7777"));
+        r.Cti("1004");
+        TelComArgument t = new TelComArgument();
+        t.refCCO().SetValue(90);
+        t.telComType().SetValue((int)ETelComMessageTypes.TelComEstablish);
+        t.telComStatus().SetValue((int)ETelComValues.OfferingTelCom);
+        t.directoryNumber().internalNumber().SetValue(Encoding.ASCII.GetBytes("1004"));
+        t.com1().comCall().status().SetValue((int)ESatusChoice.offered);
+        t.com1().comCall().remoteUser().identity().directoryNumber().internalNumber().SetValue(Encoding.ASCII.GetBytes("8888"));
+        ActionChoiceSeqOf32._element_ answer = t.com1().comCall().actionCallList().action_FacTel().NewElement();
+        answer.SetValue(41);
+        t.com1().comCall().actionCallList().action_FacTel().Add(answer);
+        r.Pbx.SendRaw(null, r.Pbx.Frame(t, telComValue_object.operationCode));
+        Assert.Equal(EError.NOERROR, r.M.AnswerCall("1004", r.Connection("1004", Ringing, "8888").m_connectionId));
+        Assert.Equal(new long[] { 41 }, r.Pdu("TelCom", p => p.Device == "1004").FacTel);
     }
 
     [Fact]
@@ -286,6 +300,7 @@ public class MonitorTests
         Assert.Equal(EError.NOERROR, r.M.InterceptCall("1005", "1001"));
         Assert.Equal(("Intercept", "1001"), (r.Pdu("PreTelCom").Action, r.Pdu("PreTelCom").Number));
         Assert.NotNull(r.Connection("1005", Connected, "3008"));
+        Assert.Equal(EStateReason.None, ((CGenericConnection)r.Event(EEventType.EVENT_CONNECTION, e => e.Device == "1005").Data).m_currentReason);
         Assert.True(Released(r, "1001"));
     }
 
@@ -365,6 +380,9 @@ public class MonitorTests
         r.Outgoing("1001", "2001");
         Assert.Equal(EError.NOERROR, r.M.ActionSendDTMFCallActive("1001", "0189ABCD#*"));
         Assert.Equal(new byte[] { 0, 1, 8, 9, 10, 11, 12, 13, 14, 15 }, r.Pdu("TelCom", p => p.Dtmf != null).Dtmf);
+        r.M.ActionSendDTMFCallActive("1001", "12-34 5");
+        Assert.Equal(new byte[] { 1, 2, 3, 4, 5 }, r.Pdu("TelCom", p => p.Dtmf != null, nth: 2).Dtmf);
+        Assert.Equal(EError.TECHNICAL, r.M.ActionSendDTMFCallActive("1001", new string('1', 70000)));
     }
 
     [Fact]

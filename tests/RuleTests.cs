@@ -29,6 +29,14 @@ public class RuleTests
         Thread.Sleep(1100);
         Assert.Equal(EError.NOERROR, r.M.MakeCall("1001", "2003"));
         Assert.Equal("2003", r.Pdu("PreTelCom", nth: 2).Number);
+        r.Cti("1002");
+        string call = r.Incoming("1002", "5555").m_connectionId;
+        Assert.Equal(EError.NOERROR, r.M.AnswerCall("1002", call));
+        Assert.Equal(EError.CTI_BAD_TIMING, r.M.AnswerCall("1002", call));
+        r.Cti("1003");
+        r.Consulting("1003", "2004", "3004");
+        Assert.Equal(EError.NOERROR, r.M.AlternateCallActive("1003"));
+        Assert.Equal(EError.CTI_BAD_TIMING, r.M.AlternateCallActive("1003"));
     }
 
     [Fact]
@@ -83,7 +91,8 @@ public class RuleTests
         r.Outgoing("1001", "2001");
         r.M.ClearConnectionActive("1001");
         Assert.True(Rig.Wait(() => r.Monitor.QueryGenericCCosByDevice("1001").Length == 0));
-        Assert.Equal(EError.ERR_EXISTE, r.M.HoldCall("1001", "c199"));
+        Assert.Equal(EError.ERR_INEXISTE, r.M.HoldCall("1001", "c199"));
+        Assert.Equal(EError.ERR_INEXISTE, r.M.AlternateCall("1001", "c199", "", "c199"));
         Assert.Equal(EError.ERR_INEXISTE, r.M.AnswerCall("1001", "c199"));
         Assert.Equal(EError.CTI_OBJECT_NOT_FOUND, r.M.RetrieveCall("1001", "c199"));
         Assert.Equal(1, r.Count("TelCom"));

@@ -332,6 +332,7 @@ namespace Telvirex.TWS.Server.VTI
             }
             catch (Exception ex)
             {
+                m_genericDevice.writeException(ex, "CConferenceCall()->Event()");
                 scriptType = EScriptType.None;
                 m_genericDevice.OnDeviceEvent = null;
             }

@@ -406,10 +406,10 @@ namespace Telvirex.TWS.Server.VTI
 
       lock (lockPduTrace)
       {
+        TextWriter tw = null;
         try
         {
           PopcV3.Remote_Operations_Generic_ROS_PDUs.ROS pduPopc = (PopcV3.Remote_Operations_Generic_ROS_PDUs.ROS)objPdu;
-          TextWriter tw;
           int CurDate = DateTime.Now.Day;
           string TraceFile = AppDomain.CurrentDomain.BaseDirectory + "Trace\\" + m_domain.Name + "_" + "PduTraces." + CurDate.ToString() + ".txt";
 
@@ -434,15 +434,18 @@ namespace Telvirex.TWS.Server.VTI
         {
           CLogger.Error(e, true);
         }
+        finally
+        {
+          tw?.Close();
+        }
       }
     }
 
     private void VTIPrintRawPdu(ref byte[] rawdata, int lg)
     {
-      FileStream fs;
       BinaryWriter bw;
       string RawTraceFile = AppDomain.CurrentDomain.BaseDirectory + "Trace\\PDU_" + iRawPduCounter.ToString("00000000") + ".txt";
-      fs = new FileStream(RawTraceFile, FileMode.Create);
+      using FileStream fs = new FileStream(RawTraceFile, FileMode.Create);
       bw = new BinaryWriter(fs);
       bw.Write(rawdata, 0, lg);
       bw.Close();
@@ -801,7 +804,7 @@ namespace Telvirex.TWS.Server.VTI
           m_SiteOutOfServiceProviderId = providerId;
           if ((genericProvider[providerId] as CProvider).m_Connected)
           {
-            Thread UpdSiteOutOfService = new Thread(new ThreadStart(SiteOutOfServiceThread));
+            Thread UpdSiteOutOfService = new Thread(() => SiteOutOfServiceThread(site, providerId));
             UpdSiteOutOfService.IsBackground = true;
             UpdSiteOutOfService.Start();
           }
@@ -809,10 +812,8 @@ namespace Telvirex.TWS.Server.VTI
       }
     }
 
-    public void SiteOutOfServiceThread()
+    public void SiteOutOfServiceThread(Int32 site, String providerId)
     {
-      Int32 site = m_SiteOutOfService;
-      String providerId = m_SiteOutOfServiceProviderId;
       ClTrace.WriteLine("SiteOutOfService->Start({0}-{1})", site, providerId);
 
       lock(Devices.SyncRoot)
@@ -849,17 +850,15 @@ namespace Telvirex.TWS.Server.VTI
           m_SiteInService = site;
           m_SiteInServiceProviderId = providerId;
 
-          Thread UpdSiteInService = new Thread(new ThreadStart(SiteInServiceThread));
+          Thread UpdSiteInService = new Thread(() => SiteInServiceThread(site, providerId));
           UpdSiteInService.IsBackground = true;
           UpdSiteInService.Start();
         }
       }
     }
 
-    public void SiteInServiceThread()
+    public void SiteInServiceThread(Int32 site, String providerId)
     {
-      Int32 site = m_SiteInService;
-      String providerId = m_SiteInServiceProviderId;
       ClTrace.WriteLine("SiteInService->Start({0})", site);
 
       lock (Devices.SyncRoot)

@@ -200,12 +200,14 @@ namespace Telvirex.TWS.Server.VTI
                 return EError.ERR_TOO_SHORT_ACTIONS;
             }
 
+            m_lastDeviceAction = EDeviceAction.ALTERNATE;
+
             MODULEPOPC.ActionCallList actionCallList;
             MODULEPOPC.ActionChoice actionChoice;
 
             if (telCom == null)
             {
-                return EError.ERR_EXISTE;
+                return EError.ERR_INEXISTE;
             }
 
             if (!isFactelActionOk(ref telCom, 2))
@@ -248,6 +250,8 @@ namespace Telvirex.TWS.Server.VTI
                 return EError.ERR_TOO_SHORT_ACTIONS;
             }
 
+            m_lastDeviceAction = EDeviceAction.ANSWER;
+
 
             if (telCom != null)
             {
@@ -258,7 +262,7 @@ namespace Telvirex.TWS.Server.VTI
 
                 if (isFactelActionOk(ref telCom, 41))
                 {
-                    return SendAction_SpecialKeys(ref telCom, 1, 41L);
+                    return SendAction_Factel(ref telCom, 1, 41L);
                 }
 
                 ClTrace.WriteLine("VTIControl->AnswerCall({0}) - failed", m_Device);
@@ -602,7 +606,7 @@ namespace Telvirex.TWS.Server.VTI
                 return SendAction_SpecialKeys(ref telCom, 1, 110L);
             }
 
-            return EError.ERR_EXISTE;
+            return EError.ERR_INEXISTE;
         }
 
         public override EError HoldCall(string szCall)

@@ -558,7 +558,7 @@ namespace Telvirex.TWS.Server.VTI
                 case (int)ERemoteUserStatus.redirectedByService:
                     return EStateReason.eRedirectedByService;
                 default:
-                    return EStateReason.eDivertedByCOVR;
+                    return EStateReason.None;
             }
         }
     }

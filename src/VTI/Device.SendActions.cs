@@ -362,6 +362,7 @@ namespace Telvirex.TWS.Server.VTI
 
         public void StringToDTMF(string szString, ref byte[] sByte)
         {
+            int n = 0;
             for (int i = 0; i < szString.Length; i++)
             {
                 switch(szString[i])
@@ -382,16 +383,17 @@ namespace Telvirex.TWS.Server.VTI
                     case '4': case '5': 
                     case '6': case '7': 
                     case '8': case '9':
-                        sByte[i] = (byte)Int16.Parse(szString[i].ToString());
+                        sByte[n++] = (byte)Int16.Parse(szString[i].ToString());
                         break;
-                    case 'A': sByte[i] = 10; break;
-                    case 'B': sByte[i] = 11; break;
-                    case 'C': sByte[i] = 12; break;
-                    case 'D': sByte[i] = 13; break;
-                    case '#': sByte[i] = 14; break;
-                    case '*': sByte[i] = 15; break;
+                    case 'A': sByte[n++] = 10; break;
+                    case 'B': sByte[n++] = 11; break;
+                    case 'C': sByte[n++] = 12; break;
+                    case 'D': sByte[n++] = 13; break;
+                    case '#': sByte[n++] = 14; break;
+                    case '*': sByte[n++] = 15; break;
                 }
             }
+            Array.Resize(ref sByte, n);
         }
 
         public EError ActionSendDTMF(ref TelComArgument telCom, string szDTMF)

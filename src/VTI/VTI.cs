@@ -268,7 +268,7 @@ public bool m_bCallGuidGenerator;
         try
         {
 
-            System.IO.TextWriter tw  = new StreamWriter(path + Trace.ToString() + ".txt");
+            using System.IO.TextWriter tw  = new StreamWriter(path + Trace.ToString() + ".txt");
             Unigone.Asn1RT.IO.DefaultAsn1PrintWriter pr = new Unigone.Asn1RT.IO.DefaultAsn1PrintWriter(tw);
             pr.WriteLine(pdu);
             tw.Close();
@@ -319,7 +319,8 @@ public bool m_bCallGuidGenerator;
 
             ldata = m_enc.Data ;
 
-            SendPDU(ldata);
+            if (SendPDU(ldata) == -1)
+                return -1;
 
         }
         catch(Exception e)
@@ -360,7 +361,8 @@ public bool m_bCallGuidGenerator;
                 
                 ldata = m_enc.Data ;
 
-                SendPDU(ldata);
+                if (SendPDU(ldata) == -1)
+                    return -1;
 
             }
 
