@@ -131,6 +131,10 @@ public class MonitorTests
         Assert.Equal(EError.NOERROR, r.M.MakeCallTovmNumber("1002"));
         Assert.NotNull(r.Connection("1002", Connected, "8000"));
         Assert.Equal(EError.CTI_NOT_IMPLEMENTED, r.M.MakeCallWithID("1001", "2002", "id"));
+        r.Cti("1003");
+        r.Pbx.Stop();
+        Assert.True(Rig.Wait(() => ((CProvider)r.Device("1003").m_provider).m_Status != EProviderStatus.Connected));
+        Assert.Equal(EError.CTI_CONNECTION_FAIL, r.M.MakeCall("1003", "2003"));
     }
 
     [Fact]

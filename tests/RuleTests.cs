@@ -106,6 +106,7 @@ public class RuleTests
         Assert.True(p.IsMyProvider("1.1"));
         Assert.True(p.IsMyProvider("2.7"));
         Assert.False(p.IsMyProvider("3.1"));
+        Assert.False(p.IsMyProvider("1.2"));
         Assert.False(new CProvider("q", new CPbxLink { Guid = "q", Ip = "127.0.0.1", Port = 1, SiteGrappe = "1.1" }, domain).IsMyProvider("1.2"));
         Assert.True(new CProvider("s", new CPbxLink { Guid = "s", Ip = "127.0.0.1", Port = 1 }, domain).IsMyProvider("0.0"));
     }

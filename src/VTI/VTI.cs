@@ -253,7 +253,7 @@ public bool m_bCallGuidGenerator;
         {
 
             int index=toFind.IndexOf(".");
-            String toFind2=toFind.Substring(0,index+1);
+            String toFind2=toFind.Substring(0,index+1) + "*]";
             if (m_szSiteGrappe.IndexOf(toFind2) >= 0)
                 return true;
         }
@@ -299,7 +299,7 @@ public bool m_bCallGuidGenerator;
             byte[] ldata;
 
             if (m_Status != EProviderStatus.Connected)
-                return 0;
+                return -1;
 
             #region pdu Manip
 
@@ -488,10 +488,10 @@ public bool m_bCallGuidGenerator;
 		try
 		{
 			if (s == null)
-				return 0;
+				return -1;
 
 			if (s.Connected == false)                
-				return 0;
+				return -1;
 
 			m_msOut.Position = 0;
                 
