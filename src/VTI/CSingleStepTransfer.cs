@@ -58,8 +58,8 @@ namespace Telvirex.TWS.Server.VTI
                     TWS_Logger.ClTrace.WriteLine("MakeSingleStepTransfer()->Cco[0].m_Connections[0].m_currentState:{0}", connections[0].m_Connections[0].m_currentState);
                     if (connections[0].m_Connections[0].m_currentState == EConnectionState.Connected)
                     {
-                        m_genericDevice.ConsultationCall(connections[0].m_Connections[0].m_connectionId, m_Num2, false);
                         m_Script = "MakeSingleStepTransfer";
+                        m_genericDevice.ConsultationCall(connections[0].m_Connections[0].m_connectionId, m_Num2, false);
                     }
                     else if (connections[0].m_Connections[0].m_currentState == EConnectionState.Failed)
                     {
