@@ -25,11 +25,6 @@ namespace Telvirex.TWS.Server.VTI
 {
   public partial class CMonitor : CGenericMonitor
   {
-    protected int m_SiteOutOfService;
-    protected string m_SiteOutOfServiceProviderId;
-    
-    protected int m_SiteInService;
-    protected string m_SiteInServiceProviderId;
     private IDecoder m_dec;
     private CallsGuid m_callsGuid;
     private static Object lockPduTrace = new object();
@@ -800,8 +795,6 @@ namespace Telvirex.TWS.Server.VTI
       {
         lock(this)
         {
-          m_SiteOutOfService = site;
-          m_SiteOutOfServiceProviderId = providerId;
           if ((genericProvider[providerId] as CProvider).m_Connected)
           {
             Thread UpdSiteOutOfService = new Thread(() => SiteOutOfServiceThread(site, providerId));
@@ -847,9 +840,6 @@ namespace Telvirex.TWS.Server.VTI
       {
         lock(this)
         {
-          m_SiteInService = site;
-          m_SiteInServiceProviderId = providerId;
-
           Thread UpdSiteInService = new Thread(() => SiteInServiceThread(site, providerId));
           UpdSiteInService.IsBackground = true;
           UpdSiteInService.Start();
