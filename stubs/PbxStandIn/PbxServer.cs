@@ -332,7 +332,7 @@ namespace PbxStandIn
                 Print(p);
                 Cco c = NewCco(device, p.Number, Delivered, 21);
                 SendTelCom(c, Alerting, ActiveStatus);
-                if (AnswerDelayMs >= 0) new Timer(_ => { lock (this) RemoteAnswers(c); }, null, AnswerDelayMs, Timeout.Infinite);
+                if (AnswerDelayMs >= 0) System.Threading.Tasks.Task.Delay(AnswerDelayMs).ContinueWith(_ => { lock (this) RemoteAnswers(c); });
             }
             else if (list.HasAction_Pickup() && (p.Number = Number(list.action_Pickup())).Length > 0)
             {
