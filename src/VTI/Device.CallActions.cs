@@ -252,7 +252,6 @@ namespace Telvirex.TWS.Server.VTI
 
             m_lastDeviceAction = EDeviceAction.ANSWER;
 
-
             if (telCom != null)
             {
                 if (isSpecialKeysActionOk(ref telCom, 38))
